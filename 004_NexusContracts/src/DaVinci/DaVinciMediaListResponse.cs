@@ -1,0 +1,12 @@
+using Nexus.Contracts.Media;
+
+namespace Nexus.Contracts.DaVinci;
+
+/// <summary>Liste media berdasarkan filter</summary>
+public sealed record DaVinciMediaListResponse(
+    IReadOnlyList<DaVinciMediaItem> Items,
+    int Total,
+    IReadOnlyList<MediaFilterOption> Machines,
+    IReadOnlyList<MediaFilterOption> Folders,
+    IReadOnlyList<string> Tags,
+    IReadOnlyList<MediaOwnerOption> Owners);

@@ -1,0 +1,40 @@
+using System.Text.Json;
+
+namespace Nexus.Contracts.SharedFolders;
+
+/// <summary>
+/// Nullable summary fields allow a share request to be sent before the folder's file count, size or
+/// access state are known; Revision accompanies every message keyed by SharedFolderId.
+/// </summary>
+public sealed record SharedFolderRequest(
+    Guid SharedFolderId,
+    long Revision,
+    string Name,
+    string LocalPathIdentity,
+    int? FileCount,
+    long? TotalSizeBytes,
+    SharedFolderAccessState? AccessState,
+    string? ProxyResolution);
+
+/// <summary>
+/// ProxyState and AiState default to null, so callers may omit them.
+/// </summary>
+public sealed record SharedFolderSummaryUpdate(
+    Guid SharedFolderId,
+    long Revision,
+    int? FileCount,
+    long? TotalSizeBytes,
+    SharedFolderAccessState? AccessState,
+    SharedFolderProcessState? ProxyState = null,
+    SharedFolderProcessState? AiState = null);
+
+public sealed record SharedFolderDecision(
+    Guid SharedFolderId,
+    SharedFolderApprovalState ApprovalState,
+    long Revision);
+
+public sealed record SharedFolderAcknowledgement(Guid SharedFolderId, long Revision);
+
+public sealed record RemoveSharedFolderRequest(Guid SharedFolderId, long Revision);
+
+public sealed record AddLocalSharedFolderRequest(string Path);
