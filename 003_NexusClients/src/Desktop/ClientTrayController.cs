@@ -180,20 +180,20 @@ public sealed class ClientTrayController : IDisposable
     }
     private void SetAiStatus(LocalAiStatus status)
     {
-        // Unknown and Checking count as not capable, so the AI item stays hidden until the service
+        // Error and Checking count as not capable, so the AI item stays hidden until the service
         // reports a definite state, not just while unsupported.
-        localAiCapable = status.State is not Nexus.Contracts.Workers.AiReadiness.Unsupported
-            and not Nexus.Contracts.Workers.AiReadiness.Unknown
+        localAiCapable = status.State is not Nexus.Contracts.Workers.AiReadiness.NoCapableGpu
+            and not Nexus.Contracts.Workers.AiReadiness.Error
             and not Nexus.Contracts.Workers.AiReadiness.Checking;
         aiItem.IsVisible = localAiCapable.GetValueOrDefault();
         // Header and icon are left unchanged while hidden; they are only meaningful when the item
         // is shown.
         if (!aiItem.IsVisible) return;
-        var hasProblem = status.State == Nexus.Contracts.Workers.AiReadiness.RuntimeUnavailable;
+        var hasProblem = status.State == Nexus.Contracts.Workers.AiReadiness.GpuRuntimeFailed;
         var active = status.PreparationComplete && !hasProblem;
         // Busy only applies when not already active, so a completed preparation shows "On" even if
-        // the state still reads Preparing.
-        var busy = !active && status.State == Nexus.Contracts.Workers.AiReadiness.Preparing;
+        // the state still reads Downloading.
+        var busy = !active && status.State == Nexus.Contracts.Workers.AiReadiness.Downloading;
         aiItem.Header = hasProblem ? "AI · Unavailable" : busy ? "AI · Setting up" : active ? "AI · On" : "AI · Off";
         aiItem.Icon = hasProblem ? menuIcons.AiError : busy ? menuIcons.AiBusy : active ? menuIcons.AiActive : menuIcons.AiIdle;
     }

@@ -18,7 +18,7 @@ public sealed record LocalAiStatus(
     /// groups exist.
     /// </summary>
     public bool PreparationComplete =>
-        PreparationGroups.Count > 0 && PreparationGroups.All(group => group.State is AiPreparationState.Complete or AiPreparationState.NotApplicable);
+        PreparationGroups.Count > 0 && PreparationGroups.All(group => group.State is AiPreparationState.Ready or AiPreparationState.NotApplicable);
 }
 
 public sealed record CompleteCoordinatorSetupRequest(
