@@ -33,10 +33,11 @@ public sealed class DaVinciMediaService(CoordinatorDbContext database, MediaRead
         // yields empty maps and an empty list.
         var versions = await _database.Media.AsNoTracking()
             .Where(item => ids.Contains(item.Id))
-            .Select(item => new { item.Id, item.CurrentVersion, item.State })
+            .Select(item => new { item.Id, item.CurrentVersion, item.State, item.Kind })
             .ToListAsync(cancellationToken);
         var versionMap = versions.ToDictionary(item => item.Id, item => item.CurrentVersion);
         var stateMap = versions.ToDictionary(item => item.Id, item => item.State.ToString());
+        var kindMap = versions.ToDictionary(item => item.Id, item => item.Kind.ToString());
         var checksumRows = await _database.MediaVersions.AsNoTracking().Where(item => ids.Contains(item.MediaId)).ToListAsync(cancellationToken);
         // Only the checksum of the current version is kept per media; rows for older versions are
         // dropped. A repeated current-version row for one media would make ToDictionary throw.
@@ -50,7 +51,7 @@ public sealed class DaVinciMediaService(CoordinatorDbContext database, MediaRead
                 checksumMap[item.Id],
                 item.FileName,
                 item.MediaType,
-                item.Status,
+                kindMap[item.Id],
                 stateMap[item.Id],
                 item.FileSize,
                 item.Duration,

@@ -78,6 +78,154 @@ namespace Nexus.Coordinator.Service.Features.DaVinci
             }
         }
 
+        /// <summary>
+        /// Takes the oldest queued job whose retry time has come, fetches its originals, hands it
+        /// to the renderer and stores the output. Returns false when no job was started.
+        /// </summary>
+        private async Task<bool> ProcessNextAsync(CancellationToken stoppingToken)
+        {
+            RenderJobRecord job;
+            RenderCancellationRegistry.RenderCancellationRegistration registration;
+            await using (var scope = _scopes.CreateAsyncScope())
+            {
+                var database = scope.ServiceProvider.GetRequiredService<CoordinatorDbContext>();
+                var now = _clock.GetUtcNow();
+                // SQLite cannot order or compare DateTimeOffset columns, so the queued jobs are
+                // filtered and ordered in memory.
+                var queued = await database.RenderJobs.Where(item => item.State == RenderState.Queued)
+                    .ToListAsync(stoppingToken);
+                var next = queued.Where(item => item.NextAttemptAt is null || item.NextAttemptAt <= now)
+                    .OrderBy(item => item.CreatedAt).FirstOrDefault();
+                if (next is null)
+                {
+                    return false;
+                }
+                // The engine is checked before any original is fetched. While it is unavailable the
+                // job stays queued with the reason, written once rather than on every poll.
+                var availability = await _renderer.GetAvailabilityAsync(stoppingToken);
+                if (!availability.IsAvailable)
+                {
+                    var reason = availability.Reason ?? "DaVinci Resolve is unavailable.";
+                    if (next.Error != reason)
+                    {
+                        await RequeueAsync(next.Id, reason, null, stoppingToken);
+                    }
+                    return false;
+                }
+                job = next;
+                job.State = RenderState.Rendering;
+                job.AttemptCount++;
+                job.Progress = null;
+                job.StartedAt = now;
+                job.CompletedAt = null;
+                job.NextAttemptAt = null;
+                job.Error = null;
+                AddRenderUpdate(database, job, now);
+                // Registered before the job shows as Rendering, so a cancel request always finds
+                // the run to signal. Stopping the service cancels the token too.
+                registration = _cancellations.Begin(job.Id, stoppingToken);
+                try
+                {
+                    await database.SaveChangesAsync(stoppingToken);
+                }
+                catch
+                {
+                    registration.Dispose();
+                    throw;
+                }
+            }
+
+            var workRoot = WorkRoot(job.Id);
+            var leases = new List<OriginalFileLease>();
+            using (registration)
+            {
+                try
+                {
+                    RecreateDirectory(workRoot);
+                    var sources = new List<(RenderMediaReference Reference, string FileName, long Length)>();
+                    await using (var scope = _scopes.CreateAsyncScope())
+                    {
+                        var database = scope.ServiceProvider.GetRequiredService<CoordinatorDbContext>();
+                        foreach (var reference in await ReadManifestAsync(job, registration.Token))
+                        {
+                            var media = await database.Media.AsNoTracking()
+                                .SingleOrDefaultAsync(item => item.Id == reference.MediaId, registration.Token)
+                                ?? throw new InvalidOperationException("A render source Media no longer exists.");
+                            var length = await database.MediaVersions.AsNoTracking()
+                                .Where(item => item.MediaId == reference.MediaId && item.Version == reference.ProcessingVersion)
+                                .Select(item => item.SourceFileSize).SingleOrDefaultAsync(registration.Token);
+                            sources.Add((reference, media.FileName, length));
+                        }
+                        // The fetched originals and the rendered output each need room on the temp
+                        // drive.
+                        RequireFreeSpace(workRoot, sources.Sum(item => item.Length) * 2);
+                        var transfers = scope.ServiceProvider.GetRequiredService<OriginalFileTransferService>();
+                        foreach (var source in sources)
+                        {
+                            leases.Add(await transfers.AcquireAsync(source.Reference.MediaId, source.Reference.ProcessingVersion,
+                                    source.Reference.SourceChecksum, source.FileName, registration.Token)
+                                ?? throw new InvalidOperationException("A render source Original is unavailable."));
+                        }
+                    }
+                    var extension = RenderExtension(job.RenderFormat);
+                    var request = new RenderRequest(job.ProjectStoragePath, job.TimelineName, job.TimelineUniqueId,
+                        Path.GetFileNameWithoutExtension(OutputFileName(job.OutputName, extension)), job.RenderFormat,
+                        job.RenderCodec, extension, workRoot,
+                        sources.Select((source, index) => new RenderSource(source.Reference.ProjectMediaReference, leases[index].Path)).ToList());
+                    var progress = new RenderProgressValue();
+                    var rendering = _renderer.RenderAsync(request, progress, registration.Token);
+                    // Progress is passed on about once a second while the render runs.
+                    while (!rendering.IsCompleted)
+                    {
+                        await Task.WhenAny(rendering, Task.Delay(TimeSpan.FromSeconds(1), registration.Token));
+                        if (progress.TryRead(out var percent))
+                        {
+                            await UpdateProgressAsync(job.Id, percent, registration.Token);
+                        }
+                    }
+                    var result = await rendering;
+                    await CompleteAsync(job.Id, result.OutputFilePath, workRoot, registration.Token);
+                }
+                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+                {
+                    // The job stays Rendering; RecoverAsync queues it again on the next start.
+                    throw;
+                }
+                catch (Exception) when (registration.Token.IsCancellationRequested)
+                {
+                    // The submission service has already stored the cancelled job as Failed.
+                    _logger.LogInformation("Render job {JobId} was cancelled.", job.Id);
+                }
+                catch (InvalidOperationException error) when (WaitingCondition(error))
+                {
+                    // An offline source machine, agent or Resolve is not the job's fault: it waits
+                    // and is tried again shortly.
+                    await RequeueAsync(job.Id, SafeError(error), TimeSpan.FromSeconds(15), CancellationToken.None);
+                }
+                catch (Exception error)
+                {
+                    _logger.LogWarning(error, "Render job {JobId} attempt {Attempt} failed.", job.Id, job.AttemptCount);
+                    if (job.AttemptCount >= MaximumAutomaticRenderAttempts)
+                    {
+                        await FailAsync(job.Id, SafeError(error), CancellationToken.None);
+                    }
+                    else
+                    {
+                        await RequeueAsync(job.Id, "Retrying after: " + SafeError(error), RetryDelay(job.AttemptCount), CancellationToken.None);
+                    }
+                }
+                finally
+                {
+                    foreach (var lease in leases)
+                    {
+                        await lease.CleanupAsync();
+                    }
+                    DeleteDirectory(workRoot);
+                }
+            }
+            return true;
+        }
+
         private async Task CompleteAsync(Guid jobId, string renderedPath, string workRoot, CancellationToken cancellationToken)
         {
             await using var scope = _scopes.CreateAsyncScope();
@@ -170,7 +318,7 @@ namespace Nexus.Coordinator.Service.Features.DaVinci
                 database.FrontendOutbox.Add(new FrontendOutboxRecord { Type = "MediaChanged", EntityId = mediaId, Version = 1,
                     Payload = JsonSerializer.Serialize(new { id = mediaId }), CreatedAt = now });
                 database.FrontendOutbox.Add(new FrontendOutboxRecord { Type = "ReviewChanged", EntityId = review.Id, Version = review.Version,
-                    Payload = JsonSerializer.Serialize(new { review.Id, EditedMediaId = mediaId, ActorId = default(Guid?), Action = "Created", ToState = review.CurrentState.ToString() }), CreatedAt = now });
+                    Payload = JsonSerializer.Serialize(new { review.Id, EditedMediaId = mediaId, workspaceOutputId = mediaId, ActorId = default(Guid?), Action = "Created", ToState = review.CurrentState.ToString() }), CreatedAt = now });
                 await database.SaveChangesAsync(cancellationToken);
             }
             catch
@@ -297,7 +445,7 @@ namespace Nexus.Coordinator.Service.Features.DaVinci
             // UtcTicks makes each later update of the same job carry a higher version, so the
             // newer state can win over an older one.
             database.FrontendOutbox.Add(new FrontendOutboxRecord { Type = "RenderJobChanged", EntityId = job.Id, Version = now.UtcTicks,
-                Payload = JsonSerializer.Serialize(new { job.Id, job.EditorIdSnapshot, State = job.State.ToString(), job.Progress }), CreatedAt = now });
+                Payload = JsonSerializer.Serialize(new { job.Id, submittedByUserId = job.EditorIdSnapshot, State = job.State.ToString(), job.Progress }), CreatedAt = now });
         }
 
         private string? SubmissionComment(Guid jobId)

@@ -228,7 +228,7 @@ public sealed class RenderSubmissionService(
             Type = "RenderJobChanged",
             EntityId = job.Id,
             Version = now.UtcTicks,
-            Payload = System.Text.Json.JsonSerializer.Serialize(new { job.Id, Editor = job.EditorIdSnapshot, State = job.State.ToString(), job.Progress }),
+            Payload = System.Text.Json.JsonSerializer.Serialize(new { job.Id, submittedByUserId = job.EditorIdSnapshot, State = job.State.ToString(), job.Progress }),
             CreatedAt = now
         });
         // The job, its sources and the outbox row are all written in one SaveChanges call.
@@ -296,7 +296,7 @@ public sealed class RenderSubmissionService(
             Type = "RenderJobChanged",
             EntityId = job.Id,
             Version = now.UtcTicks,
-            Payload = System.Text.Json.JsonSerializer.Serialize(new { job.Id, Editor = job.EditorIdSnapshot, State = job.State.ToString(), job.Progress }),
+            Payload = System.Text.Json.JsonSerializer.Serialize(new { job.Id, submittedByUserId = job.EditorIdSnapshot, State = job.State.ToString(), job.Progress }),
             CreatedAt = now
         });
         await database.SaveChangesAsync(cancellationToken);
@@ -341,7 +341,7 @@ public sealed class RenderSubmissionService(
             Type = "RenderJobChanged",
             EntityId = job.Id,
             Version = now.UtcTicks,
-            Payload = System.Text.Json.JsonSerializer.Serialize(new { job.Id, Editor = job.EditorIdSnapshot, State = job.State.ToString(), job.Progress }),
+            Payload = System.Text.Json.JsonSerializer.Serialize(new { job.Id, submittedByUserId = job.EditorIdSnapshot, State = job.State.ToString(), job.Progress }),
             CreatedAt = now
         });
         await database.SaveChangesAsync(cancellationToken);

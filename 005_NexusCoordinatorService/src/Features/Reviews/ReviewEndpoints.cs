@@ -89,7 +89,7 @@ public static class ReviewEndpoints
         }
         catch (ReviewAccessException)
         {
-            return Results.Forbid();
+            return Results.StatusCode(StatusCodes.Status403Forbidden);
         }
         catch (InvalidOperationException exception)
         {

@@ -108,7 +108,12 @@ public sealed class ReviewService(
         review.Version++;
         review.UpdatedAt = now;
         // Queued before saving, so the notice and the comment are written in the same save.
-        AddUpdate(review, "Comment", now);
+        var renderJobId = await database.Media
+            .AsNoTracking()
+            .Where(item => item.Id == review.EditedMediaId)
+            .Select(item => item.RenderJobId)
+            .SingleAsync(cancellationToken);
+        AddUpdate(review, renderJobId, "Comment", now);
         await database.SaveChangesAsync(cancellationToken);
         // Re-reads through the same access filter, so the caller gets the full detail including
         // the comment just saved.
@@ -186,7 +191,7 @@ public sealed class ReviewService(
         // Approval keeps an existing publish time, so re-approving does not move it; any other
         // state, including Pending, clears it.
         media.PublishedAt = state == ReviewState.Approved ? media.PublishedAt ?? now : null;
-        AddUpdate(review, "Decision", now);
+        AddUpdate(review, media.RenderJobId, "Decision", now);
         // The media notice is versioned by clock ticks rather than the review version, because it
         // describes the media and not the review.
         database.FrontendOutbox.Add(new FrontendOutboxRecord
@@ -258,7 +263,7 @@ public sealed class ReviewService(
             .AsNoTracking()
             .Where(item => item.MediaId == media.Id &&
                 item.ProcessingVersion == media.CurrentVersion &&
-                item.State == ProxyState.Ready)
+                item.State == MediaProcessState.Ready)
             .Select(item => new { item.Length })
             .SingleOrDefaultAsync(cancellationToken);
 
@@ -304,7 +309,7 @@ public sealed class ReviewService(
     /// Queues a ReviewChanged notice for the front end, carrying the review version so later
     /// changes can be told apart.
     /// </summary>
-    private void AddUpdate(ReviewRecord review, string kind, DateTimeOffset now)
+    private void AddUpdate(ReviewRecord review, Guid? renderJobId, string kind, DateTimeOffset now)
     {
         database.FrontendOutbox.Add(
             new FrontendOutboxRecord
@@ -316,9 +321,10 @@ public sealed class ReviewService(
                 {
                     reviewId = review.Id,
                     mediaId = review.EditedMediaId,
+                    workspaceOutputId = review.EditedMediaId,
                     renderJobId = review.CurrentState == ReviewState.Approved
-                        ? review.EditedMediaId
-                        : (Guid?)null,
+                        ? renderJobId
+                        : null,
                     kind,
                     state = review.CurrentState.ToString(),
                 }),
