@@ -1,3 +1,5 @@
+using Nexus.Contracts.Workers;
+
 namespace Nexus.MediaProcessing;
 
 /// <summary>Current readiness of a platform's required AI models.</summary>
