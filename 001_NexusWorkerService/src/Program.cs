@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Nexus.Ai;
 using Nexus.Contracts.LocalControl;
+using Nexus.Contracts.SharedFolders;
 using Nexus.Contracts.Workers;
 using Nexus.MediaProcessing;
 using Nexus.SharedFolders;
@@ -39,11 +40,11 @@ public class Program
         builder.Services.AddSingleton(options);
         builder.Services.AddSingleton(TimeProvider.System);
         builder.Services.AddSingleton<CoordinatorClient>();
-        builder.Services.AddSingleton(new Nexus.SystemInformation.MachineInformationReader(options.DataRoot, typeof(Program).Assembly));
+        builder.Services.AddSingleton(new Nexus.SystemInformation.MachineInformationReader(Path.GetFullPath(Environment.ExpandEnvironmentVariables(options.DataRoot)), typeof(Program).Assembly));
         builder.Services.AddSingleton<CoordinatorDiscovery>();
         builder.Services.AddSingleton<WorkerRuntimeState>();
         builder.Services.AddSingleton<SharedFolderScanner>();
-        builder.Services.AddSingleton(new ProcessingFailureJournal(options.DataRoot, "Worker"));
+        builder.Services.AddSingleton(new ProcessingFailureJournal(Path.GetFullPath(Environment.ExpandEnvironmentVariables(options.DataRoot)), "Worker"));
         builder.Services.AddSingleton<WorkerSharedFolderService>();
         var ffmpegPath = ResolveConfiguredPath(options.FfmpegPath);
         var ffprobePath = ResolveConfiguredPath(options.FfprobePath);
@@ -112,7 +113,7 @@ public class Program
             return Results.Ok(new LocalServiceStatus(
                 LocalServiceRole.Worker,
                 ReadVersion(),
-                !status.IsComplete || status.RegistrationState == WorkerRegistrationState.Enrolled,
+                !status.IsComplete || status.RegistrationState == WorkerRegistrationState.Approved,
                 status.CoordinatorAdminWebAddress));
         });
         app.MapGet("/api/local/processing", async (
@@ -121,12 +122,12 @@ public class Program
             CancellationToken cancellationToken) =>
         {
             // This is left as an unexecuted query, so the Contains below becomes a subquery in SQL
-            // instead of loading the folder ids first. Jobs in Disabled or Declined folders are
+            // instead of loading the folder ids first. Jobs in Removed or Rejected folders are
             // left out of every count.
             var activeFolders = database.SharedFolders
                 .AsNoTracking()
-                .Where(folder => folder.ApprovalState != WorkerSharedFolderApprovalState.Disabled &&
-                                 folder.ApprovalState != WorkerSharedFolderApprovalState.Declined)
+                .Where(folder => folder.ApprovalState != SharedFolderApprovalState.Removed &&
+                                 folder.ApprovalState != SharedFolderApprovalState.Rejected)
                 .Select(folder => folder.Id);
             var records = await database.ProcessingJobs
                 .AsNoTracking()

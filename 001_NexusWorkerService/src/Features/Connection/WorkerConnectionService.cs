@@ -174,7 +174,12 @@ public sealed class WorkerConnectionService(
                 else if (message.Type == "MediaProxyRequest" && message.MediaProxyRequest is not null)
                     await media.QueueProxyAsync(message.MediaProxyRequest, cancellationToken);
                 else if (message.Type == "OriginalFileRequest" && message.OriginalFileRequest is not null)
-                    await media.SendOriginalAsync(message.OriginalFileRequest, cancellationToken);
+                {
+                    // The upload runs beside this loop, so the socket keeps receiving and answers
+                    // the coordinator's keep-alive pings while a large Original is sent.
+                    var original = message.OriginalFileRequest;
+                    _ = Task.Run(() => media.SendOriginalAsync(original, cancellationToken), CancellationToken.None);
+                }
                 else if (message.Type == "AnalyzeMediaRequest" && message.AnalyzeMediaRequest is not null)
                     await aiProcessing.QueueAsync(message.AnalyzeMediaRequest, cancellationToken);
                 else if (message.Type == "CancelMediaAi" && message.CancelMediaAi is not null)

@@ -104,6 +104,93 @@ public sealed class WorkerMediaService(
         await database.SaveChangesAsync(cancellationToken);
     }
 
+    /// <summary>
+    /// One pass reports at most one failed requested proxy, uploads at most one requested proxy
+    /// made while offline, then makes at most one pending proxy: for a Ready job from the metadata
+    /// in its media.json, which then records the proxy result, and for a completed job (a proxy
+    /// requested later) from the source file itself, uploaded at once.
+    /// </summary>
+    public async Task RunProxyOnceAsync(CancellationToken cancellationToken)
+    {
+        await using var scope = scopes.CreateAsyncScope();
+        var database = scope.ServiceProvider.GetRequiredService<WorkerDbContext>();
+        await ReportProxyFailureNextAsync(database, cancellationToken);
+        var ready = runtime.IsOnline
+            ? await database.ProcessingJobs.FirstOrDefaultAsync(item =>
+                item.State == "Completed" && item.ProxyState == ProxyState.Ready && item.ProxyOperationId != null,
+                cancellationToken)
+            : null;
+        if (ready != null)
+            await UploadRequestedProxyAsync(ready, cancellationToken);
+        var job = await database.ProcessingJobs
+            .Where(item => item.ProxyState == ProxyState.Pending && !item.RemovalPending &&
+                (item.State == "Ready" || item.State == "Completed" && item.ProxyOperationId != null))
+            .OrderBy(item => item.RelativePath)
+            .FirstOrDefaultAsync(cancellationToken);
+        if (job == null)
+        {
+            await database.SaveChangesAsync(cancellationToken);
+            return;
+        }
+        job.ProxyState = ProxyState.Processing;
+        await database.SaveChangesAsync(cancellationToken);
+        var type = ToProcessingType(job.MediaType);
+        BeginMediaUploadRequest? request = null;
+        try
+        {
+            MediaMetadata metadata;
+            if (job.State == "Ready")
+            {
+                request = await ReadRequestAsync(job, cancellationToken);
+                metadata = ToMetadata(request.Metadata);
+            }
+            else
+            {
+                // The upload deleted this version's directory, so a later request starts afresh.
+                Directory.CreateDirectory(job.TemporaryDirectory);
+                metadata = await metadataReader.ReadAsync(job.SourcePath, type, cancellationToken);
+            }
+
+            await proxyGenerator.CreateAsync(job.SourcePath, ProxyPath(job), type, metadata, job.ProxyResolution, cancellationToken);
+            job.ProxyState = ProxyState.Ready;
+            job.ProxyError = null;
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            job.ProxyState = ProxyState.Failed;
+            job.ProxyError = Short(error.Message);
+            await failures.RecordAsync("ProxyGeneration", job.MediaId, null, job.AttemptCount, job.ProxyError, error, null, CancellationToken.None);
+            logger.LogError(error, "Worker proxy for media {MediaId}, version {ProcessingVersion}, failed.",
+                job.MediaId, job.ProcessingVersion);
+        }
+
+        if (request != null)
+            await WriteProxyResultAsync(job, request, cancellationToken);
+        else if (job.ProxyState == ProxyState.Ready && runtime.IsOnline)
+            await UploadRequestedProxyAsync(job, cancellationToken);
+        job.UpdatedAt = DateTimeOffset.UtcNow;
+        await database.SaveChangesAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// A requested proxy the coordinator does not take is marked Failed, so the next pass reports
+    /// the failure and its operation does not stay open.
+    /// </summary>
+    private async Task UploadRequestedProxyAsync(ProcessingJob job, CancellationToken cancellationToken)
+    {
+        try
+        {
+            await UploadCompletedProxyAsync(job, cancellationToken);
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            job.ProxyState = ProxyState.Failed;
+            job.ProxyError = Short(error.Message);
+            logger.LogError(error, "Worker proxy for media {MediaId} could not be uploaded.", job.MediaId);
+        }
+        job.UpdatedAt = DateTimeOffset.UtcNow;
+    }
+
     private async Task ReportProxyFailureNextAsync(WorkerDbContext database, CancellationToken cancellationToken)
     {
         if (!runtime.IsOnline)
@@ -247,14 +334,14 @@ public sealed class WorkerMediaService(
     private async Task<IReadOnlyList<Folder>> ReadFoldersAsync(CancellationToken cancellationToken)
     {
         await using var scope = scopes.CreateAsyncScope();
-        // Folders under review, rejected, or not currently available are skipped entirely: they
+        // Removed or rejected folders, and folders not currently available, are skipped entirely: they
         // are not scanned, processed or uploaded.
         return await scope.ServiceProvider.GetRequiredService<WorkerDbContext>().SharedFolders
             .AsNoTracking()
             .Where(folder =>
-                folder.ApprovalState != SharedFolderApprovalState.Review &&
+                folder.ApprovalState != SharedFolderApprovalState.Removed &&
                 folder.ApprovalState != SharedFolderApprovalState.Rejected &&
-                folder.AccessState == SharedFolderAccessState.Available)
+                folder.AccessState == SharedFolderAccessState.Ok)
             .Select(folder => new Folder(
                 folder.Id,
                 folder.Path,
@@ -506,7 +593,7 @@ public sealed class WorkerMediaService(
             .Where(item => item.SharedFolderId == folderId && item.ProxyState != null)
             .Select(item => item.ProxyState)
             .ToListAsync(cancellationToken);
-        // Folder proxy state takes precedence in this order: Failed over Working over Ready. No
+        // Folder proxy state takes precedence in this order: Failed over Processing over Completed. No
         // proxy-bearing jobs gives null.
         var state = states.Count == 0
             ? (SharedFolderProcessState?)null
@@ -514,8 +601,8 @@ public sealed class WorkerMediaService(
                 ? SharedFolderProcessState.Failed
                 : states.Any(item =>
                     item is ProxyState.Pending or ProxyState.Processing)
-                    ? SharedFolderProcessState.Working
-                    : SharedFolderProcessState.Ready;
+                    ? SharedFolderProcessState.Processing
+                    : SharedFolderProcessState.Completed;
         await sharedFolders.UpdateProxyStateAsync(folderId, state, cancellationToken);
     }
     private async Task WriteRequestAsync(ProcessingJob job, ProcessedMedia result, CancellationToken cancellationToken)

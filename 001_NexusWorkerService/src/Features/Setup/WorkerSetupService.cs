@@ -46,7 +46,7 @@ public sealed class WorkerSetupService
     {
         var settings = await this.database.Settings.SingleOrDefaultAsync(cancellationToken);
         // A revoked worker may pair again. Any other completed setup has to be logged out first.
-        if (settings?.SetupComplete == true && settings.RegistrationState != WorkerRegistrationState.Revoked)
+        if (settings?.SetupComplete == true && settings.RegistrationState != WorkerRegistrationState.Removed)
         {
             throw new InvalidOperationException("Worker setup is already complete.");
         }
@@ -56,7 +56,7 @@ public sealed class WorkerSetupService
         // The folders are re-queued when the old registration was revoked or the coordinator
         // address changed. The address check ignores case, and a first-time setup has no row, so
         // nothing is reset.
-        var resetSharedFolders = settings is not null && (settings.RegistrationState == WorkerRegistrationState.Revoked || !string.Equals(settings.CoordinatorAddress, coordinatorAddress, StringComparison.OrdinalIgnoreCase));
+        var resetSharedFolders = settings is not null && (settings.RegistrationState == WorkerRegistrationState.Removed || !string.Equals(settings.CoordinatorAddress, coordinatorAddress, StringComparison.OrdinalIgnoreCase));
         // The draft row is saved before registering, so a failed registration still leaves the
         // same WorkerId and key pair for the next attempt.
         settings ??= await CreateDraftAsync(request.WorkerName.Trim(), coordinatorAddress, cancellationToken);
@@ -94,7 +94,7 @@ public sealed class WorkerSetupService
 
         settings.Name = workerName;
         settings.CoordinatorAddress = coordinatorAddress;
-        settings.CoordinatorCertificateFingerprint = registered.Fingerprint;
+        settings.CoordinatorCertificateFingerprint = registered.CertificateFingerprint;
         settings.CoordinatorAdminWebAddress = webAddress.ToString().TrimEnd('/');
         settings.ProxyResolution = registered.Response.ProxyResolution;
         settings.RegistrationState = registered.Response.RegistrationStatus;
@@ -132,9 +132,9 @@ public sealed class WorkerSetupService
 
     private async Task ResetSharedFoldersAsync(string proxyResolution, CancellationToken cancellationToken)
     {
-        // Rejected folders, folders waiting for a volume and folders marked for removal keep their
+        // Rejected and removed folders and folders marked for removal keep their
         // state. Every other folder goes back to Pending.
-        foreach (var folder in await this.database.SharedFolders.Where(folder => folder.ApprovalState != SharedFolderApprovalState.Rejected && folder.ApprovalState != SharedFolderApprovalState.WaitingForVolume && !folder.RemovalRequested).ToListAsync(cancellationToken))
+        foreach (var folder in await this.database.SharedFolders.Where(folder => folder.ApprovalState != SharedFolderApprovalState.Rejected && folder.ApprovalState != SharedFolderApprovalState.Removed && !folder.RemovalRequested).ToListAsync(cancellationToken))
         {
             folder.ApprovalState = SharedFolderApprovalState.Pending;
             folder.ProxyResolution = proxyResolution;
@@ -182,7 +182,7 @@ public sealed class WorkerSetupService
         using var identity = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         // Id is always 1 because the settings are a single row that is read back with
         // SingleOrDefault.
-        var draft = new WorkerSettings { Id = 1, WorkerId = Guid.NewGuid(), Name = name, PrivateKey = identity.ExportPkcs8PrivateKey(), PublicKey = identity.ExportSubjectPublicKeyInfo(), CoordinatorAddress = coordinatorAddress, CoordinatorAdminWebAddress = string.Empty, CoordinatorCertificateFingerprint = string.Empty, ProxyResolution = "720p", RegistrationState = WorkerRegistrationState.Draft, CreatedAt = this.clock.GetUtcNow() };
+        var draft = new WorkerSettings { Id = 1, WorkerId = Guid.NewGuid(), Name = name, PrivateKey = identity.ExportPkcs8PrivateKey(), PublicKey = identity.ExportSubjectPublicKeyInfo(), CoordinatorAddress = coordinatorAddress, CoordinatorAdminWebAddress = string.Empty, CoordinatorCertificateFingerprint = string.Empty, ProxyResolution = "720p", RegistrationState = WorkerRegistrationState.Pending, CreatedAt = this.clock.GetUtcNow() };
         this.database.Settings.Add(draft);
         await this.database.SaveChangesAsync(cancellationToken);
         return draft;
