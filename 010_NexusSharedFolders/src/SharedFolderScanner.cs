@@ -21,11 +21,11 @@ public sealed class SharedFolderScanner
             var files = Enumerate(full).Where(IsSupported).ToArray();
             // A file removed between enumeration and this size lookup raises an IO error,
             // reporting the whole folder as denied.
-            return new SharedFolderScan(name, files.Length, files.Sum(f => new FileInfo(f).Length), SharedFolderAccessState.Available);
+            return new SharedFolderScan(name, files.Length, files.Sum(f => new FileInfo(f).Length), SharedFolderAccessState.Ok);
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or System.Security.SecurityException)
         {
-            return new SharedFolderScan(name, null, null, SharedFolderAccessState.AccessDenied);
+            return new SharedFolderScan(name, null, null, SharedFolderAccessState.Denied);
         }
     }
 
@@ -41,11 +41,11 @@ public sealed class SharedFolderScanner
             // Reading one entry is enough to trigger a permission error; an empty folder still
             // counts as available.
             entries.MoveNext();
-            return SharedFolderAccessState.Available;
+            return SharedFolderAccessState.Ok;
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or System.Security.SecurityException)
         {
-            return SharedFolderAccessState.AccessDenied;
+            return SharedFolderAccessState.Denied;
         }
     }
 
