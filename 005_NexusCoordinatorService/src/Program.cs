@@ -54,7 +54,7 @@ public partial class Program {
         var diagnostics = new DiagnosticLogStore(options.DataRoot);
         builder.Logging.AddProvider(new DiagnosticFileLoggerProvider(diagnostics));
         diagnostics.Write(Microsoft.Extensions.Logging.LogLevel.Information,
-            "Nexus.Coordinator.Startup", new EventId(1), "Coordinator initialization started.", null);
+            "Nexus.Coordinator.Startup", new EventId(1), "Coordinator initialization started.", null, null);
         X509Certificate2? certificate;
         LocalControlToken localToken;
         try {
@@ -69,7 +69,7 @@ public partial class Program {
             WriteLocalToken(options.LocalControlTokenPath, localToken.Value);
         } catch (Exception exception) {
             diagnostics.Write(Microsoft.Extensions.Logging.LogLevel.Critical,
-                "Nexus.Coordinator.Startup", new EventId(2), "Coordinator security initialization failed.", exception);
+                "Nexus.Coordinator.Startup", new EventId(2), "Coordinator security initialization failed.", exception, null);
             throw;
         }
         builder.Services.AddSingleton(options);
@@ -161,7 +161,7 @@ public partial class Program {
             app = builder.Build();
         } catch (Exception exception) {
             diagnostics.Write(Microsoft.Extensions.Logging.LogLevel.Critical,
-                "Nexus.Coordinator.Startup", new EventId(3), "The Coordinator host could not be built.", exception);
+                "Nexus.Coordinator.Startup", new EventId(3), "The Coordinator host could not be built.", exception, null);
             throw;
         }
         var startupLogger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Nexus.Coordinator.Startup");

@@ -41,7 +41,7 @@ public sealed class AuthenticationMiddleware
             context.Response.StatusCode = StatusCodes.Status401Unauthorized;
             return;
         }
-        if (requirement.AdminOnly && account.Role != CoordinatorRole.Admin)
+        if (requirement.AdminOnly && account.Role != AccountRole.Admin)
         {
             context.Response.StatusCode = StatusCodes.Status403Forbidden;
             return;

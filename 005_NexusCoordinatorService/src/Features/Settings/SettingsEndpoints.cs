@@ -6,7 +6,6 @@ using Nexus.Contracts.SharedFolders;
 using Nexus.Contracts.Workers;
 using Nexus.Coordinator.Service.Data;
 using Nexus.Coordinator.Service.Features.Diagnostics;
-using Nexus.Coordinator.Service.Features.Organizations;
 using Nexus.Coordinator.Service.Features.Workers;
 using Nexus.Coordinator.Service.Options;
 using Nexus.Coordinator.Service.Routing;

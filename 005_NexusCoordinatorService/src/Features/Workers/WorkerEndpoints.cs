@@ -498,7 +498,7 @@ public static class WorkerEndpoints
     }
 
     private static bool Valid(
-        WorkerSystemInformation? information,
+        Nexus.Contracts.Workers.WorkerSystemInformation? information,
         int folderCount,
         WorkerActiveProcessingCounts? counts)
     {
