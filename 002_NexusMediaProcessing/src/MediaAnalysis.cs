@@ -3,7 +3,7 @@ using Nexus.Contracts.Workers;
 namespace Nexus.MediaProcessing;
 
 /// <summary>Current readiness of a platform's required AI models.</summary>
-public enum AiModelReadiness { Missing, Downloading, Preparing, Ready, Failed }
+public enum AiModelReadiness { Off, NoCapableGpu, Downloading, AwaitingModels, Ready, Checking, Error }
 
 /// <summary>
 /// Byte counts are optional because a group's size may not be known yet.

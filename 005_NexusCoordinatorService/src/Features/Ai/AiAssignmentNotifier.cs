@@ -26,5 +26,5 @@ public sealed class AiAssignmentNotifier(WorkerConnectionRegistry connections)
 
     public Task CancelAsync(Guid workerId, CancelMediaAiRequest request, CancellationToken cancellationToken) =>
         connections.SendAsync(workerId, JsonSerializer.SerializeToUtf8Bytes(new WorkerConnectionMessage(
-            "CancelMediaAi", CancelMediaAiRequest: request), Json), cancellationToken);
+            "CancelMediaAi", CancelMediaAi: request), Json), cancellationToken);
 }

@@ -67,18 +67,18 @@ public sealed class AiIngestionService(CoordinatorDbContext database,
             item.Id == result.OperationId && item.Type == ProcessingOperationType.Ai, cancellationToken);
         if (operation is null || operation.MediaId != result.MediaId ||
             operation.ProcessingVersion != result.ProcessingVersion)
-            return Confirmation(result, AiCommitDisposition.Superseded);
+            return Confirmation(result, AiCommitDisposition.Cancelled);
         var media = await database.Media.AsNoTracking()
             .SingleOrDefaultAsync(item => item.Id == result.MediaId, cancellationToken);
-        if (media is null) return Confirmation(result, AiCommitDisposition.Superseded);
+        if (media is null) return Confirmation(result, AiCommitDisposition.Cancelled);
         if (media.CurrentVersion != result.ProcessingVersion)
-            return Confirmation(result, AiCommitDisposition.Changed);
+            return Confirmation(result, AiCommitDisposition.Stale);
         // The worker check comes before the duplicate check. A worker that no longer holds the
         // operation gets Changed even when the operation is already finished.
         if (operation.AssignedWorkerId != workerId)
-            return Confirmation(result, AiCommitDisposition.Changed);
-        if (operation.State is ProcessingOperationState.Ready or ProcessingOperationState.Failed)
-            return Confirmation(result, AiCommitDisposition.Duplicate);
+            return Confirmation(result, AiCommitDisposition.Stale);
+        if (operation.State is ProcessingOperationState.Completed or ProcessingOperationState.Failed)
+            return Confirmation(result, AiCommitDisposition.AlreadyCommitted);
         // A null checksum means no current source could be found. It is treated as a mismatch: the
         // operation goes back to Queued with all progress fields cleared, and Changed is returned.
         var checksum = await InputChecksumAsync(media, cancellationToken);
@@ -102,7 +102,7 @@ public sealed class AiIngestionService(CoordinatorDbContext database,
             // inside the same transaction.
             await database.SaveChangesAsync(cancellationToken);
             await transaction.CommitAsync(cancellationToken);
-            return Confirmation(result, AiCommitDisposition.Changed);
+            return Confirmation(result, AiCommitDisposition.Stale);
         }
         var analysis = await FindOrCreateAsync(result.MediaId, result.ProcessingVersion,
             result.InputChecksum, cancellationToken);
@@ -132,7 +132,7 @@ public sealed class AiIngestionService(CoordinatorDbContext database,
         if (artifactError is not null)
             await failures.RecordAsync("AI", media.Id, operation.Id, operation.AttemptCount,
                 artifactError, null, workerId, cancellationToken);
-        return Confirmation(result, AiCommitDisposition.Accepted);
+        return Confirmation(result, AiCommitDisposition.Committed);
     }
 
     /// <summary>
@@ -170,7 +170,7 @@ public sealed class AiIngestionService(CoordinatorDbContext database,
         CancellationToken cancellationToken)
     {
         var ids = await database.Media.AsNoTracking().Where(item => item.SharedFolderId == folder.Id &&
-            item.State == MediaState.Ready).Select(item => new { item.Id, item.CurrentVersion })
+            item.State == MediaCatalogState.Ready).Select(item => new { item.Id, item.CurrentVersion })
             .ToListAsync(cancellationToken);
         // A folder with no Ready media has no AI state at all (null), not an empty fold.
         if (ids.Count == 0)
@@ -308,7 +308,7 @@ public sealed class AiIngestionService(CoordinatorDbContext database,
     private void Complete(ProcessingOperationRecord operation, AiState state, string? error)
     {
         operation.State = state == AiState.Ready ?
-            ProcessingOperationState.Ready : ProcessingOperationState.Failed;
+            ProcessingOperationState.Completed : ProcessingOperationState.Failed;
         operation.Error = Trim(error, MaxError);
         operation.CompletedAt = clock.GetUtcNow();
     }
@@ -319,7 +319,7 @@ public sealed class AiIngestionService(CoordinatorDbContext database,
         {
             var snapshot = await database.MediaSourceLocations.AsNoTracking()
                 .Where(source => source.MediaId == media.Id && source.IsCurrent &&
-                    source.WorkerId == null && source.Availability == MediaAvailability.Available)
+                    source.WorkerId == null && source.Availability == OriginalAvailability.Available)
                 .Join(database.SharedFolders.AsNoTracking(), source => source.SharedFolderId,
                     folder => folder.Id, (source, folder) => new
                     {

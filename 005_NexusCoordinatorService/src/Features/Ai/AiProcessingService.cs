@@ -150,7 +150,7 @@ public sealed class AiProcessingService(
             var media = await database.Media.AsNoTracking().SingleOrDefaultAsync(entry => entry.Id == item.MediaId, cancellationToken);
             if (media is null || media.CurrentVersion != item.ProcessingVersion)
             {
-                await CancelAsync(item.Operation, media is null ? AiCancellationReason.MediaDeleted : AiCancellationReason.VersionSuperseded, cancellationToken);
+                await CancelAsync(item.Operation, media is null ? AiCancellationReason.Removed : AiCancellationReason.Superseded, cancellationToken);
                 if (media?.SharedFolderId is { } removedFolderId)
                 {
                     folderIds.Add(removedFolderId);
@@ -259,7 +259,7 @@ public sealed class AiProcessingService(
                     operation.Id,
                     operation.MediaId,
                     operation.ProcessingVersion,
-                    AiCancellationReason.VersionSuperseded), cancellationToken);
+                    AiCancellationReason.Superseded), cancellationToken);
                 Requeue(operation);
                 changed.Add(operation.MediaId);
             }
@@ -292,7 +292,7 @@ public sealed class AiProcessingService(
             .DistinctBy(item => item.OperationId)
             .Where(item => !assignedIds.Contains(item.OperationId)))
         {
-            await notifier.CancelAsync(workerId, new CancelMediaAiRequest(item.OperationId, item.MediaId, item.ProcessingVersion, AiCancellationReason.WorkerKeyReplaced), cancellationToken);
+            await notifier.CancelAsync(workerId, new CancelMediaAiRequest(item.OperationId, item.MediaId, item.ProcessingVersion, AiCancellationReason.Reassigned), cancellationToken);
         }
         await SendPendingAsync(workerId, cancellationToken);
     }
@@ -314,7 +314,7 @@ public sealed class AiProcessingService(
         }
         foreach (var operation in operations)
         {
-            await notifier.CancelAsync(workerId, new CancelMediaAiRequest(operation.Id, operation.MediaId, operation.ProcessingVersion, AiCancellationReason.WorkerKeyReplaced), cancellationToken);
+            await notifier.CancelAsync(workerId, new CancelMediaAiRequest(operation.Id, operation.MediaId, operation.ProcessingVersion, AiCancellationReason.Reassigned), cancellationToken);
             Requeue(operation);
         }
         await database.SaveChangesAsync(cancellationToken);
@@ -343,7 +343,7 @@ public sealed class AiProcessingService(
         }
         if (operation.AssignedWorkerId is { } workerId)
         {
-            await notifier.CancelAsync(workerId, new CancelMediaAiRequest(operation.Id, operation.MediaId, operation.ProcessingVersion, AiCancellationReason.WorkerKeyReplaced), cancellationToken);
+            await notifier.CancelAsync(workerId, new CancelMediaAiRequest(operation.Id, operation.MediaId, operation.ProcessingVersion, AiCancellationReason.Reassigned), cancellationToken);
         }
         Requeue(operation);
         operation.AttemptCount = 0;
@@ -398,7 +398,7 @@ public sealed class AiProcessingService(
         {
             if (operation.AssignedWorkerId is { } workerId)
             {
-                await notifier.CancelAsync(workerId, new CancelMediaAiRequest(operation.Id, operation.MediaId, operation.ProcessingVersion, AiCancellationReason.WorkerKeyReplaced), cancellationToken);
+                await notifier.CancelAsync(workerId, new CancelMediaAiRequest(operation.Id, operation.MediaId, operation.ProcessingVersion, AiCancellationReason.Reassigned), cancellationToken);
             }
             Requeue(operation);
             operation.InputArtifactId = null;
@@ -449,7 +449,7 @@ public sealed class AiProcessingService(
             .ToListAsync(cancellationToken);
         foreach (var operation in operations)
         {
-            await CancelAsync(operation, AiCancellationReason.VersionSuperseded, cancellationToken);
+            await CancelAsync(operation, AiCancellationReason.Superseded, cancellationToken);
         }
     }
 
@@ -549,7 +549,7 @@ public sealed class AiProcessingService(
                 case AiInputDisposition.Ready:
                     return (operation, resolution.Input);
                 case AiInputDisposition.Obsolete:
-                    await CancelAsync(operation, AiCancellationReason.VersionSuperseded, cancellationToken);
+                    await CancelAsync(operation, AiCancellationReason.Superseded, cancellationToken);
                     await database.SaveChangesAsync(cancellationToken);
                     break;
                 case AiInputDisposition.Unavailable:
@@ -615,7 +615,7 @@ public sealed class AiProcessingService(
         }
 
         return (await database.Workers.AsNoTracking()
-            .Where(worker => worker.RegistrationState == WorkerRegistrationState.Registered)
+            .Where(worker => worker.RegistrationState == WorkerRegistrationState.Approved)
             .Join(
                 database.WorkerSystemInformation.AsNoTracking(),
                 worker => worker.Id,
@@ -633,7 +633,7 @@ public sealed class AiProcessingService(
     private async Task<AiMachine?> SelectMachineAsync(CancellationToken cancellationToken)
     {
         var candidates = (await database.Workers.AsNoTracking()
-            .Where(worker => worker.RegistrationState == WorkerRegistrationState.Registered)
+            .Where(worker => worker.RegistrationState == WorkerRegistrationState.Approved)
             .Join(
                 database.WorkerSystemInformation.AsNoTracking(),
                 worker => worker.Id,
@@ -757,7 +757,7 @@ public sealed class AiProcessingService(
                 source.MediaId == media.Id &&
                 source.IsCurrent &&
                 source.WorkerId == null &&
-                source.Availability == MediaSourceAvailability.Available)
+                source.Availability == OriginalAvailability.Available)
                 .Join(database.SharedFolders.AsNoTracking(), source => source.SharedFolderId,
                     folder => folder.Id, (source, folder) => new
                     {
@@ -776,7 +776,7 @@ public sealed class AiProcessingService(
                 {
                     return new AiInputResolution(
                         AiInputDisposition.Ready,
-                        new AiInput(source.Id, path, length, source.SourceChecksum, AiInputType.SourceFile, MediaFileType.Image, Nexus.Contracts.Media.MediaFileType.Image),
+                        new AiInput(source.Id, path, length, source.SourceChecksum, AiInputType.Original, MediaFileType.Image, Nexus.Contracts.Media.MediaFileType.Image),
                         null);
                 }
             }

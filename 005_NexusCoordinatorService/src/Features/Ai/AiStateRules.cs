@@ -27,7 +27,7 @@ public static class AiStateRules
                 ProcessingOperationState.Completed => AiState.Ready,
                 ProcessingOperationState.Failed => AiState.Failed,
                 ProcessingOperationState.Processing => AiState.Processing,
-                _ => analysisState is null && operationState is null ? null : AiState.Waiting,
+                _ => analysisState is null && operationState is null ? null : AiState.Pending,
             },
         };
 
@@ -47,10 +47,10 @@ public static class AiStateRules
             return SharedFolderProcessState.Failed;
         // Ordering matters: a single Failed file outranks any Running file. Example: Ready,
         // Processing, Failed gives Failed.
-        if (states.Any(state => state is AiState.Waiting or AiState.Processing))
-            return SharedFolderProcessState.Running;
+        if (states.Any(state => state is AiState.Pending or AiState.Processing))
+            return SharedFolderProcessState.Processing;
         if (states.All(state => state is AiState.Ready))
-            return SharedFolderProcessState.Ready;
+            return SharedFolderProcessState.Completed;
         // Reached only when no file is Failed, Waiting, Processing, and not all are Ready, so any
         // other AiState value leaves the folder with no state.
         return null;
@@ -60,11 +60,11 @@ public static class AiStateRules
         => state switch
         {
             MediaCatalogState.Pending => MediaCatalogStatus.Pending,
-            MediaCatalogState.Processing => MediaCatalogStatus.Discovering,
+            MediaCatalogState.Processing => MediaCatalogStatus.Processing,
             MediaCatalogState.Ready => MediaCatalogStatus.Ready,
-            MediaCatalogState.Failed => MediaCatalogStatus.Failed,
+            MediaCatalogState.Error => MediaCatalogStatus.Error,
             MediaCatalogState.Missing => MediaCatalogStatus.Missing,
-            _ => MediaCatalogStatus.Failed,
+            _ => MediaCatalogStatus.Error,
         };
 
     /// <summary>
