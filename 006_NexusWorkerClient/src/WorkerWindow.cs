@@ -326,7 +326,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
                 "Log out Worker?",
                 $"Disconnect from {currentCoordinatorAddress ?? "the current Coordinator"}? Local folders and data will be kept.",
                 "Log out",
-                ConfirmationAction.Update)
+                ConfirmationAction.General)
             || lifetime.IsCancellationRequested)
         {
             return;
@@ -399,7 +399,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
         if (!await ValidateRequiredAsync(address, pairingCode)) { return; }
         if (!ValidateCoordinatorInput(address.Text)) { return; }
         string coordinator = address.Text!.Trim();
-        if (!await ConfirmationDialog.ShowAsync(this, "Pair this Worker?", $"This Worker will connect to {coordinator} and wait for approval.", "Pair", ConfirmationAction.Primary)
+        if (!await ConfirmationDialog.ShowAsync(this, "Pair this Worker?", $"This Worker will connect to {coordinator} and wait for approval.", "Pair", ConfirmationAction.Pair)
             || lifetime.IsCancellationRequested)
         {
             return;
@@ -557,7 +557,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
     {
         Content = text, MinWidth = 150, Padding = new Thickness(18, 11), CornerRadius = new CornerRadius(11), Background = Gradient("#7C5CFF", "#5B45F5"), Foreground = Brushes.White,
         BorderBrush = Brush("#A78BFA"), BorderThickness = new Thickness(1), FontWeight = FontWeight.SemiBold, HorizontalContentAlignment = HorizontalAlignment.Center
-    }, ClientButtonTone.Primary);
+    }, ClientButtonTone.Accent);
     private static Button SecondaryButton(string text) => ClientButtonInteraction.Apply(new Button
     {
         Content = text, MinWidth = 170, Padding = new Thickness(18, 11), CornerRadius = new CornerRadius(11), Background = Gradient("#182332", "#111A27"), Foreground = Brush("#CBD5E1"),
@@ -569,14 +569,14 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
         Content = text, MinWidth = 280, Padding = new Thickness(24, 14), CornerRadius = new CornerRadius(14),
         Background = Gradient("#2563EB", "#7C3AED"), Foreground = Brushes.White, BorderBrush = Brush("#60A5FA"), BorderThickness = new Thickness(1),
         FontSize = 15, FontWeight = FontWeight.SemiBold, HorizontalContentAlignment = HorizontalAlignment.Center
-    }, ClientButtonTone.Highlighted);
+    }, ClientButtonTone.Accent);
 
     private static Button DangerButton(string text) => ClientButtonInteraction.Apply(new Button
     {
         Content = text, MinWidth = 180, Padding = new Thickness(18, 11), CornerRadius = new CornerRadius(11),
         Background = Gradient("#352B0B", "#241E0C"), Foreground = Brush("#FACC15"), BorderBrush = Brush("#6B5616"), BorderThickness = new Thickness(1),
         FontWeight = FontWeight.SemiBold, HorizontalContentAlignment = HorizontalAlignment.Center, IsVisible = false
-    }, ClientButtonTone.Attention);
+    }, ClientButtonTone.Warning);
 
     private static Button LogoutButton(string text) => ClientButtonInteraction.Apply(new Button
     {
@@ -584,7 +584,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
         Background = Gradient("#3F161D", "#2F1117"), Foreground = Brush("#FEE2E2"), BorderBrush = Brush("#9F3041"), BorderThickness = new Thickness(1),
         FontWeight = FontWeight.SemiBold, HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
         HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center
-    }, ClientButtonTone.Destructive);
+    }, ClientButtonTone.Danger);
     private static Border IconBox(string geometry, string color, string background) => new()
     {
         Width = 46, Height = 46, CornerRadius = new CornerRadius(13), Background = Gradient(background, "#101927"),

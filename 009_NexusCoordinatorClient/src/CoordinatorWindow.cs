@@ -83,7 +83,7 @@ internal sealed class CoordinatorWindow : Window, IClientRestartSource
         readyPanel = CreateReadyPanel();
         openAdmin.Content = ActionContent("M3 4 L21 4 L21 20 L3 20 Z M3 8 L21 8 M7 6 L7.1 6 M10 6 L10.1 6", "Open Admin Panel");
         restart.Content = ActionContent("M19 8 A8 8 0 1 0 19 16 M19 8 L19 3 M19 8 L14 8", "Restart Nexus");
-        ClientButtonInteraction.Apply(openAdmin, ClientButtonTone.Primary);
+        ClientButtonInteraction.Apply(openAdmin, ClientButtonTone.Accent);
         ClientButtonInteraction.Apply(restart, ClientButtonTone.Danger);
         ClientButtonInteraction.Apply(completeSetup, ClientButtonTone.Secondary);
         completeSetup.Click += CompleteSetup;
@@ -272,7 +272,7 @@ internal sealed class CoordinatorWindow : Window, IClientRestartSource
                     setupStatus.AdminWebPort,
                     setupStatus.LocalControlPort,
                     setupStatus.StorageRoot,
-                    PromptForSave: false),
+                    EnableAi: false),
                 lifetime.Token);
             adminWebUrl = setup.AdminWebUrl;
             settings.SaveAddress($"http://127.0.0.1:{setupStatus.LocalControlPort}");
