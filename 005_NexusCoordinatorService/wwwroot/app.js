@@ -130,7 +130,7 @@ async function show() {
 		h('span', { id: 'live' }, live ? 'live · ' + updates + ' updates' : ''));
 	try {
 		const content = await sections[section](admin);
-		main.replaceChildren(...[content].flat());
+		main.replaceChildren(...[content].flat().filter(Boolean));
 	} catch (e) {
 		if (me) main.replaceChildren(box(titles[section], h('p', { className: 'error' }, e.message)));
 	}
@@ -308,7 +308,7 @@ async function Team() {
 			form([['role', 'Role', 'select', open.role, ['Admin', 'Editor']]], 'Change role', v => api('PUT', path + '/role', v).then(() => 'Role changed.')),
 			form([['password', 'New password', 'password']], 'Set password', v => api('PUT', path + '/password', v).then(() => 'Password set.')),
 			h('form', { onsubmit: act(ev => api('PUT', path + '/folders', { folderIds: new FormData(ev.target).getAll('folder') }).then(() => 'Folders saved.')) },
-				data.folders.filter(f => f.approvalState === 'Approved' || open.folderIds.includes(f.id)).map(f =>
+				'Folders:', data.folders.filter(f => f.approvalState === 'Approved' || open.folderIds.includes(f.id)).map(f =>
 					h('label', {}, h('input', { type: 'checkbox', name: 'folder', value: f.id, checked: open.folderIds.includes(f.id) }), f.name + ' (' + f.machineName + ')')),
 				h('button', {}, 'Save folders')),
 			button('Remove member', async () => {
