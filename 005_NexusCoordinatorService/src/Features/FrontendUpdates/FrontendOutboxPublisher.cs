@@ -49,11 +49,13 @@ public sealed class FrontendOutboxPublisher : BackgroundService
 
         foreach (var record in records)
         {
+            // The row id is the update's version: it rises with every row, while writers version
+            // rows by processing version, entity version or clock ticks, which may repeat or fall.
             _publisher.Publish(
                 new FrontendUpdate(
                     record.Type,
                     record.EntityId,
-                    record.Version,
+                    record.Id,
                     record.Payload));
             // Rows are marked in memory and saved once after the loop; if saving fails, the whole
             // batch is read again next pass and version checks drop the repeats.

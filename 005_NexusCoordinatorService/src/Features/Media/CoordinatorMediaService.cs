@@ -74,6 +74,69 @@ public sealed class CoordinatorMediaService
             folder.ApprovalState == SharedFolderApprovalState.Approved).Select(folder => folder.Id).ToList(), cancellationToken);
     }
 
+    /// <summary>
+    /// One pass commits at most one finished requested proxy, then makes at most one queued proxy:
+    /// for a Ready job from the metadata in its media.json, which then records the proxy result,
+    /// and for a completed job (a proxy requested later) from the source file itself.
+    /// </summary>
+    public async Task RunProxyOnceAsync(CancellationToken cancellationToken)
+    {
+        await CommitReadyProxyNextAsync(cancellationToken);
+        var job = await _database.LocalMediaPreparations.Where(item => item.ProxyState == ProxyState.Pending &&
+                (item.State == "Ready" || item.State == "Completed" && item.ProxyOperationId != null))
+            .OrderBy(item => item.RelativePath).FirstOrDefaultAsync(cancellationToken);
+        if (job == null) return;
+        job.ProxyState = ProxyState.Processing;
+        await _database.SaveChangesAsync(cancellationToken);
+        var type = ToProcessingType(job.MediaType);
+        BeginMediaUploadRequest? request = null;
+        try
+        {
+            MediaMetadata metadata;
+            if (job.State == "Ready")
+            {
+                request = await ReadRequestAsync(job, cancellationToken);
+                metadata = ToMetadata(request.Metadata);
+            }
+            else
+            {
+                // The commit deleted this version's directory, so a later request starts afresh.
+                Directory.CreateDirectory(job.TemporaryDirectory!);
+                metadata = await _metadataReader.ReadAsync(job.SourcePath!, type, cancellationToken);
+            }
+
+            await _proxyGenerator.CreateAsync(job.SourcePath!, ProxyPath(job), type, metadata, job.ProxyResolution!,
+                cancellationToken);
+            job.ProxyState = ProxyState.Ready;
+            job.ProxyError = null;
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            job.ProxyState = ProxyState.Failed;
+            job.ProxyError = Short(exception.Message);
+            _logger.LogError(exception, "Coordinator proxy for Media {MediaId}, version {ProcessingVersion}, failed.",
+                job.MediaId, job.ProcessingVersion);
+        }
+
+        if (request != null)
+        {
+            await WriteProxyResultAsync(job, request, cancellationToken);
+        }
+        else if (job.ProxyState == ProxyState.Failed && job.ProxyOperationId is { } operationId)
+        {
+            // A requested proxy that failed is reported like a worker's failure, so its operation
+            // does not stay Processing.
+            await _proxyIngestion.FailAsync(null, new ProxyFailureRequest(operationId, job.MediaId,
+                job.ProcessingVersion, job.ProxyResolution!, job.ProxyError!), cancellationToken);
+            DeleteDirectory(job.TemporaryDirectory);
+            job.ProxyOperationId = null;
+        }
+
+        job.UpdatedAt = DateTimeOffset.UtcNow;
+        await _database.SaveChangesAsync(cancellationToken);
+        await UpdateLocalFolderProxyAsync(job.SharedFolderId, cancellationToken);
+    }
+
     private async Task CommitReadyProxyNextAsync(CancellationToken cancellationToken)
     {
         var job = await _database.LocalMediaPreparations.FirstOrDefaultAsync(
@@ -106,7 +169,7 @@ public sealed class CoordinatorMediaService
 
         job.ProxyOperationId = request.OperationId;
         job.ProxyResolution = request.Resolution;
-        job.ProxyState = ProxyState.Queued;
+        job.ProxyState = ProxyState.Pending;
         job.ProxyError = null;
         job.UpdatedAt = DateTimeOffset.UtcNow;
         await _database.SaveChangesAsync(cancellationToken);
@@ -117,10 +180,10 @@ public sealed class CoordinatorMediaService
         // Removed and Rejected folders, inaccessible folders and folders without a local path are
         // skipped entirely, so their jobs are neither rescanned nor cleaned up here.
         return await _database.SharedFolders.AsNoTracking()
-            .Where(folder => folder.Owner == SharedFolderOwner.Remote &&
+            .Where(folder => folder.Owner == SharedFolderOwner.Coordinator &&
                 folder.ApprovalState != SharedFolderApprovalState.Removed &&
                 folder.ApprovalState != SharedFolderApprovalState.Rejected &&
-                folder.AccessState == SharedFolderAccessState.Accessible && folder.LocalPath != null)
+                folder.AccessState == SharedFolderAccessState.Ok && folder.LocalPath != null)
             .Select(folder => new Folder(folder.Id, folder.LocalPath!,
                 folder.ApprovalState, folder.ProxyResolution))
             .ToListAsync(cancellationToken);
@@ -221,7 +284,7 @@ public sealed class CoordinatorMediaService
         job.SourceChecksum = checksum;
         job.State = "Queued";
         // A reprocess resets any proxy work and drops a pending proxy operation.
-        job.ProxyState = AppliesToProxy(job.MediaType) ? ProxyState.Queued : null;
+        job.ProxyState = AppliesToProxy(job.MediaType) ? ProxyState.Pending : null;
         job.ProxyResolution = folder.ProxyResolution;
         job.ProxyOperationId = null;
         job.ProxyError = null;
@@ -335,12 +398,12 @@ public sealed class CoordinatorMediaService
             .Select(item => item.ProxyState)
             .ToListAsync(cancellationToken);
         if (await _database.SharedFolders.FindAsync([folderId], cancellationToken) is not { } folder) return;
-        // Failed outranks Queued or Processing, which outranks Ready. With no proxy states at all
-        // the value is null. For example, {Ready, Failed} gives Error.
+        // Failed outranks Pending or Processing, which outranks Ready. With no proxy states at all
+        // the value is null. For example, {Ready, Failed} gives Failed.
         SharedFolderProcessState? state = states.Count == 0 ? null :
-            states.Any(state => state == ProxyState.Failed) ? SharedFolderProcessState.Error :
-            states.Any(state => state is ProxyState.Queued or ProxyState.Processing)
-                ? SharedFolderProcessState.Active : SharedFolderProcessState.Ready;
+            states.Any(state => state == ProxyState.Failed) ? SharedFolderProcessState.Failed :
+            states.Any(state => state is ProxyState.Pending or ProxyState.Processing)
+                ? SharedFolderProcessState.Processing : SharedFolderProcessState.Completed;
         // Nothing is written and no event is sent when the state is unchanged.
         if (folder.ProxyState == state) return;
         folder.ProxyState = state;
@@ -351,7 +414,7 @@ public sealed class CoordinatorMediaService
         _database.FrontendOutbox.Add(new FrontendOutboxRecord
         {
             Type = "SharedFolderChanged", EntityId = folder.Id, Version = folder.Version,
-            Payload = System.Text.Json.JsonSerializer.Serialize(new { id = folder.Id }),
+            Payload = System.Text.Json.JsonSerializer.Serialize(new { folder.Id }),
             CreatedAt = _clock.GetUtcNow()
         });
         await _database.SaveChangesAsync(cancellationToken);
@@ -395,7 +458,7 @@ public sealed class CoordinatorMediaService
             RelativePath = file.RelativePath, SourcePath = file.FullPath, SourceFileSize = file.Length,
             SourceModifiedAt = file.ModifiedAt, SourceChecksum = checksum, MediaType = mediaType,
             TemporaryDirectory = TemporaryDirectory(mediaId, 1), State = "Queued",
-            ProxyState = AppliesToProxy(mediaType) ? ProxyState.Queued : null,
+            ProxyState = AppliesToProxy(mediaType) ? ProxyState.Pending : null,
             ProxyResolution = folder.ProxyResolution, UpdatedAt = DateTimeOffset.UtcNow
         };
     }

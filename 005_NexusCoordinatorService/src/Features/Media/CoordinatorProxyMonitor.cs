@@ -30,7 +30,7 @@ public sealed class CoordinatorProxyMonitor(
             catch(Exception error) when(error is not OperationCanceledException)
             {
                 await failures.RecordAsync(
-                    "ProxyScheduler", Guid.Empty, sourceDeviceId: null, 0, error.Message, error);
+                    "ProxyScheduler", Guid.Empty, operationId: null, 0, error.Message, error);
                 logger.LogError(error, "Coordinator Proxy processing failed.");
             }
 

@@ -10,12 +10,12 @@ public sealed class MediaAuthorizationService(CoordinatorDbContext database)
     {
         // Admins get the input query unchanged, with no kind or ownership filter.
         if(user.Role == AccountRole.Admin.ToString()) return media;
-        // Non-admins see project media only in folders they hold a permission for, plus workspace
-        // manifests only in workspaces they own; media with a null folder or workspace is never
+        // Non-admins see original media only in folders they hold a permission for, plus workspace
+        // media only in workspaces they own; media with a null folder or workspace is never
         // visible.
-        return media.Where(item => item.Kind == MediaKind.Project && item.SharedFolderId != null && database.UserFolderPermissions.Any(
+        return media.Where(item => item.Kind == MediaKind.Original && item.SharedFolderId != null && database.UserFolderPermissions.Any(
                             permission => permission.UserId == user.Id && permission.SharedFolderId == item.SharedFolderId))
-                    .Concat(media.Where(item => item.Kind == MediaKind.WorkspaceManifest && item.WorkspaceId != null && database.Workspaces.Any(
+                    .Concat(media.Where(item => item.Kind == MediaKind.Edited && item.WorkspaceId != null && database.Workspaces.Any(
                             workspace => workspace.Id == item.WorkspaceId && workspace.OwnerIdSnapshot == user.Id)));
     }
 
@@ -71,7 +71,7 @@ public sealed class MediaAuthorizationService(CoordinatorDbContext database)
         CancellationToken cancellationToken) =>
         await database.SharedFolders.AsNoTracking()
             .Where(folder => folder.ApprovalState ==
-                Nexus.SharedFolders.SharedFolderApprovalState.Approved &&
-                    folder.State == Nexus.SharedFolders.SharedFolderState.Available)
+                Nexus.Contracts.SharedFolders.SharedFolderApprovalState.Approved &&
+                    folder.AccessState == Nexus.Contracts.SharedFolders.SharedFolderAccessState.Ok)
             .Select(folder => folder.Id).ToListAsync(cancellationToken);
 }

@@ -10,11 +10,11 @@ public static class MediaContentScope
         => For(media.Id, media.Kind, media.ContentChecksum);
 
     /// <summary>
-    /// Project media with a 64-character hex checksum share a scope keyed by lowercased checksum,
+    /// Original media with a 64-character hex checksum share a scope keyed by lowercased checksum,
     /// so identical content maps to one key; anything else falls back to a per-media key.
     /// </summary>
     public static string For(Guid mediaId, MediaKind kind, string? checksum)
-        => kind == MediaKind.Project && IsKnownChecksum(checksum)
+        => kind == MediaKind.Original && IsKnownChecksum(checksum)
             ? "content:" + checksum!.ToLowerInvariant()
             : $"media:{mediaId:D}";
 

@@ -350,7 +350,7 @@ public sealed class MediaReadService
             media.Id,
             media.FileName,
             ToContractType(media.Type),
-            media.Kind.ToString(),
+            AiStateRules.ToContract(media.State).ToString(),
             metadata.FileSizeBytes,
             metadata.Format,
             metadata.VideoCodec,

@@ -114,7 +114,7 @@ public sealed class MediaSearchService
         // its tags when the current copy has no analysis of its own.
         var rows = await this.Database.AiAnalyses
             .AsNoTracking()
-            .Where(item => ids.Contains(item.MediaId) && item.State == MediaAiAnalysisState.Completed && this.Database.Media
+            .Where(item => ids.Contains(item.MediaId) && item.State == MediaProcessState.Ready && this.Database.Media
                 .Any(media => media.Id == item.MediaId && media.CurrentVersion == item.ProcessingVersion))
             .Select(item => new { item.Id, item.MediaId })
             .ToListAsync(cancellationToken);

@@ -430,28 +430,28 @@ public sealed class ProxyIngestionService
         }
 
         var mediaCount = await this.database.Media.CountAsync(
-            item => item.SharedFolderId == folderId && item.Type != MediaType.Audio,
+            item => item.SharedFolderId == folderId && item.Type != MediaType.Image,
             cancellationToken);
         // This is an inner join on the current version. Media with no proxy for that version add
         // no state, which the count comparison below treats as still running.
         var states = await (
             from media in this.database.Media
-            where media.SharedFolderId == folderId && media.Type != MediaType.Audio
+            where media.SharedFolderId == folderId && media.Type != MediaType.Image
             join proxy in this.database.Proxies
                 on new { MediaId = media.Id, Version = media.CurrentVersion } equals
                     new { proxy.MediaId, Version = proxy.ProcessingVersion }
             select proxy.State)
             .ToListAsync(cancellationToken);
-        // Failed wins over everything else. Example: 3 non-audio media, 2 Ready proxies and no
-        // third row gives Running. Add one Failed and it gives Failed. With 0 non-audio media the
-        // state is null.
+        // Failed wins over everything else. Example: 3 non-image media, 2 Ready proxies and no
+        // third row gives Processing. Add one Failed and it gives Failed. With 0 non-image media
+        // the state is null.
         folder.ProxyState = mediaCount == 0
             ? null
             : states.Any(state => state == MediaProcessState.Failed)
                 ? SharedFolderProcessState.Failed
                 : states.Count < mediaCount || states.Any(state => state != MediaProcessState.Ready)
-                    ? SharedFolderProcessState.Running
-                    : SharedFolderProcessState.Ready;
+                    ? SharedFolderProcessState.Processing
+                    : SharedFolderProcessState.Completed;
         // The AI state is applied before the overall state, because Calculate reads the folder's
         // combined fields.
         await this.ai.ApplyFolderStateAsync(folder, cancellationToken);
@@ -464,7 +464,7 @@ public sealed class ProxyIngestionService
             Type = "SharedFolderChanged",
             EntityId = folder.Id,
             Version = folder.Version,
-            Payload = JsonSerializer.Serialize(new { SharedFolderId = folder.Id }),
+            Payload = JsonSerializer.Serialize(new { folder.Id }),
             CreatedAt = this.clock.GetUtcNow()
         });
         // When false, the caller must save, otherwise the folder change and its notice are lost.

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Threading.Channels;
+using Nexus.SharedFolders;
 
 namespace Nexus.Coordinator.Service.Features.SharedFolders;
 
@@ -38,8 +39,8 @@ public sealed class CoordinatorSharedFolderMonitor : BackgroundService
             {
                 await using (var cleanupScope = scopes.CreateAsyncScope())
                 {
-                    var folders = cleanupScope.ServiceProvider.GetRequiredService<SharedFolderService>();
-                    await folders.CleanupRemovedWorkersAsync(stoppingToken);
+                    var cleanupFolders = cleanupScope.ServiceProvider.GetRequiredService<SharedFolderService>();
+                    await cleanupFolders.CleanupRemovedWorkersAsync(stoppingToken);
                 }
             }
             catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
@@ -63,7 +64,7 @@ public sealed class CoordinatorSharedFolderMonitor : BackgroundService
         }
     }
 
-    private void RefreshWatchers(IReadOnlyList<LocalFolderWatchItem> items)
+    private void RefreshWatchers(IReadOnlyList<SharedFolderWatchItem> items)
     {
         var active = items.Select(item => item.Id).ToHashSet();
         // ToList copies the keys first because the loop removes entries from the same dictionary.
@@ -78,7 +79,7 @@ public sealed class CoordinatorSharedFolderMonitor : BackgroundService
             watchers[item.Id] = CreateWatcher(item);
     }
 
-    private FileSystemWatcher CreateWatcher(LocalFolderWatchItem item)
+    private FileSystemWatcher CreateWatcher(SharedFolderWatchItem item)
     {
         var watcher = new FileSystemWatcher(item.Path)
         {

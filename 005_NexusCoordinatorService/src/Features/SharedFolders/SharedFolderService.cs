@@ -15,7 +15,7 @@ public sealed class SharedFolderService(CoordinatorDbContext database, WorkerCon
     {
         if (string.IsNullOrWhiteSpace(path)) throw new InvalidOperationException("Select a folder.");
         var fullPath = Path.GetFullPath(path.Trim());
-        if (scanner.Validate(fullPath) is not SharedFolderAccessState.Ready) throw new InvalidOperationException("The selected folder cannot be read.");
+        if (scanner.Validate(fullPath) is not SharedFolderAccessState.Ok) throw new InvalidOperationException("The selected folder cannot be read.");
         var identity = SharedFolderIdentity.Create(fullPath);
         var folder = await database.SharedFolders.SingleOrDefaultAsync(item => item.Owner == SharedFolderOwner.Coordinator && item.LocalPathIdentity == identity, cancellationToken);
         // An active folder at the same path is returned unchanged. Only Rejected or Removed
@@ -55,7 +55,7 @@ public sealed class SharedFolderService(CoordinatorDbContext database, WorkerCon
         // reordered messages cannot roll back newer data. For example, a stored revision 5 ignores
         // a request with revision 5.
         if (existing is not null && request.Revision <= existing.SourceRevision) return;
-        existing ??= new SharedFolderRecord { Id = request.SharedFolderId, Owner = SharedFolderOwner.Worker, WorkerId = workerId, Name = request.Name.Trim(), LocalPathIdentity = request.LocalPathIdentity, ApprovalState = SharedFolderApprovalState.Pending, State = SharedFolderState.PendingApproval, ProxyResolution = request.ProxyResolution, CreatedAt = clock.GetUtcNow() };
+        existing ??= new SharedFolderRecord { Id = request.SharedFolderId, Owner = SharedFolderOwner.Worker, WorkerId = workerId, Name = request.Name.Trim(), LocalPathIdentity = request.LocalPathIdentity, ApprovalState = SharedFolderApprovalState.Pending, State = SharedFolderState.Pending, ProxyResolution = request.ProxyResolution, CreatedAt = clock.GetUtcNow() };
         existing.Name = request.Name.Trim();
         existing.LocalPathIdentity = request.LocalPathIdentity;
         existing.SourceRevision = request.Revision;
@@ -174,10 +174,10 @@ public sealed class SharedFolderService(CoordinatorDbContext database, WorkerCon
         Change(folder);
         await database.SaveChangesAsync(cancellationToken);
     }
-    public async Task<IReadOnlyList<LocalFolderWatchItem>> ReadLocalWatchItemsAsync(CancellationToken cancellationToken) =>
+    public async Task<IReadOnlyList<SharedFolderWatchItem>> ReadLocalWatchItemsAsync(CancellationToken cancellationToken) =>
         await database.SharedFolders.AsNoTracking()
             .Where(folder => folder.Owner == SharedFolderOwner.Coordinator && folder.ApprovalState != SharedFolderApprovalState.Removed && folder.ApprovalState != SharedFolderApprovalState.Rejected && folder.LocalPath != null)
-            .Select(folder => new LocalFolderWatchItem(folder.Id, folder.LocalPath!))
+            .Select(folder => new SharedFolderWatchItem(folder.Id, folder.LocalPath!))
             .ToListAsync(cancellationToken);
     public async Task SendDecisionsAsync(Guid workerId, CancellationToken cancellationToken)
     {
@@ -234,7 +234,7 @@ public sealed class SharedFolderService(CoordinatorDbContext database, WorkerCon
         var settings = await database.Settings.AsNoTracking().SingleAsync(cancellationToken);
         // The name is the last path segment. Trailing separators are trimmed first, otherwise
         // GetFileName would return an empty string.
-        return new() { Id = Guid.NewGuid(), Owner = SharedFolderOwner.Coordinator, Name = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)), LocalPathIdentity = identity, LocalPath = path, ApprovalState = SharedFolderApprovalState.Pending, State = SharedFolderState.PendingApproval, ProxyResolution = settings.ProxyResolution, CreatedAt = clock.GetUtcNow() };
+        return new() { Id = Guid.NewGuid(), Owner = SharedFolderOwner.Coordinator, Name = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)), LocalPathIdentity = identity, LocalPath = path, ApprovalState = SharedFolderApprovalState.Pending, State = SharedFolderState.Pending, ProxyResolution = settings.ProxyResolution, CreatedAt = clock.GetUtcNow() };
     }
     /// <summary>
     /// Every persisted change recalculates the derived State, increments Version and queues a
@@ -265,4 +265,3 @@ public sealed class SharedFolderService(CoordinatorDbContext database, WorkerCon
     private static void Validate(SharedFolderSummaryUpdate summary) { if (summary.SharedFolderId == Guid.Empty || summary.Revision <= 0 || summary.FileCount is < 0 || summary.TotalSizeBytes is < 0) throw new InvalidOperationException("Shared folder update is invalid."); }
     private static readonly SemaphoreSlim WorkerRemovalGate = new(1, 1);
 }
-public sealed record LocalFolderWatchItem(Guid Id, string Path);

@@ -13,20 +13,20 @@ public static class SharedFolderStateRules
     {
         if (folder.ApprovalState == SharedFolderApprovalState.Pending)
             return SharedFolderState.Pending;
-        if (folder.ApprovalState is SharedFolderApprovalState.Denied or SharedFolderApprovalState.Disconnected ||
-            folder.AccessState is SharedFolderAccessState.Error or SharedFolderAccessState.Removed ||
-            folder.ProxyState == SharedFolderProcessState.Error)
+        if (folder.ApprovalState is SharedFolderApprovalState.Rejected or SharedFolderApprovalState.Removed ||
+            folder.AccessState is SharedFolderAccessState.Denied or SharedFolderAccessState.Missing ||
+            folder.ProxyState == SharedFolderProcessState.Failed)
         {
-            return SharedFolderState.Needs_Attention;
+            return SharedFolderState.Failed;
         }
 
         // A zero file count is Ready, but an unknown (null) count never equals the committed
-        // count, so it stays Uploading.
+        // count, so it stays Processing.
         return folder.FileCount == 0
             ? SharedFolderState.Ready
             : folder.FileCount is { } fileCount && folder.CommittedFileCount == fileCount &&
-                folder.ProxyState != SharedFolderProcessState.Working
+                folder.ProxyState != SharedFolderProcessState.Processing
                 ? SharedFolderState.Ready
-                : SharedFolderState.Uploading;
+                : SharedFolderState.Processing;
     }
 }
