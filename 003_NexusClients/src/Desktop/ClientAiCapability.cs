@@ -13,7 +13,18 @@ public static class ClientAiCapability
     /// Supported when any one NVIDIA GPU meets the limit on its own; memory is not summed across
     /// cards.
     /// </summary>
-    public static async Task<bool> IsSupportedAsync(CancellationToken cancellationToken) =>
-        (await NvidiaGpuReader.ReadAsync(cancellationToken))
-        .Any(gpu => gpu.TotalMemoryMegabytes >= RequiredGpuMemoryMegabytes);
+    public static async Task<bool> IsSupportedAsync(CancellationToken cancellationToken)
+    {
+        // Awaited inside the catch blocks of async void handlers, so a failed or cancelled probe
+        // counts as not supported rather than throwing there.
+        try
+        {
+            return (await NvidiaGpuReader.ReadAsync(cancellationToken))
+                .Any(gpu => gpu.TotalMemoryMegabytes >= RequiredGpuMemoryMegabytes);
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
 }
