@@ -13,6 +13,7 @@ using Microsoft.Extensions.Options;
 using Nexus.Ai;
 using Nexus.Contracts.LocalControl;
 using Nexus.Contracts.Media;
+using Nexus.Contracts.SharedFolders;
 using Nexus.Coordinator.Service.Data;
 using Nexus.Coordinator.Service.Features.Ai;
 using Nexus.Coordinator.Service.Features.Authentication;
@@ -236,7 +237,7 @@ public partial class Program {
             // Items in revoked or rejected folders are left out of every count. This stays an
             // IQueryable, so Contains becomes a subquery in the SQL.
             var activeFolders = database.SharedFolders.AsNoTracking()
-                .Where(folder => folder.ApprovalState != SharedFolderApprovalState.Revoked &&
+                .Where(folder => folder.ApprovalState != SharedFolderApprovalState.Removed &&
                     folder.ApprovalState != SharedFolderApprovalState.Rejected)
                 .Select(folder => folder.Id);
             var items = await database.LocalMediaPreparations.AsNoTracking()

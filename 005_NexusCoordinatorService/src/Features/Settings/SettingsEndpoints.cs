@@ -85,11 +85,11 @@ public static class SettingsEndpoints
         // The row is tracked so that the assignment below is saved.
         var settings = await database.Settings.SingleAsync(cancellationToken);
         settings.ProxyResolution = request.Resolution;
-        // Denied and deleted folders keep their previous resolution. Every other folder follows
+        // Rejected and removed folders keep their previous resolution. Every other folder follows
         // the new global value.
         foreach (var folder in await database.SharedFolders.Where(folder =>
-                     folder.ApprovalState is not SharedFolderApprovalState.Denied
-                         and not SharedFolderApprovalState.Deleted)
+                     folder.ApprovalState != SharedFolderApprovalState.Rejected
+                         && folder.ApprovalState != SharedFolderApprovalState.Removed)
                      .ToListAsync(cancellationToken))
         {
             folder.ProxyResolution = request.Resolution;

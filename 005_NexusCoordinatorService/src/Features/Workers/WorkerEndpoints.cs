@@ -373,7 +373,7 @@ public static class WorkerEndpoints
         var subscription = publisher.Subscribe(user.Id, context.GetSessionToken());
         try
         {
-            await foreach (var update in subscription.reader.ReadAllAsync(context.RequestAborted))
+            await foreach (var update in subscription.Reader.ReadAllAsync(context.RequestAborted))
             {
                 if (!await CanSeeAsync(update, user, authorization, context.RequestAborted))
                 {
@@ -391,7 +391,7 @@ public static class WorkerEndpoints
         }
         finally
         {
-            publisher.Unsubscribe(subscription.connectionId);
+            publisher.Unsubscribe(subscription.Id);
         }
     }
 

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using Nexus.Contracts.SharedFolders;
 using Nexus.Contracts.Workers;
 using Nexus.Coordinator.Service.Data;
 using Nexus.SystemInformation;
@@ -70,7 +71,7 @@ public sealed class WorkerService
                 Id = request.WorkerId,
                 Name = request.Name.Trim(),
                 PublicKey = key,
-                RegistrationState = WorkerRegistrationState.PendingApproval,
+                RegistrationState = WorkerRegistrationState.Pending,
                 RegisteredAt = clock.GetUtcNow()
             };
             database.Workers.Add(worker);
@@ -79,7 +80,7 @@ public sealed class WorkerService
         {
             // Re-registering a removed worker with the same key puts it back into the approval
             // queue and clears the earlier approval and removal times.
-            worker.RegistrationState = WorkerRegistrationState.PendingApproval;
+            worker.RegistrationState = WorkerRegistrationState.Pending;
             worker.ApprovedAt = null;
             worker.RemovedAt = null;
         }
@@ -180,7 +181,7 @@ public sealed class WorkerService
         // the coordinator itself.
         var activeFolders = database.SharedFolders.AsNoTracking()
             .Where(folder => folder.ApprovalState != SharedFolderApprovalState.Removed &&
-                folder.ApprovalState != SharedFolderApprovalState.RequestRejected);
+                folder.ApprovalState != SharedFolderApprovalState.Rejected);
         // The query is composed again for each count, so the coordinator count and per-worker
         // counts are two database round trips.
         var coordinatorFolders = await activeFolders.CountAsync(folder => folder.WorkerId == null, cancellationToken);
