@@ -67,7 +67,7 @@ public sealed class CoordinatorMediaService
             await DiscoverAsync(folder, cancellationToken);
         }
 
-        await ProcessMediaNextAsync(cancellationToken);
+        await ProcessMediaNextAsync(folders.Select(folder => folder.Id).ToList(), cancellationToken);
         // Folders that are only pending still get discovered and processed, but their finished
         // jobs stay Ready until the folder is approved.
         await CommitMediaNextAsync(folders.Where(folder =>
@@ -291,14 +291,16 @@ public sealed class CoordinatorMediaService
         job.UpdatedAt = DateTimeOffset.UtcNow;
     }
 
-    private async Task ProcessMediaNextAsync(CancellationToken cancellationToken)
+    private async Task ProcessMediaNextAsync(IReadOnlyList<Guid> folderIds, CancellationToken cancellationToken)
     {
         // Only one job may be Processing or Ready at a time. A Ready job waiting for approval or a
-        // proxy blocks every other job from processing.
-        if (await _database.LocalMediaPreparations.AnyAsync(item => item.State == "Processing" || item.State == "Ready",
-            cancellationToken)) return;
+        // proxy blocks every other job from processing. Jobs of folders this pass skips (rejected
+        // or unreadable) neither block nor run.
+        if (await _database.LocalMediaPreparations.AnyAsync(item => folderIds.Contains(item.SharedFolderId) &&
+            (item.State == "Processing" || item.State == "Ready"), cancellationToken)) return;
 
-        var job = await _database.LocalMediaPreparations.Where(item => item.State == "Queued")
+        var job = await _database.LocalMediaPreparations.Where(item => folderIds.Contains(item.SharedFolderId) &&
+                item.State == "Queued")
             .OrderBy(item => item.RelativePath).FirstOrDefaultAsync(cancellationToken);
         if (job == null) return;
         job.State = "Processing";
