@@ -88,12 +88,14 @@ public sealed class WorkerAiProcessingService(
 	public async Task<IReadOnlyList<AiOperationInventoryItem>> InventoryAsync(CancellationToken cancellationToken)
 	{
 		await using var scope = scopes.CreateAsyncScope();
-		return await scope.ServiceProvider.GetRequiredService<WorkerDbContext>().AiProcessingJobs.AsNoTracking()
+		// SQLite cannot order by DateTimeOffset, so the oldest first are picked here.
+		return (await scope.ServiceProvider.GetRequiredService<WorkerDbContext>().AiProcessingJobs.AsNoTracking()
 			.Where(item => item.State != AiJobState.Cancelled)
+			.ToListAsync(cancellationToken))
 			.OrderBy(item => item.UpdatedAt)
 			.Take(AiOperationInventoryItem.MaxItems)
 			.Select(item => new AiOperationInventoryItem(item.OperationId, item.MediaId, item.ProcessingVersion))
-			.ToListAsync(cancellationToken);
+			.ToList();
 	}
 
 	public async Task<int> ActiveCountAsync(CancellationToken cancellationToken)
