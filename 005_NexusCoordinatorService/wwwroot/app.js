@@ -27,7 +27,7 @@ function h(tag, attrs, ...kids) {
 }
 const box = (title, ...kids) => h('section', {}, h('h2', {}, title), kids);
 const table = (heads, rows) => rows.length ? h('table', {}, h('tr', {}, heads.map(x => h('th', {}, x))), rows.map(r => h('tr', {}, r.map(c => h('td', {}, c))))) : h('p', {}, 'None.');
-const dl = pairs => h('dl', {}, pairs.map(([k, v]) => [h('dt', {}, k), h('dd', {}, v ?? '–')]));
+const dl = pairs => h('dl', {}, pairs.map(([k, v]) => [h('dt', {}, k), h('dd', {}, v == null || v === '' || v.length === 0 ? '–' : v)]));
 const button = (text, fn, reload = true) => h('button', { type: 'button', onclick: act(fn, reload) }, text);
 const bytes = n => n == null ? '–' : n < 1024 ? n + ' B' : n < 1048576 ? (n / 1024).toFixed(1) + ' KB' : n < 1073741824 ? (n / 1048576).toFixed(1) + ' MB' : (n / 1073741824).toFixed(2) + ' GB';
 const when = s => s ? new Date(s).toLocaleString() : '–';
