@@ -20,12 +20,10 @@ public sealed class RenderJobRecord
     public RenderState State { get; set; }
     public double? Progress { get; set; }
     public string? Error { get; set; }
-    public string? TemporaryDirectory { get; set; }
     public int AttemptCount { get; set; }
     public DateTimeOffset? NextAttemptAt { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset? StartedAt { get; set; }
-    public DateTimeOffset? UpdatedAt { get; set; }
     public DateTimeOffset? CompletedAt { get; set; }
 }
 
