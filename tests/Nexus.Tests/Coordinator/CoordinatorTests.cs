@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Nexus.Contracts.Discovery;
@@ -103,6 +104,16 @@ public sealed class CoordinatorTests(CoordinatorHost host) : IClassFixture<Coord
             .Content.ReadFromJsonAsync<GetWorkerRegistrationResponse>(CoordinatorHost.Json);
         Assert.Equal(WorkerRegistrationState.Approved, state!.RegistrationStatus);
         Assert.Equal(HttpStatusCode.Unauthorized, (await worker.PostAsJsonAsync("/api/worker-registration/status", new GetWorkerRegistrationRequest(request.WorkerId, nonce, "AAAA"))).StatusCode);
+        // The approved worker signs the connection challenge and is then online.
+        using var connection = new ClientWebSocket();
+        connection.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
+        await connection.ConnectAsync(new Uri($"wss://127.0.0.1:{host.WorkerPort}/connections/workers?workerId={request.WorkerId}"), default);
+        var challenge = await ReceiveAsync(connection);
+        await connection.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new WorkerConnectionMessage("Authenticate", Signature: Convert.ToBase64String(
+            identity.SignData(WorkerIdentityProof.ConnectionChallenge(request.WorkerId, challenge.Nonce!), HashAlgorithmName.SHA256))), CoordinatorHost.Json),
+            WebSocketMessageType.Text, true, default);
+        Assert.Equal(("Challenge", "Authenticated"), (challenge.Type, (await ReceiveAsync(connection)).Type));
+        Assert.Equal("Online", (await WorkerAsync(request.WorkerId)).GetProperty("connectionState").GetString());
         Assert.Equal(new WorkerRemovalImpact(0, 0), await Admin.GetFromJsonAsync<WorkerRemovalImpact>($"/api/workers/{request.WorkerId}/removal-impact"));
         Assert.Equal(HttpStatusCode.NoContent, (await Admin.DeleteAsync($"/api/workers/{request.WorkerId}")).StatusCode);
         Assert.DoesNotContain((await Admin.GetFromJsonAsync<JsonElement>("/api/workers")).GetProperty("workers").EnumerateArray(),
@@ -220,6 +231,13 @@ public sealed class CoordinatorTests(CoordinatorHost host) : IClassFixture<Coord
         var response = await Admin.PostAsJsonAsync("/api/team-members",
             new { displayName = username, username, email = $"{username}@example.com", role, password = "Member-Password-1" });
         return (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
+    }
+
+    private static async Task<WorkerConnectionMessage> ReceiveAsync(ClientWebSocket socket)
+    {
+        var buffer = new byte[65_536];
+        var result = await socket.ReceiveAsync(buffer, default);
+        return JsonSerializer.Deserialize<WorkerConnectionMessage>(buffer.AsSpan(0, result.Count), CoordinatorHost.Json)!;
     }
 
     private async Task<JsonElement> WorkerAsync(Guid id) =>
