@@ -113,7 +113,7 @@ public class Program
             return Results.Ok(new LocalServiceStatus(
                 LocalServiceRole.Worker,
                 ReadVersion(),
-                !status.IsComplete || status.RegistrationState == WorkerRegistrationState.Approved,
+                !status.IsComplete || status.RegistrationState == WorkerRegistrationState.Removed,
                 status.CoordinatorAdminWebAddress));
         });
         app.MapGet("/api/local/processing", async (

@@ -39,6 +39,7 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
             .SingleOrDefault(item => item.Id == paired.WorkerId.ToString() && item.ConnectionState == "Online" && item.SystemInformation.OperatingSystem != null));
         Assert.Equal("Test Worker", machine.Name);
         Assert.Equal(WorkerRegistrationState.Approved, (await pair.LocalAsync<WorkerSetupStatus>("/api/local/setup")).RegistrationState);
+        Assert.False((await pair.LocalAsync<LocalServiceStatus>("/api/local/status")).SetupRequired);
     }
 
     [Fact]
