@@ -35,9 +35,9 @@ public sealed class WorkerSharedFolderService(IServiceScopeFactory scopes, Share
         await using var scope = scopes.CreateAsyncScope();
         var database = Database(scope);
         var folder = await database.SharedFolders.SingleOrDefaultAsync(item => item.PathIdentity == identity, cancellationToken);
-        // An active folder at the same path is returned unchanged; a rejected or removed one is
-        // reused and offered again.
-        if (folder is not null && !Inactive(folder)) return ToLocal(folder);
+        // An active folder at the same path is returned unchanged; a rejected or removed one, or
+        // one whose removal is still on its way, is reused and offered again.
+        if (folder is not null && !Inactive(folder) && !folder.RemovalRequested) return ToLocal(folder);
         var active = await database.SharedFolders.AsNoTracking()
             .Where(item => item.ApprovalState != SharedFolderApprovalState.Rejected && item.ApprovalState != SharedFolderApprovalState.Removed && !item.RemovalRequested)
             .Select(item => item.Path)
