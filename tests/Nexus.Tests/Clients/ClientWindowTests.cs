@@ -20,7 +20,7 @@ namespace Nexus.Tests.Clients;
 /// </summary>
 public sealed class ClientWindowTests
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(ClientWindowTests));
+    internal static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(ClientWindowTests));
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<TestApplication>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
@@ -68,20 +68,20 @@ public sealed class ClientWindowTests
         Assert.Equal(Color.Parse("#FACC15"), ((ISolidColorBrush)hover.Single(item => item.setter.Property == ContentPresenter.BorderBrushProperty).setter.Value!).Color);
     }, CancellationToken.None);
 
-    private static LocalControlSettings Unreachable()
+    internal static LocalControlSettings Unreachable()
     {
         var root = Path.Combine(Path.GetTempPath(), "nexus-clients-window-" + Guid.NewGuid().ToString("N"));
         return new LocalControlSettings("http://127.0.0.1:1", Path.Combine(root, "missing.token"), Path.Combine(root, "client-settings.json"));
     }
 
-    private static List<string?> Texts(Window window) =>
+    internal static List<string?> Texts(Window window) =>
         window.GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
 
     private static Button ButtonLabelled(Window window, string label) =>
         window.GetLogicalDescendants().OfType<Button>().Single(button =>
             button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == label));
 
-    private static async Task UntilAsync(Func<bool> condition)
+    internal static async Task UntilAsync(Func<bool> condition)
     {
         var until = DateTime.UtcNow.AddSeconds(20);
         while (!condition())

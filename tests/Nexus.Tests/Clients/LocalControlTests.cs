@@ -76,6 +76,25 @@ public sealed class LocalControlTests : IDisposable
         Assert.Contains("does not exist", missing.Message);
     }
 
+    /// <summary>
+    /// Serialized with the tests above: the tray reaches the service manager through the same sc.
+    /// </summary>
+    [Fact]
+    public Task TheTrayMenuFollowsTheServiceAndReportsAFailedRestart() => ClientWindowTests.Session.Dispatch(async () =>
+    {
+        var window = new Avalonia.Controls.Window();
+        using var tray = new ClientTrayController("Nexus Worker", LocalServiceRole.Worker, window, ClientWindowTests.Unreachable(),
+            new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime(), forceShow: false);
+        tray.Start();
+        var items = tray.TrayIcon.Menu!.Items.OfType<Avalonia.Controls.NativeMenuItem>().ToList();
+        await ClientWindowTests.UntilAsync(() => items[0].Header == "Offline");
+        Assert.False(items.Single(item => item.Header == "Open Admin Panel").IsEnabled);
+        Assert.False(items.Single(item => item.Header == "Shared Folders (0)").IsEnabled);
+        // Nothing is registered with the service manager here, so the restart fails in the menu.
+        ((Avalonia.Controls.INativeMenuItemExporterEventsImplBridge)items.Single(item => item.Header == "Restart Nexus")).RaiseClicked();
+        await ClientWindowTests.UntilAsync(() => items[0].Header == "Restart failed");
+    }, CancellationToken.None);
+
     private static async Task<LocalServiceStatus> UntilUpAsync(LocalServiceClient client)
     {
         var until = DateTime.UtcNow.AddSeconds(60);
