@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Nexus.Contracts.Media;
 using Nexus.Contracts.SharedFolders;
 using Nexus.Contracts.Workers;
 
@@ -76,6 +77,8 @@ public sealed class CoordinatorDbContext : DbContext
         configurationBuilder.Properties<MediaCatalogState>().HaveConversion<string>();
         configurationBuilder.Properties<OriginalAvailability>().HaveConversion<string>();
         configurationBuilder.Properties<MediaProcessState>().HaveConversion<string>();
+        configurationBuilder.Properties<ProxyState>().HaveConversion<string>();
+        configurationBuilder.Properties<AiState>().HaveConversion<string>();
         configurationBuilder.Properties<ProcessingOperationType>().HaveConversion<string>();
         configurationBuilder.Properties<ProcessingOperationState>().HaveConversion<string>();
         configurationBuilder.Properties<AiInputType>().HaveConversion<string>();
