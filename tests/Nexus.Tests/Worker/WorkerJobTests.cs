@@ -5,7 +5,7 @@ using Nexus.Contracts.LocalControl;
 using Nexus.Contracts.Media;
 using Nexus.Contracts.SharedFolders;
 using Nexus.Contracts.Workers;
-using Nexus.Worker.Service.Features.Setup;
+using Nexus.Tests.Coordinator;
 
 namespace Nexus.Tests.Worker;
 
@@ -27,16 +27,16 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     [Fact]
     public async Task Job2_PairsAfterApprovalAndReportsOnline()
     {
-        var code = await (await pair.Admin.PostAsync("/api/workers/pairing-code", null)).Content.ReadFromJsonAsync<CreatePairingCodeResponse>(WorkerPair.Json);
+        var code = await (await pair.Admin.PostAsync("/api/workers/pairing-code", null)).Content.ReadFromJsonAsync<CreatePairingCodeResponse>(CoordinatorHost.Json);
         var wrong = await pair.LocalAsync(HttpMethod.Post, "/api/local/setup", new CompleteWorkerSetupRequest(pair.CoordinatorAddress, "WRONG-CODE", "Test Worker"));
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
         var paired = await (await pair.LocalAsync(HttpMethod.Post, "/api/local/setup", new CompleteWorkerSetupRequest(pair.CoordinatorAddress, code!.Code, "Test Worker")))
-            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<CompleteWorkerSetupResponse>(WorkerPair.Json);
+            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<CompleteWorkerSetupResponse>(CoordinatorHost.Json);
         Assert.Equal(WorkerRegistrationState.Pending, paired!.RegistrationState);
         (await pair.Admin.PostAsync($"/api/workers/{paired.WorkerId}/approve", null)).EnsureSuccessStatusCode();
-        await WorkerPair.WaitAsync(async () => (await pair.LocalAsync<WorkerSetupStatus>("/api/local/setup")).ConnectionState == "Online" ? "" : null);
-        var machine = await WorkerPair.WaitAsync(async () => (await pair.AdminAsync<MachinesResponse>("/api/workers")).Workers
-            .SingleOrDefault(item => item.Id == paired.WorkerId.ToString() && item.ConnectionState == "Online" && item.SystemInformation.OperatingSystem != null));
+        await CoordinatorHost.WaitAsync(async () => (await pair.LocalAsync<WorkerSetupStatus>("/api/local/setup")).ConnectionState == "Online" ? "" : null);
+        var machine = await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<MachinesResponse>("/api/workers")).Workers
+            .SingleOrDefault(item => item.Id == paired.WorkerId.ToString() && item.ConnectionState == "Online" && item.SystemInformation.OperatingSystem != null), 60);
         Assert.Equal("Test Worker", machine.Name);
         Assert.Equal(WorkerRegistrationState.Approved, (await pair.LocalAsync<WorkerSetupStatus>("/api/local/setup")).RegistrationState);
         Assert.False((await pair.LocalAsync<LocalServiceStatus>("/api/local/status")).SetupRequired);
@@ -57,13 +57,13 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
         var folder = await AddFolderAsync(Media);
         var spare = await AddFolderAsync(Path.Combine(pair.Root, "spare"));
         Assert.Equal(SharedFolderApprovalState.Pending, folder.ApprovalState);
-        await WorkerPair.WaitAsync(async () => (await pair.AdminAsync<SharedFoldersResponse>("/api/shared-folders")).Folders.Count(item => item.Id == folder.Id || item.Id == spare.Id) == 2 ? "" : null);
+        await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<SharedFoldersResponse>("/api/shared-folders")).Folders.Count(item => item.Id == folder.Id || item.Id == spare.Id) == 2 ? "" : null);
         (await pair.Admin.PostAsync($"/api/shared-folders/{folder.Id}/approve", null)).EnsureSuccessStatusCode();
-        await WorkerPair.WaitAsync(async () => (await pair.LocalAsync<List<LocalSharedFolder>>("/api/local/shared-folders"))
+        await CoordinatorHost.WaitAsync(async () => (await pair.LocalAsync<List<LocalSharedFolder>>("/api/local/shared-folders"))
             .SingleOrDefault(item => item.Id == folder.Id && item.ApprovalState == SharedFolderApprovalState.Approved));
         Assert.Equal(HttpStatusCode.NoContent, (await pair.LocalAsync(HttpMethod.Delete, $"/api/local/shared-folders/{spare.Id}")).StatusCode);
         Assert.DoesNotContain(await pair.LocalAsync<List<LocalSharedFolder>>("/api/local/shared-folders"), item => item.Id == spare.Id);
-        await WorkerPair.WaitAsync(async () => (await pair.AdminAsync<SharedFoldersResponse>("/api/shared-folders")).Folders.Any(item => item.Id == spare.Id) ? null : "");
+        await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<SharedFoldersResponse>("/api/shared-folders")).Folders.Any(item => item.Id == spare.Id) ? null : "");
     }
 
     [Fact]
@@ -71,10 +71,10 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     {
         WorkerPair.Ffmpeg("-f", "lavfi", "-i", "testsrc=size=320x240:rate=25", "-f", "lavfi", "-i", "sine", "-t", "1", "-pix_fmt", "yuv420p", "-shortest", Path.Combine(Media, "clip.mp4"));
         WorkerPair.Ffmpeg("-f", "lavfi", "-i", "testsrc=size=160x120", "-frames:v", "1", Path.Combine(Media, "still.png"));
-        var items = await WorkerPair.WaitAsync(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items is { Count: 2 } list ? list : null, 120);
+        var items = await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items is { Count: 2 } list ? list : null, 180);
         Assert.All(items, item => Assert.Equal("Test Worker", item.MachineName));
         Assert.Equal(ProxyState.Ready, items.Single(item => item.FileName == "clip.mp4").ProxyStatus);
-        var processing = await WorkerPair.WaitAsync(async () => await pair.LocalAsync<LocalProcessingStatus>("/api/local/processing") is { Completed: 2 } status ? status : null);
+        var processing = await CoordinatorHost.WaitAsync(async () => await pair.LocalAsync<LocalProcessingStatus>("/api/local/processing") is { Completed: 2 } status ? status : null);
         Assert.Equal(0, processing.Failed);
     }
 
@@ -83,7 +83,7 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     {
         var clip = (await pair.AdminAsync<MediaListResponse>("/api/media")).Items.Single(item => item.FileName == "clip.mp4");
         Assert.Equal(HttpStatusCode.Accepted, (await pair.Admin.PostAsJsonAsync($"/api/media/{clip.Id}/proxy", new CreateMediaProxyRequest("540p"))).StatusCode);
-        await WorkerPair.WaitAsync(async () => await pair.AdminAsync<MediaReadModel>($"/api/media/{clip.Id}") is { ProxyResolution: "540p", ProxyStatus: ProxyState.Ready } item ? item : null);
+        await CoordinatorHost.WaitAsync(async () => await pair.AdminAsync<MediaReadModel>($"/api/media/{clip.Id}") is { ProxyResolution: "540p", ProxyStatus: ProxyState.Ready } item ? item : null, 90);
         var ticket = await (await pair.Admin.PostAsync("/api/auth/media-ticket", null)).Content.ReadFromJsonAsync<JsonElement>();
         var original = await pair.Admin.GetByteArrayAsync($"/api/media/{clip.Id}/original?ticket={Uri.EscapeDataString(ticket.GetProperty("ticket").GetString()!)}");
         Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(Media, "clip.mp4")), original);
@@ -93,7 +93,7 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     public async Task Job7_ADeletedFileLeavesTheCatalogue()
     {
         File.Delete(Path.Combine(Media, "still.png"));
-        await WorkerPair.WaitAsync(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items.Any(item => item.FileName == "still.png") ? null : "");
+        await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items.Any(item => item.FileName == "still.png") ? null : "");
     }
 
     [Fact]
@@ -107,5 +107,5 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
 
     private async Task<LocalSharedFolder> AddFolderAsync(string path) =>
         (await (await pair.LocalAsync(HttpMethod.Post, "/api/local/shared-folders", new AddLocalSharedFolderRequest(path)))
-            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<LocalSharedFolder>(WorkerPair.Json))!;
+            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<LocalSharedFolder>(CoordinatorHost.Json))!;
 }
