@@ -72,7 +72,7 @@ public sealed class CoordinatorMediaTests(MediaCoordinator coordinator) : IClass
     public async Task FilesNeedAValidTicketAndProxiesFollowRequests()
     {
         var clip = await coordinator.ItemAsync("clip.mp4");
-        var ticket = (await (await Admin.PostAsync("/api/auth/media-ticket", null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("ticket").GetString();
+        var ticket = await TicketAsync(Admin);
         var thumbnail = await Admin.GetAsync($"/api/media/{clip.Id}/thumbnail?ticket={ticket}");
         Assert.Equal("image/jpeg", thumbnail.Content.Headers.ContentType!.MediaType);
         Assert.Equal("video/mp4", (await Admin.GetAsync($"/api/media/{clip.Id}/proxy?ticket={ticket}")).Content.Headers.ContentType!.MediaType);
@@ -92,6 +92,19 @@ public sealed class CoordinatorMediaTests(MediaCoordinator coordinator) : IClass
         Assert.Equal(SharedFolderProcessState.Processing, await FolderProxyStateAsync());
         (await Admin.PostAsJsonAsync($"/api/media/{clip.Id}/proxy", new { resolution = "720p" })).EnsureSuccessStatusCode();
         await MediaCoordinator.WaitAsync(async () => await FolderProxyStateAsync() == SharedFolderProcessState.Completed ? "back" : null);
+    }
+
+    [Fact]
+    public async Task EditorsReadOnlyTheFoldersGrantedToThem()
+    {
+        var clip = await coordinator.ItemAsync("clip.mp4");
+        var granted = await EditorAsync("media.one", [coordinator.FolderId]);
+        var other = await EditorAsync("media.two", []);
+        Assert.Equal(3, (await granted.GetFromJsonAsync<MediaListResponse>("/api/media", Json))!.Total);
+        Assert.Equal(HttpStatusCode.OK, (await granted.GetAsync($"/api/media/{clip.Id}/thumbnail?ticket={await TicketAsync(granted)}")).StatusCode);
+        Assert.Equal(0, (await other.GetFromJsonAsync<MediaListResponse>("/api/media", Json))!.Total);
+        Assert.Equal(HttpStatusCode.NotFound, (await other.GetAsync($"/api/media/{clip.Id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync($"/api/media/{clip.Id}/thumbnail?ticket={await TicketAsync(other)}")).StatusCode);
     }
 
     [Fact]
@@ -163,6 +176,17 @@ public sealed class CoordinatorMediaTests(MediaCoordinator coordinator) : IClass
         Assert.Equal(HttpStatusCode.NotFound, (await Admin.GetAsync($"/api/media/{gone.Id}")).StatusCode);
         await MediaCoordinator.WaitAsync(() => Task.FromResult(coordinator.Updates.Any(update => update.GetProperty("entityId").GetGuid() == gone.Id &&
             update.GetProperty("payload").GetString()!.Contains($"\"folderId\":\"{coordinator.FolderId}\"")) ? "told" : null), 10);
+    }
+
+    private static async Task<string?> TicketAsync(HttpClient client) =>
+        (await (await client.PostAsync("/api/auth/media-ticket", null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("ticket").GetString();
+
+    private async Task<HttpClient> EditorAsync(string username, Guid[] folderIds)
+    {
+        var member = await (await Admin.PostAsJsonAsync("/api/team-members", new { displayName = username, username, email = username + "@example.com",
+            role = "Editor", password = "Media-Editor-Pass1!" })).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
+        (await Admin.PutAsJsonAsync($"/api/team-members/{member.GetProperty("id").GetGuid()}/folders", new { folderIds })).EnsureSuccessStatusCode();
+        return await coordinator.LoginAsync(username, "Media-Editor-Pass1!");
     }
 
     private bool Seen(string type, Guid id) =>
