@@ -161,8 +161,9 @@ public static class DnsServiceMessage
     {
         foreach (var label in name.TrimEnd('.').Split('.'))
         {
-            var bytes = Encoding.UTF8.GetBytes(label);
-            if (bytes.Length is 0 or > 63)
+            // A label holds at most 63 bytes; a longer (non-ASCII) machine name is cut there.
+            var bytes = Encoding.UTF8.GetBytes(label).Take(63).ToArray();
+            if (bytes.Length == 0)
                 throw new ArgumentException($"'{name}' is not a valid DNS name.", nameof(name));
             message.Add((byte)bytes.Length);
             message.AddRange(bytes);
