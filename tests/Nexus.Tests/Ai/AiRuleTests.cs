@@ -1,0 +1,76 @@
+using Microsoft.EntityFrameworkCore;
+using Nexus.Ai;
+using Nexus.Contracts.Workers;
+using Nexus.Coordinator.Service.Data;
+using Nexus.Coordinator.Service.Features.Ai;
+using Nexus.MediaProcessing;
+
+namespace Nexus.Tests.Ai;
+
+/// <summary>The rules the AI jobs rest on, on the project's own classes over temporary folders.</summary>
+public sealed class AiRuleTests : IDisposable
+{
+    private static readonly string[] ModelFiles = ["embedding/model.onnx", "embedding/vocab.txt", "vision/model.onnx", "vision/labels.txt"];
+    private readonly string root = Directory.CreateTempSubdirectory("nexus-ai-rules-").FullName;
+
+    [Fact]
+    public void EveryModelStateReachesTheMachineStatusUnderItsOwnName()
+    {
+        foreach (var state in Enum.GetValues<AiModelReadiness>())
+            Assert.Equal(state.ToString(), AiMachineStatus.From(true, state.ToString(), null, null, null, []).State.ToString());
+        var status = Provisioner().ReadStatus(true);
+        Assert.Equal(AiModelReadiness.Checking, status.State);
+        Assert.All(status.PreparationGroups!, group => Assert.Equal(AiPreparationState.NotPrepared, group.State));
+    }
+
+    [Fact]
+    public async Task ImportTakesOnlyAnExistingFolderHoldingEveryModel()
+    {
+        var provisioner = Provisioner();
+        var source = Path.Combine(root, "source");
+        foreach (var file in ModelFiles.SkipLast(1))
+            Write(Path.Combine(source, file));
+        await Assert.ThrowsAsync<ArgumentException>(() => provisioner.ImportAsync("source", CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => provisioner.ImportAsync(source, CancellationToken.None));
+        Assert.False(provisioner.TryGetReady(out _));
+        Assert.False(Directory.Exists(Path.Combine(root, "models")));
+
+        Write(Path.Combine(source, ModelFiles[^1]));
+        await provisioner.ImportAsync(source, CancellationToken.None);
+        Assert.True(provisioner.TryGetReady(out var models));
+        Assert.Equal("vision/labels.txt", await File.ReadAllTextAsync(models.PathOf("vision/labels.txt")));
+    }
+
+    [Fact]
+    public async Task IngestRefusesBrokenTagsAndCancelsAResultForAnUnknownOperation()
+    {
+        await using var database = await DatabaseAsync();
+        var ingestion = new AiIngestionService(database, new ProcessingFailureJournal(root, "Coordinator"), TimeProvider.System);
+        foreach (var tag in new MediaAiTag[] { new(" ", "Visual/Setting", 0.9, [0.5f]), new("sky", "Visual/Setting", 0.9, [float.NaN]), new("sky", "Visual/Setting", 0.9, []) })
+            await Assert.ThrowsAsync<InvalidOperationException>(() => ingestion.CommitAsync(null, Result(tag), CancellationToken.None));
+        var unknown = await ingestion.CommitAsync(null, Result(new MediaAiTag("sky", "Visual/Setting", 0.9, [0.5f, 0.5f])), CancellationToken.None);
+        Assert.Equal(AiCommitDisposition.Cancelled, unknown.Disposition);
+    }
+
+    private static MediaAiResult Result(MediaAiTag tag) =>
+        new(Guid.NewGuid(), Guid.NewGuid(), 1, new string('a', 64), [tag], "", "", null);
+
+    private async Task<CoordinatorDbContext> DatabaseAsync()
+    {
+        var database = new CoordinatorDbContext(new DbContextOptionsBuilder<CoordinatorDbContext>()
+            .UseSqlite($"Data Source={Path.Combine(root, "coordinator.db")};Pooling=False").Options);
+        await database.Database.EnsureCreatedAsync();
+        return database;
+    }
+
+    private AiModelProvisioner Provisioner() =>
+        new(Path.Combine(root, "models"), new AiModelSource(new HttpClient(), Path.Combine(root, "bundled")));
+
+    private static void Write(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, string.Join('/', path.Split(Path.DirectorySeparatorChar).TakeLast(2)));
+    }
+
+    public void Dispose() => Directory.Delete(root, true);
+}
