@@ -12,7 +12,7 @@ using Nexus.SharedFolders;
 namespace Nexus.Coordinator.Service.Features.Media;
 
 /// <summary>
-/// Coordinator side of media preparation: discovers files in remote shared folders, prepares each
+/// Coordinator side of media preparation: discovers files in its own shared folders, prepares each
 /// one in a per-version temporary directory and commits it to the local library.
 /// </summary>
 public sealed class CoordinatorMediaService
