@@ -31,13 +31,22 @@ public sealed class LocalControlTests : IDisposable
         Sc("create", "Nexus.Worker.Service", "binPath=",
             $"env -C '{AppContext.BaseDirectory}' LOCALAPPDATA='{root}' dotnet '{service}' --Nexus:Worker:DataRoot='{root}/data' " +
             $"--Nexus:Worker:LocalControlTokenPath='{token}' --Nexus:Worker:LocalControlPort={port}");
-        using var client = new LocalServiceClient(new LocalControlSettings($"http://127.0.0.1:{port}", token, Path.Combine(root, "client-settings.json")));
+        var settings = new LocalControlSettings($"http://127.0.0.1:{port}", token, Path.Combine(root, "client-settings.json"));
+        using var client = new LocalServiceClient(settings);
         try
         {
             await LocalServiceControl.EnsureRunningAsync(LocalServiceRole.Worker, CancellationToken.None);
             var status = await UntilUpAsync(client);
             Assert.Equal(LocalServiceRole.Worker, status.Role);
             Assert.True(status.SetupRequired);
+            await ClientWindowTests.Session.Dispatch(async () =>
+            {
+                using var tray = new ClientTrayController("Nexus Worker", LocalServiceRole.Worker, new Avalonia.Controls.Window(), settings,
+                    new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime(), forceShow: false);
+                tray.Start();
+                var state = tray.TrayIcon.Menu!.Items.OfType<Avalonia.Controls.NativeMenuItem>().First();
+                await ClientWindowTests.UntilAsync(() => state.Header == "Not configured");
+            }, CancellationToken.None);
 
             // A service answering as the other role counts as unreachable.
             var monitor = new LocalServiceMonitor(client, LocalServiceRole.Coordinator);
