@@ -27,6 +27,7 @@ public sealed class AiPanel : Border
     private readonly Button cancel = Action("Cancel", ClientButtonTone.Ice);
     private readonly Button turnOff = Action("Turn off", ClientButtonTone.Ice);
     private bool busy;
+    private bool refreshFailed;
 
     public AiPanel(LocalServiceClient client, CancellationToken cancellationToken)
     {
@@ -69,10 +70,14 @@ public sealed class AiPanel : Border
         try
         {
             Render(await client.GetAiStatusAsync(cancellationToken));
+            // A refresh error clears once the status loads again; a command's error stays until the
+            // next command.
+            if (refreshFailed) message.IsVisible = refreshFailed = false;
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
         {
             ShowMessage(exception.Message);
+            refreshFailed = true;
         }
     }
 
@@ -94,7 +99,6 @@ public sealed class AiPanel : Border
     private void Render(LocalAiStatus status)
     {
         IsVisible = true;
-        message.IsVisible = false;
         var capable = status.State is not (AiReadiness.NoCapableGpu or AiReadiness.Checking);
         var downloading = status.State == AiReadiness.Downloading && !status.PreparationComplete;
         var failed = status.State is AiReadiness.GpuRuntimeFailed or AiReadiness.Error;
