@@ -30,9 +30,9 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
         var code = await (await pair.Admin.PostAsync("/api/workers/pairing-code", null)).Content.ReadFromJsonAsync<CreatePairingCodeResponse>(CoordinatorHost.Json);
         var wrong = await pair.LocalAsync(HttpMethod.Post, "/api/local/setup", new CompleteWorkerSetupRequest(pair.CoordinatorAddress, "WRONG-CODE", "Test Worker"));
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
-        var paired = await (await pair.LocalAsync(HttpMethod.Post, "/api/local/setup", new CompleteWorkerSetupRequest(pair.CoordinatorAddress, code!.Code, "Test Worker")))
+        var paired = await (await pair.LocalAsync(HttpMethod.Post, "/api/local/setup", new CompleteWorkerSetupRequest($" {pair.CoordinatorAddress}/ ", code!.Code, "Test Worker")))
             .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<CompleteWorkerSetupResponse>(CoordinatorHost.Json);
-        Assert.Equal(WorkerRegistrationState.Pending, paired!.RegistrationState);
+        Assert.Equal((WorkerRegistrationState.Pending, pair.CoordinatorAddress), (paired!.RegistrationState, paired.CoordinatorAddress));
         (await pair.Admin.PostAsync($"/api/workers/{paired.WorkerId}/approve", null)).EnsureSuccessStatusCode();
         await CoordinatorHost.WaitAsync(async () => (await pair.LocalAsync<WorkerSetupStatus>("/api/local/setup")).ConnectionState == "Online" ? "" : null);
         var machine = await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<MachinesResponse>("/api/workers")).Workers
