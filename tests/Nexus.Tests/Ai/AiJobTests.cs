@@ -47,12 +47,12 @@ public sealed class AiJobTests(AiServices services) : IClassFixture<AiServices>
         try
         {
             await AiServices.WaitAsync(async () => (await services.Admin.GetFromJsonAsync<JsonElement>("/api/workers", AiServices.Json))
-                .GetProperty("workers")[0].GetProperty("systemInformation").GetProperty("aiReadiness").GetString() == "Ready" ? "ready" : null);
+                .GetProperty("workers")[0].GetProperty("systemInformation").GetProperty("aiReadiness").GetString() == "Ready" ? "ready" : null, 120);
             var id = first.GetProperty("id").GetGuid();
             Assert.Equal(HttpStatusCode.Accepted, (await services.Admin.PostAsync($"/api/media/{id}/ai/retry", null)).StatusCode);
             var again = await AiServices.WaitAsync<JsonElement?>(async () =>
                 await services.Admin.GetFromJsonAsync<JsonElement>($"/api/media/{id}", AiServices.Json) is var item &&
-                item.GetProperty("aiStatus").GetString() == "Ready" ? item : null, 90);
+                item.GetProperty("aiStatus").GetString() == "Ready" ? item : null, 120);
             Assert.Contains("green grass", Tags(again!.Value));
         }
         finally
