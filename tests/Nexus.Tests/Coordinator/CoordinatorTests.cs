@@ -164,7 +164,7 @@ public sealed class CoordinatorTests(CoordinatorHost host) : IClassFixture<Coord
         Assert.Equal(HttpStatusCode.NotFound, (await Admin.GetAsync("/api/local/status")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await host.LocalAsync(HttpMethod.Get, "/api/about")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.LocalAsync(HttpMethod.Get, "/api/local/status", token: "wrong")).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Local.GetAsync("/api/local/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Local.GetAsync($"http://127.0.0.1:{host.LocalPort}/api/local/setup")).StatusCode);
     }
 
     [Fact]
