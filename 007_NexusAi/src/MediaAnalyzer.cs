@@ -127,14 +127,21 @@ public sealed class MediaAnalyzer(IAiModelProvider models, ITextEmbedder embedde
     var frames = new List<byte[]>();
     for(var index = 0; index < VideoFrames; ++index)
     {
-      // Frames sit at the middle of equal slices, so a short clip still yields frames inside it.
-      frames.Add(await FrameAsync(path, duration * (index + 0.5) / VideoFrames, cancellationToken));
+      // Frames sit at the middle of equal slices; a seek past a very short clip's last frame gives
+      // none, and the first frame stands in when no seek gives one.
+      try
+      {
+        frames.Add(await FrameAsync(path, duration * (index + 0.5) / VideoFrames, cancellationToken));
+      }
+      catch(InvalidDataException)
+      {
+      }
       if(duration == 0)
       {
         break;
       }
     }
-    return frames;
+    return frames.Count > 0 ? frames : [await FrameAsync(path, null, cancellationToken)];
   }
 
   private async Task<byte[]> FrameAsync(string path, double? at, CancellationToken cancellationToken)
