@@ -45,13 +45,13 @@ public static class AiStateRules
 
         if (states.Any(state => state is AiState.Failed))
             return SharedFolderProcessState.Failed;
-        // Ordering matters: a single Failed file outranks any Running file. Example: Ready,
+        // Ordering matters: a single Failed file outranks any Processing file. Example: Ready,
         // Processing, Failed gives Failed.
         if (states.Any(state => state is AiState.Pending or AiState.Processing))
             return SharedFolderProcessState.Processing;
         if (states.All(state => state is AiState.Ready))
             return SharedFolderProcessState.Completed;
-        // Reached only when no file is Failed, Waiting, Processing, and not all are Ready, so any
+        // Reached only when no file is Failed, Pending, Processing, and not all are Ready, so any
         // other AiState value leaves the folder with no state.
         return null;
     }
