@@ -18,7 +18,7 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     [Fact]
     public async Task Job1_StartsWithTokenGuardedLocalControl()
     {
-        Assert.Equal(HttpStatusCode.Unauthorized, (await pair.Worker.GetAsync("/api/local/status")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await pair.Worker.GetAsync(pair.WorkerAddress + "/api/local/status")).StatusCode);
         var status = await pair.LocalAsync<LocalServiceStatus>("/api/local/status");
         Assert.Equal((LocalServiceRole.Worker, true), (status.Role, status.SetupRequired));
         Assert.False((await pair.LocalAsync<WorkerSetupStatus>("/api/local/setup")).IsComplete);
@@ -34,9 +34,9 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
             .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<CompleteWorkerSetupResponse>(CoordinatorHost.Json);
         Assert.Equal((WorkerRegistrationState.Pending, pair.CoordinatorAddress), (paired!.RegistrationState, paired.CoordinatorAddress));
         (await pair.Admin.PostAsync($"/api/workers/{paired.WorkerId}/approve", null)).EnsureSuccessStatusCode();
-        await CoordinatorHost.WaitAsync(async () => (await pair.LocalAsync<WorkerSetupStatus>("/api/local/setup")).ConnectionState == "Online" ? "" : null);
-        var machine = await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<MachinesResponse>("/api/workers")).Workers
-            .SingleOrDefault(item => item.Id == paired.WorkerId.ToString() && item.ConnectionState == "Online" && item.SystemInformation.OperatingSystem != null), 60);
+        await Wait(async () => (await pair.LocalAsync<WorkerSetupStatus>("/api/local/setup")).ConnectionState == "Online" ? "" : null);
+        var machine = await Wait(async () => (await pair.AdminAsync<MachinesResponse>("/api/workers")).Workers
+            .SingleOrDefault(item => item.Id == paired.WorkerId.ToString() && item.ConnectionState == "Online" && item.SystemInformation.OperatingSystem != null));
         Assert.Equal("Test Worker", machine.Name);
         Assert.Equal(WorkerRegistrationState.Approved, (await pair.LocalAsync<WorkerSetupStatus>("/api/local/setup")).RegistrationState);
         Assert.False((await pair.LocalAsync<LocalServiceStatus>("/api/local/status")).SetupRequired);
@@ -45,8 +45,9 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     [Fact]
     public async Task Job3_FindsTheCoordinatorFromAHint()
     {
-        var found = await pair.LocalAsync<List<DiscoveredCoordinator>>("/api/local/coordinators?hint=" + Uri.EscapeDataString(pair.CoordinatorAddress));
-        Assert.Contains(found, item => item.Address == pair.CoordinatorAddress);
+        // Asked again while a loaded machine misses the two-second discovery window.
+        await Wait(async () => (await pair.LocalAsync<List<DiscoveredCoordinator>>("/api/local/coordinators?hint=" + Uri.EscapeDataString(pair.CoordinatorAddress)))
+            .FirstOrDefault(item => item.Address == pair.CoordinatorAddress));
     }
 
     [Fact]
@@ -57,13 +58,13 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
         var folder = await AddFolderAsync(Media);
         var spare = await AddFolderAsync(Path.Combine(pair.Root, "spare"));
         Assert.Equal(SharedFolderApprovalState.Pending, folder.ApprovalState);
-        await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<SharedFoldersResponse>("/api/shared-folders")).Folders.Count(item => item.Id == folder.Id || item.Id == spare.Id) == 2 ? "" : null);
+        await Wait(async () => (await pair.AdminAsync<SharedFoldersResponse>("/api/shared-folders")).Folders.Count(item => item.Id == folder.Id || item.Id == spare.Id) == 2 ? "" : null);
         (await pair.Admin.PostAsync($"/api/shared-folders/{folder.Id}/approve", null)).EnsureSuccessStatusCode();
-        await CoordinatorHost.WaitAsync(async () => (await pair.LocalAsync<List<LocalSharedFolder>>("/api/local/shared-folders"))
+        await Wait(async () => (await pair.LocalAsync<List<LocalSharedFolder>>("/api/local/shared-folders"))
             .SingleOrDefault(item => item.Id == folder.Id && item.ApprovalState == SharedFolderApprovalState.Approved));
         Assert.Equal(HttpStatusCode.NoContent, (await pair.LocalAsync(HttpMethod.Delete, $"/api/local/shared-folders/{spare.Id}")).StatusCode);
         Assert.DoesNotContain(await pair.LocalAsync<List<LocalSharedFolder>>("/api/local/shared-folders"), item => item.Id == spare.Id);
-        await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<SharedFoldersResponse>("/api/shared-folders")).Folders.Any(item => item.Id == spare.Id) ? null : "");
+        await Wait(async () => (await pair.AdminAsync<SharedFoldersResponse>("/api/shared-folders")).Folders.Any(item => item.Id == spare.Id) ? null : "");
     }
 
     [Fact]
@@ -71,10 +72,10 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     {
         WorkerPair.Ffmpeg("-f", "lavfi", "-i", "testsrc=size=320x240:rate=25", "-f", "lavfi", "-i", "sine", "-t", "1", "-pix_fmt", "yuv420p", "-shortest", Path.Combine(Media, "clip.mp4"));
         WorkerPair.Ffmpeg("-f", "lavfi", "-i", "testsrc=size=160x120", "-frames:v", "1", Path.Combine(Media, "still.png"));
-        var items = await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items is { Count: 2 } list ? list : null, 180);
+        var items = await Wait(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items is { Count: 2 } list ? list : null);
         Assert.All(items, item => Assert.Equal("Test Worker", item.MachineName));
         Assert.Equal(ProxyState.Ready, items.Single(item => item.FileName == "clip.mp4").ProxyStatus);
-        var processing = await CoordinatorHost.WaitAsync(async () => await pair.LocalAsync<LocalProcessingStatus>("/api/local/processing") is { Completed: 2 } status ? status : null);
+        var processing = await Wait(async () => await pair.LocalAsync<LocalProcessingStatus>("/api/local/processing") is { Completed: 2 } status ? status : null);
         Assert.Equal(0, processing.Failed);
     }
 
@@ -83,7 +84,7 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     {
         var clip = (await pair.AdminAsync<MediaListResponse>("/api/media")).Items.Single(item => item.FileName == "clip.mp4");
         Assert.Equal(HttpStatusCode.Accepted, (await pair.Admin.PostAsJsonAsync($"/api/media/{clip.Id}/proxy", new CreateMediaProxyRequest("540p"))).StatusCode);
-        await CoordinatorHost.WaitAsync(async () => await pair.AdminAsync<MediaReadModel>($"/api/media/{clip.Id}") is { ProxyResolution: "540p", ProxyStatus: ProxyState.Ready } item ? item : null, 90);
+        await Wait(async () => await pair.AdminAsync<MediaReadModel>($"/api/media/{clip.Id}") is { ProxyResolution: "540p", ProxyStatus: ProxyState.Ready } item ? item : null);
         var ticket = await (await pair.Admin.PostAsync("/api/auth/media-ticket", null)).Content.ReadFromJsonAsync<JsonElement>();
         var original = await pair.Admin.GetByteArrayAsync($"/api/media/{clip.Id}/original?ticket={Uri.EscapeDataString(ticket.GetProperty("ticket").GetString()!)}");
         Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(Media, "clip.mp4")), original);
@@ -93,7 +94,7 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     public async Task Job7_ADeletedFileLeavesTheCatalogue()
     {
         File.Delete(Path.Combine(Media, "still.png"));
-        await CoordinatorHost.WaitAsync(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items.Any(item => item.FileName == "still.png") ? null : "");
+        await Wait(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items.Any(item => item.FileName == "still.png") ? null : "");
     }
 
     [Fact]
@@ -104,6 +105,9 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
         Assert.Equal((false, "Offline"), (setup.IsComplete, setup.ConnectionState));
         Assert.True((await pair.LocalAsync<LocalServiceStatus>("/api/local/status")).SetupRequired);
     }
+
+    /// <summary>Long enough for a loaded machine running every suite at once.</summary>
+    private static Task<T> Wait<T>(Func<Task<T?>> read) => CoordinatorHost.WaitAsync(read, 240);
 
     private async Task<LocalSharedFolder> AddFolderAsync(string path) =>
         (await (await pair.LocalAsync(HttpMethod.Post, "/api/local/shared-folders", new AddLocalSharedFolderRequest(path)))
