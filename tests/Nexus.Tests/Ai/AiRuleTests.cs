@@ -52,6 +52,21 @@ public sealed class AiRuleTests : IDisposable
         Assert.Equal(AiCommitDisposition.Cancelled, unknown.Disposition);
     }
 
+    [Fact]
+    public async Task IngestStoresAPictureWithoutTagsAsFailedOnce()
+    {
+        await using var database = await DatabaseAsync();
+        var media = new MediaRecord { Id = Guid.NewGuid(), FileName = "a.png", Type = MediaType.Image, State = MediaCatalogState.Ready, CurrentVersion = 1 };
+        var operation = new ProcessingOperationRecord { Id = Guid.NewGuid(), MediaId = media.Id, ProcessingVersion = 1, Type = ProcessingOperationType.Ai, State = ProcessingOperationState.Processing };
+        database.AddRange(media, operation, new ThumbnailRecord { MediaId = media.Id, ProcessingVersion = 1, StoragePath = "a.jpg", Checksum = new string('a', 64) });
+        await database.SaveChangesAsync();
+        var ingestion = new AiIngestionService(database, new ProcessingFailureJournal(root, "Coordinator"), TimeProvider.System);
+        var result = Result(new MediaAiTag("sky", "Visual/Setting", 0.9, [0.5f])) with { OperationId = operation.Id, MediaId = media.Id, Tags = [] };
+        Assert.Equal(AiCommitDisposition.Committed, (await ingestion.CommitAsync(null, result, CancellationToken.None)).Disposition);
+        Assert.Equal((MediaProcessState.Failed, "AI returned no visual tags."), await database.AiAnalyses.Select(item => new ValueTuple<MediaProcessState, string?>(item.State, item.Error)).SingleAsync());
+        Assert.Equal(AiCommitDisposition.AlreadyCommitted, (await ingestion.CommitAsync(null, result, CancellationToken.None)).Disposition);
+    }
+
     private static MediaAiResult Result(MediaAiTag tag) =>
         new(Guid.NewGuid(), Guid.NewGuid(), 1, new string('a', 64), [tag], "", "", null);
 
