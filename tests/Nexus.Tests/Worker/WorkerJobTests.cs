@@ -98,6 +98,18 @@ public sealed class WorkerJobTests(WorkerPair pair) : IClassFixture<WorkerPair>
     }
 
     [Fact]
+    public async Task Job7b_AFolderRemovedAndOfferedAgainUploadsItsMediaAgain()
+    {
+        var folder = (await pair.LocalAsync<List<LocalSharedFolder>>("/api/local/shared-folders")).Single(item => item.Path == Media);
+        Assert.Equal(HttpStatusCode.NoContent, (await pair.LocalAsync(HttpMethod.Delete, $"/api/local/shared-folders/{folder.Id}")).StatusCode);
+        await Wait(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items.Count == 0 ? "" : null);
+        await Wait(async () => (await pair.LocalAsync<List<LocalSharedFolder>>("/api/local/shared-folders")).Any(item => item.Id == folder.Id) ? null : "");
+        Assert.Equal(folder.Id, (await AddFolderAsync(Media)).Id);
+        await Wait(async () => (await pair.Admin.PostAsync($"/api/shared-folders/{folder.Id}/approve", null)).IsSuccessStatusCode ? "" : null);
+        await Wait(async () => (await pair.AdminAsync<MediaListResponse>("/api/media")).Items.SingleOrDefault(item => item.FileName == "clip.mp4" && item.ProxyStatus == ProxyState.Ready));
+    }
+
+    [Fact]
     public async Task Job8_LogoutUnpairs()
     {
         Assert.Equal(HttpStatusCode.NoContent, (await pair.LocalAsync(HttpMethod.Post, "/api/local/setup/logout")).StatusCode);
