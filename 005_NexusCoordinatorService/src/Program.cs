@@ -234,7 +234,7 @@ public partial class Program {
                 status.IsComplete && setupComplete ? Coordinator(status.NetworkAddress, status.AdminWebPort) : null));
         }).WithMetadata(new ListenerOwner(ListenerType.LocalControl));
         app.MapGet("/api/local/processing", async (CoordinatorDbContext database, CoordinatorAiService ai, CancellationToken cancellationToken) => {
-            // Items in revoked or rejected folders are left out of every count. This stays an
+            // Items in removed or rejected folders are left out of every count. This stays an
             // IQueryable, so Contains becomes a subquery in the SQL.
             var activeFolders = database.SharedFolders.AsNoTracking()
                 .Where(folder => folder.ApprovalState != SharedFolderApprovalState.Removed &&

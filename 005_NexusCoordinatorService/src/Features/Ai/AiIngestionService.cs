@@ -74,13 +74,13 @@ public sealed class AiIngestionService(CoordinatorDbContext database,
         if (media.CurrentVersion != result.ProcessingVersion)
             return Confirmation(result, AiCommitDisposition.Stale);
         // The worker check comes before the duplicate check. A worker that no longer holds the
-        // operation gets Changed even when the operation is already finished.
+        // operation gets Stale even when the operation is already finished.
         if (operation.AssignedWorkerId != workerId)
             return Confirmation(result, AiCommitDisposition.Stale);
         if (operation.State is ProcessingOperationState.Completed or ProcessingOperationState.Failed)
             return Confirmation(result, AiCommitDisposition.AlreadyCommitted);
         // A null checksum means no current source could be found. It is treated as a mismatch: the
-        // operation goes back to Queued with all progress fields cleared, and Changed is returned.
+        // operation goes back to Queued with all progress fields cleared, and Stale is returned.
         var checksum = await InputChecksumAsync(media, cancellationToken);
         if (checksum is null || checksum != result.InputChecksum)
         {
