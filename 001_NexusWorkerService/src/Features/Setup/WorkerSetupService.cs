@@ -45,7 +45,7 @@ public sealed class WorkerSetupService
     public async Task<CompleteWorkerSetupResponse> CompleteAsync(CompleteWorkerSetupRequest request, CancellationToken cancellationToken)
     {
         var settings = await this.database.Settings.SingleOrDefaultAsync(cancellationToken);
-        // A revoked worker may pair again. Any other completed setup has to be logged out first.
+        // A removed worker may pair again. Any other completed setup has to be logged out first.
         if (settings?.SetupComplete == true && settings.RegistrationState != WorkerRegistrationState.Removed)
         {
             throw new InvalidOperationException("Worker setup is already complete.");
@@ -53,7 +53,7 @@ public sealed class WorkerSetupService
 
         ValidateRequest(request);
         var coordinatorAddress = CoordinatorWorkerAddress.Normalize(request.CoordinatorAddress).ToString().TrimEnd('/');
-        // The folders are re-queued when the old registration was revoked or the coordinator
+        // The folders are re-queued when the old registration was removed or the coordinator
         // address changed. The address check ignores case, and a first-time setup has no row, so
         // nothing is reset.
         var resetSharedFolders = settings is not null && (settings.RegistrationState == WorkerRegistrationState.Removed || !string.Equals(settings.CoordinatorAddress, coordinatorAddress, StringComparison.OrdinalIgnoreCase));
