@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Nexus.Contracts.LocalControl;
 using Nexus.Contracts.Workers;
+using Nexus.Tests.Coordinator;
 
 namespace Nexus.Tests.Ai;
 
@@ -46,11 +47,11 @@ public sealed class AiJobTests(AiServices services) : IClassFixture<AiServices>
         await services.AiAsync(false, HttpMethod.Put, "", new SetLocalAiRequest(false));
         try
         {
-            await AiServices.WaitAsync(async () => (await services.Admin.GetFromJsonAsync<JsonElement>("/api/workers", AiServices.Json))
+            await CoordinatorHost.WaitAsync(async () => (await services.Admin.GetFromJsonAsync<JsonElement>("/api/workers", AiServices.Json))
                 .GetProperty("workers")[0].GetProperty("systemInformation").GetProperty("aiReadiness").GetString() == "Ready" ? "ready" : null, 120);
             var id = first.GetProperty("id").GetGuid();
             Assert.Equal(HttpStatusCode.Accepted, (await services.Admin.PostAsync($"/api/media/{id}/ai/retry", null)).StatusCode);
-            var again = await AiServices.WaitAsync<JsonElement?>(async () =>
+            var again = await CoordinatorHost.WaitAsync<JsonElement?>(async () =>
                 await services.Admin.GetFromJsonAsync<JsonElement>($"/api/media/{id}", AiServices.Json) is var item &&
                 item.GetProperty("aiStatus").GetString() == "Ready" ? item : null, 120);
             Assert.Contains("green grass", Tags(again!.Value));
@@ -71,10 +72,10 @@ public sealed class AiJobTests(AiServices services) : IClassFixture<AiServices>
         Assert.Equal("second.png", (await services.MediaAsync("dusk"))[0].GetProperty("fileName").GetString());
     }
 
-    private Task<LocalAiStatus> ReadyAsync(bool worker) => AiServices.WaitAsync(async () =>
-        await services.AiAsync(worker, HttpMethod.Get) is { State: AiReadiness.Ready, PreparationComplete: true } status ? status : null);
+    private Task<LocalAiStatus> ReadyAsync(bool worker) => CoordinatorHost.WaitAsync(async () =>
+        await services.AiAsync(worker, HttpMethod.Get) is { State: AiReadiness.Ready, PreparationComplete: true } status ? status : null, 60);
 
-    private async Task<JsonElement> TaggedAsync(string fileName) => (await AiServices.WaitAsync<JsonElement?>(async () =>
+    private async Task<JsonElement> TaggedAsync(string fileName) => (await CoordinatorHost.WaitAsync<JsonElement?>(async () =>
         (await services.MediaAsync()).FirstOrDefault(item => item.GetProperty("fileName").GetString() == fileName &&
             item.GetProperty("aiStatus").GetString() == "Ready") is { ValueKind: JsonValueKind.Object } item ? item : null, 120))!.Value;
 

@@ -3,6 +3,8 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Nexus.Contracts.LocalControl;
+using Nexus.Tests.Clients;
+using Nexus.Tests.Coordinator;
 
 namespace Nexus.Tests.Ai;
 
@@ -65,21 +67,6 @@ public sealed class AiServices : IAsyncLifetime
     public async Task<List<JsonElement>> MediaAsync(string query = "") =>
         (await Admin.GetFromJsonAsync<JsonElement>($"/api/media?q={Uri.EscapeDataString(query)}", Json)).GetProperty("items").EnumerateArray().ToList();
 
-    public static async Task<T> WaitAsync<T>(Func<Task<T?>> read, int seconds = 60)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            try
-            {
-                if (await read() is { } value) return value;
-            }
-            catch (HttpRequestException) when (DateTime.UtcNow < until) { }
-            if (DateTime.UtcNow > until) throw new TimeoutException("The services did not reach the expected state.");
-            await Task.Delay(250);
-        }
-    }
-
     private Task StartCoordinatorAsync() => StartAsync("Nexus.Coordinator.Service", "", $"--Nexus:Coordinator:DataRoot={root}/data",
         $"--Nexus:Coordinator:StorageRoot={root}/storage", $"--Nexus:Coordinator:LocalControlTokenPath={root}/token",
         $"--Nexus:Coordinator:WorkerPort={port}", $"--Nexus:Coordinator:AdminWebPort={port + 1}", $"--Nexus:Coordinator:LocalControlPort={port + 2}");
@@ -91,34 +78,19 @@ public sealed class AiServices : IAsyncLifetime
             start.ArgumentList.Add(argument);
         start.Environment["LOCALAPPDATA"] = Path.Combine(root, folder);
         start.Environment["ASPNETCORE_ENVIRONMENT"] = "Development";
-        start.Environment["PATH"] = Path.Combine(Repository(), "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        start.Environment["PATH"] = Path.Combine(LocalControlTests.RepositoryRoot(), "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         var process = Process.Start(start)!;
         processes.Add(process);
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        await WaitAsync(async () => File.Exists(Path.Combine(root, folder, "token")) &&
-            (await LocalAsync(folder.Length > 0, HttpMethod.Get, "/api/local/status")).IsSuccessStatusCode ? "up" : null);
-    }
-
-    private static string Repository([System.Runtime.CompilerServices.CallerFilePath] string source = "")
-    {
-        var directory = new DirectoryInfo(Path.GetDirectoryName(source)!);
-        while (!File.Exists(Path.Combine(directory.FullName, "Nexus.slnx")))
-            directory = directory.Parent!;
-        return directory.FullName;
+        await CoordinatorHost.WaitAsync(async () => File.Exists(Path.Combine(root, folder, "token")) &&
+            (await LocalAsync(folder.Length > 0, HttpMethod.Get, "/api/local/status")).IsSuccessStatusCode ? "up" : null, 60);
     }
 
     private static void Picture(string top, string bottom, string path)
     {
-        var start = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var argument in new[] { "-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi", "-i", $"color=c={top}:s=320x120",
-            "-f", "lavfi", "-i", $"color=c={bottom}:s=320x120", "-filter_complex", "vstack", "-frames:v", "1", path })
-            start.ArgumentList.Add(argument);
-        using var run = Process.Start(start)!;
-        run.StandardError.ReadToEnd();
-        run.WaitForExit();
+        CoordinatorHost.Ffmpeg("-f", "lavfi", "-i", $"color=c={top}:s=320x120",
+            "-f", "lavfi", "-i", $"color=c={bottom}:s=320x120", "-filter_complex", "vstack", "-frames:v", "1", path);
     }
 
     public async Task DisposeAsync()

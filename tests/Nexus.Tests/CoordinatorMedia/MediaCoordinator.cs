@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Nexus.Contracts.Media;
@@ -37,13 +36,4 @@ public sealed class MediaCoordinator() : CoordinatorHost(56600), IAsyncLifetime
         (await Admin.GetFromJsonAsync<MediaListResponse>("/api/media" + query, Json))!;
 
     public async Task<MediaReadModel> ItemAsync(string fileName) => (await ListAsync()).Items.Single(item => item.FileName == fileName);
-
-    public static void Ffmpeg(params string[] arguments)
-    {
-        var start = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var argument in new[] { "-hide_banner", "-loglevel", "error", "-y" }.Concat(arguments)) start.ArgumentList.Add(argument);
-        using var run = Process.Start(start)!;
-        run.StandardError.ReadToEnd();
-        run.WaitForExit();
-    }
 }

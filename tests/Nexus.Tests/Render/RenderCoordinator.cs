@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -72,13 +71,4 @@ public sealed class RenderCoordinator() : CoordinatorHost(56700), IAsyncLifetime
 
     public async Task<RenderJobResponse> JobAsync(Guid jobId) =>
         (await Editor.GetFromJsonAsync<List<RenderJobResponse>>("/api/davinci/render-jobs?scope=mine", Json))!.Single(job => job.RenderJobId == jobId);
-
-    private static void Ffmpeg(params string[] arguments)
-    {
-        var start = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var argument in new[] { "-hide_banner", "-loglevel", "error", "-y" }.Concat(arguments)) start.ArgumentList.Add(argument);
-        using var run = Process.Start(start)!;
-        run.StandardError.ReadToEnd();
-        run.WaitForExit();
-    }
 }

@@ -51,8 +51,6 @@ public sealed class WorkerPair() : CoordinatorHost(56200), IAsyncLifetime
             start.ArgumentList.Add(argument);
         start.Environment["LOCALAPPDATA"] = Root;
         worker = Process.Start(start)!;
-        worker.OutputDataReceived += (_, _) => { };
-        worker.ErrorDataReceived += (_, _) => { };
         worker.BeginOutputReadLine();
         worker.BeginErrorReadLine();
         await WaitAsync(async () => worker.HasExited ? throw new InvalidOperationException("The worker exited.") :
@@ -70,15 +68,6 @@ public sealed class WorkerPair() : CoordinatorHost(56200), IAsyncLifetime
         (await (await LocalAsync(HttpMethod.Get, path)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<T>(Json))!;
 
     public async Task<T> AdminAsync<T>(string path) => (await Admin.GetFromJsonAsync<T>(path, Json))!;
-
-    public static void Ffmpeg(params string[] arguments)
-    {
-        var start = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var argument in new[] { "-hide_banner", "-loglevel", "error", "-y" }.Concat(arguments)) start.ArgumentList.Add(argument);
-        using var run = Process.Start(start)!;
-        run.StandardError.ReadToEnd();
-        run.WaitForExit();
-    }
 
     async Task IAsyncLifetime.DisposeAsync()
     {
