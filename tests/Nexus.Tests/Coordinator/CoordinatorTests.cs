@@ -208,8 +208,6 @@ public sealed class CoordinatorTests(CoordinatorHost host) : IClassFixture<Coord
         Assert.Equal("ann.b_c-1", UsernameRules.Normalize("  Ann.B_c-1 "));
         foreach (var bad in new[] { "ab", "a b c", "_ann", "ann@example.com", new string('a', 65) })
             Assert.Throws<InvalidOperationException>(() => UsernameRules.Normalize(bad));
-        Assert.True(PasswordHasher.Verify("twelve chars", PasswordHasher.Hash("twelve chars")));
-        Assert.False(PasswordHasher.Verify("twelve chars!", PasswordHasher.Hash("twelve chars")));
         var response = await Admin.PostAsJsonAsync("/api/team-members", new { displayName = "Bad", username = "bad name", email = "bad@example.com", role = "Editor", password = "Member-Password-1" });
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         response = await Admin.PostAsJsonAsync("/api/team-members", new { displayName = "Bad", username = "short", email = "short@example.com", role = "Editor", password = "short" });

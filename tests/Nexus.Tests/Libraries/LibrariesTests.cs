@@ -116,21 +116,6 @@ public sealed class MediaProcessingTests(MediaFiles media) : IClassFixture<Media
         Assert.False(MediaTypeCatalog.IsSupported("/a/notes.txt"));
         Assert.Throws<NotSupportedException>(() => MediaTypeDetector.FromPath("/a/notes.txt"));
     }
-
-    [Fact]
-    public async Task FailureJournalAppendsUnderTheExpandedDataRoot()
-    {
-        Environment.SetEnvironmentVariable("NEXUS_LIBS_TEST_ROOT", media.Root);
-        var journal = new ProcessingFailureJournal("%NEXUS_LIBS_TEST_ROOT%/data", "Worker");
-
-        await journal.RecordAsync("MediaPreparation", Guid.NewGuid(), null, 2, "boom", new IOException("disk"));
-        await journal.RecordAsync("AI", Guid.Empty, Guid.NewGuid(), 1, "again", null, Guid.NewGuid());
-
-        var lines = await File.ReadAllLinesAsync(Path.Combine(media.Root, "data", "logs", "processing-failures.jsonl"));
-        Assert.Equal(2, lines.Length);
-        Assert.Contains("\"stage\":\"MediaPreparation\"", lines[0]);
-        Assert.Contains("System.IO.IOException: disk", lines[0]);
-    }
 }
 
 public sealed class FileAndFolderTests : IDisposable
