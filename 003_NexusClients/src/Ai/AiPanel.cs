@@ -48,7 +48,7 @@ public sealed class AiPanel : Border
         setUp.Click += SetUp;
 
         var top = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
-        top.Children.Add(IconBox());
+        top.Children.Add(ClientIcon.CardIcon("M12 3 L14 9 L20 12 L14 15 L12 21 L10 15 L4 12 L10 9 Z", "#211A3A", "#A78BFA"));
         var labels = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         labels.Children.Add(new TextBlock { Text = "AI", FontSize = 17, FontWeight = FontWeight.SemiBold });
         labels.Children.Add(new TextBlock { Text = "Tags and describes media on this computer", FontSize = 12, Foreground = Brush("#64748B") });
@@ -226,24 +226,6 @@ public sealed class AiPanel : Border
         };
         return ClientButtonInteraction.ApplyFilled(button, tone);
     }
-
-    private static Border IconBox() => new()
-    {
-        Width = 42,
-        Height = 42,
-        CornerRadius = new Avalonia.CornerRadius(11),
-        Background = Brush("#211A3A"),
-        Child = new Avalonia.Controls.Shapes.Path
-        {
-            Data = Geometry.Parse("M12 3 L14 9 L20 12 L14 15 L12 21 L10 15 L4 12 L10 9 Z"),
-            Width = 22,
-            Height = 22,
-            Stretch = Stretch.Uniform,
-            Stroke = Brush("#A78BFA"),
-            StrokeThickness = 2,
-            StrokeJoin = PenLineJoin.Round
-        }
-    };
 
     private static SolidColorBrush Brush(string color) => new(Color.Parse(color));
 }

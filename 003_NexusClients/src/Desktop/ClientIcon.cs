@@ -54,6 +54,27 @@ public static class ClientIcon
 
     internal static IBrush Brush(string color) => new SolidColorBrush(Color.Parse(color));
 
+    /// <summary>
+    /// The tile at the head of a card: a stroked glyph on a tinted rounded square.
+    /// </summary>
+    internal static Border CardIcon(string geometry, string background, string stroke) => new()
+    {
+        Width = 42,
+        Height = 42,
+        CornerRadius = new CornerRadius(11),
+        Background = Brush(background),
+        Child = new Avalonia.Controls.Shapes.Path
+        {
+            Data = Geometry.Parse(geometry),
+            Width = 22,
+            Height = 22,
+            Stretch = Stretch.Uniform,
+            Stroke = Brush(stroke),
+            StrokeThickness = 2,
+            StrokeJoin = PenLineJoin.Round
+        }
+    };
+
     private static void DrawMark(DrawingContext context)
     {
         var tile = new LinearGradientBrush

@@ -50,7 +50,7 @@ public sealed class SharedFolderPanel : Border
         add.Click += AddFolder;
 
         var top = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
-        top.Children.Add(IconBox());
+        top.Children.Add(ClientIcon.CardIcon("M3 6 L9 6 L11 8 L21 8 L21 19 L3 19 Z", "#0C2B3B", "#38BDF8"));
         var labels = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         labels.Children.Add(new TextBlock { Text = "Shared Folders", FontSize = 17, FontWeight = FontWeight.SemiBold });
         labels.Children.Add(summary);
@@ -240,24 +240,6 @@ public sealed class SharedFolderPanel : Border
 
         return unit == 0 ? $"{bytes:N0} B" : $"{value:0.0} {units[unit]}";
     }
-
-    private static Border IconBox() => new()
-    {
-        Width = 42,
-        Height = 42,
-        CornerRadius = new Avalonia.CornerRadius(11),
-        Background = Brush("#0C2B3B"),
-        Child = new Avalonia.Controls.Shapes.Path
-        {
-            Data = Geometry.Parse("M3 6 L9 6 L11 8 L21 8 L21 19 L3 19 Z"),
-            Width = 22,
-            Height = 22,
-            Stretch = Stretch.Uniform,
-            Stroke = Brush("#38BDF8"),
-            StrokeThickness = 2,
-            StrokeJoin = PenLineJoin.Round
-        }
-    };
 
     private static SolidColorBrush Brush(string color) => new(Color.Parse(color));
 }
