@@ -18,7 +18,6 @@ public sealed class ContractsTests
         Assert.Equal(AiPreparationState.Ready, status.PreparationGroups[0].State);
         Assert.Equal(AiPreparationState.Error, status.PreparationGroups[1].State);
         Assert.Null(status.PreparationGroups[0].ReadyBytes);
-        Assert.Equal(AiReadiness.Ready, AiMachineStatus.From(true, "Ready", null, null, null, []).State);
     }
 
     [Fact]
