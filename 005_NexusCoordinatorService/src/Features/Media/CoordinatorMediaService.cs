@@ -416,7 +416,7 @@ public sealed class CoordinatorMediaService
         _database.FrontendOutbox.Add(new FrontendOutboxRecord
         {
             Type = "SharedFolderChanged", EntityId = folder.Id, Version = folder.Version,
-            Payload = System.Text.Json.JsonSerializer.Serialize(new { id = folder.Id }),
+            Payload = System.Text.Json.JsonSerializer.Serialize(new { folder.Id }),
             CreatedAt = _clock.GetUtcNow()
         });
         await _database.SaveChangesAsync(cancellationToken);
