@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Nexus.Contracts.Media;
+using Nexus.Contracts.SharedFolders;
 using Nexus.Tests.Coordinator;
 
 namespace Nexus.Tests.CoordinatorMedia;
@@ -23,6 +24,9 @@ public sealed class MediaCoordinator() : CoordinatorHost(56600), IAsyncLifetime
         Ffmpeg("-f", "lavfi", "-i", "sine=frequency=660", "-t", "2", Path.Combine(Media, "tone.wav"));
         await InitializeAsync();
         FolderId = await AddFolderAsync(Media);
+        // As in the admin panel, the folder is approved once its first scan lists it.
+        await WaitAsync(async () => (await Admin.GetFromJsonAsync<SharedFoldersResponse>("/api/shared-folders", Json))!
+            .Folders.Any(item => item.Id == FolderId) ? "listed" : null);
         (await Admin.PostAsync($"/api/shared-folders/{FolderId}/approve", null)).EnsureSuccessStatusCode();
         await WaitAsync(async () => (await ListAsync()).Items is { Count: 3 } items &&
             items.All(item => item.MediaType == MediaFileType.Image || item.ProxyStatus == ProxyState.Ready) ? "ready" : null, 120);
