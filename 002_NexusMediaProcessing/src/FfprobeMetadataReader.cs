@@ -54,9 +54,10 @@ public sealed class FfprobeMetadataReader(MediaProcessingOptions options) : IMet
             foreach (var stream in streams.EnumerateArray())
             {
                 var kind = ReadString(stream, "codec_type");
-                // Only the first real video stream counts; cover art flagged as attached_pic is
-                // skipped so album art does not supply dimensions.
-                if (kind == "video" && videoCodec is null && !AttachedPicture(stream))
+                // Only the first real video stream counts (images keep no codec, so their width
+                // closes the guard); cover art flagged as attached_pic is skipped so album art
+                // does not supply dimensions.
+                if (kind == "video" && videoCodec is null && width is null && !AttachedPicture(stream))
                 {
                     width = ReadInt(stream, "width");
                     height = ReadInt(stream, "height");

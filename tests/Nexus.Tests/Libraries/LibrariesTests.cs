@@ -67,6 +67,12 @@ public sealed class MediaProcessingTests(MediaFiles media) : IClassFixture<Media
         Assert.Null(image.VideoCodec);
         Assert.Null(image.FrameRate);
         Assert.Null(image.DurationSeconds);
+        // A still whose probe lists two pictures takes the size of the first one.
+        var pictures = Path.Combine(media.Root, "two-pictures.mkv");
+        await MediaProcessRunner.RunAsync("ffmpeg", ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=160x120", "-f", "lavfi", "-i", "testsrc=size=32x16",
+            "-map", "0", "-map", "1", "-frames:v", "1", "-c:v", "mjpeg", pictures], TimeSpan.FromMinutes(1), CancellationToken.None);
+        var first = await reader.ReadAsync(pictures, MediaFileType.Image, CancellationToken.None);
+        Assert.Equal((160, 120), (first.Width, first.Height));
 
         var processor = new MediaProcessor(reader, new FfmpegThumbnailGenerator(media.Options));
         var audio = await processor.ProcessAsync(media.Audio, Path.Combine(media.Root, "work-audio"), null, CancellationToken.None);
