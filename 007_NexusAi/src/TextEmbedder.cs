@@ -12,6 +12,12 @@ public sealed class TextEmbedder : ITextEmbedder, IDisposable
     /// </summary>
     private const int Dimensions = 384;
 
+    /// <summary>
+    /// all-MiniLM-L6-v2 reads at most 256 word pieces; longer text is cut to that many, [CLS] and
+    /// [SEP] included.
+    /// </summary>
+    private const int MaxTokens = 256;
+
     private readonly SemaphoreSlim gate = new(1, 1);
     private readonly IAiModelProvider models;
     private InferenceSession? session;
@@ -35,7 +41,7 @@ public sealed class TextEmbedder : ITextEmbedder, IDisposable
 
         // Blank or whitespace-only text is replaced by "." so the encoding always has at least one
         // real token and MeanPool never divides by zero tokens.
-        var ids = tokenizer!.EncodeToIds(string.IsNullOrWhiteSpace(text) ? "." : text, true, true, true);
+        var ids = tokenizer!.EncodeToIds(string.IsNullOrWhiteSpace(text) ? "." : text, MaxTokens, true, out _, out _, true, true);
         var input = ids.Select(i => (long)i).ToArray();
         var mask = Enumerable.Repeat(1L, ids.Count).ToArray();
         // Zero-filled, so every token gets segment 0; it feeds the token_type_ids input.
@@ -56,7 +62,9 @@ public sealed class TextEmbedder : ITextEmbedder, IDisposable
 
     /// <summary>
     /// Loaded on first use, held once for the process lifetime; the semaphore serializes loading
-    /// so concurrent callers wait for the same session.
+    /// so concurrent callers wait for the same session. The tokenizer is set before the session,
+    /// so a caller that sees the session also sees the tokenizer, and a failed load leaves the
+    /// session null to be tried again.
     /// </summary>
     private async Task EnsureLoadedAsync(AiModelSet prepared, CancellationToken cancellationToken)
     {
@@ -72,9 +80,9 @@ public sealed class TextEmbedder : ITextEmbedder, IDisposable
             if (session is not null)
                 return;
 
-            session = new InferenceSession(prepared.PathOf("embedding/model.onnx"));
             tokenizer = BertTokenizer.Create(prepared.PathOf("embedding/vocab.txt"),
                 new BertOptions { LowerCaseBeforeTokenization = true });
+            session = new InferenceSession(prepared.PathOf("embedding/model.onnx"));
         }
         finally
         {
