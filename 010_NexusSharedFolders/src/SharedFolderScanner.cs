@@ -18,10 +18,10 @@ public sealed class SharedFolderScanner
         {
             // Enumeration is materialized inside the try so permission errors raised during lazy
             // iteration reach the catch.
-            var files = Enumerate(full).Where(IsSupported).ToArray();
-            // A file removed between enumeration and this size lookup raises an IO error,
-            // reporting the whole folder as denied.
-            return new SharedFolderScan(name, files.Length, files.Sum(f => new FileInfo(f).Length), SharedFolderAccessState.Ok);
+            // A file removed between enumeration and the size lookup is left out of the count and
+            // size rather than failing the scan.
+            var files = Enumerate(full).Where(IsSupported).Select(f => new FileInfo(f)).Where(f => f.Exists).ToArray();
+            return new SharedFolderScan(name, files.Length, files.Sum(f => f.Length), SharedFolderAccessState.Ok);
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or System.Security.SecurityException)
         {
