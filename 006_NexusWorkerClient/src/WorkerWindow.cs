@@ -260,6 +260,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
             // that panel, can be reached.
             setupPanel.IsVisible = false; readyPanel.IsVisible = true;
         }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         finally { refreshing = false; }
     }
 
@@ -358,6 +359,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
                 "The Worker service is unavailable or does not include the Logout update. Restart the Worker service and try again.",
                 "Close");
         }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         finally { logout.IsEnabled = true; }
     }
 
@@ -382,6 +384,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
         {
             ShowSetupError(error.Message);
         }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         finally { discover.IsEnabled = true; }
     }
 
@@ -420,6 +423,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
         {
             ShowSetupError(error.Message);
         }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         finally { pair.IsEnabled = true; }
     }
 

@@ -211,6 +211,7 @@ internal sealed class CoordinatorWindow : Window, IClientRestartSource
             ai.ShowOffline(localAiAvailable);
             setupPanel.IsVisible = false; readyPanel.IsVisible = true;
         }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         finally { refreshing = false; }
     }
 
@@ -303,6 +304,7 @@ internal sealed class CoordinatorWindow : Window, IClientRestartSource
             setupError.Text = ex.Message; setupError.IsVisible = true;
             SetStatus("Setup failed", "See the error below", "#F87171", "#3A151B", "M7 7 L17 17 M17 7 L7 17");
         }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         finally { setupInProgress = false; completeSetup.IsEnabled = true; }
     }
 

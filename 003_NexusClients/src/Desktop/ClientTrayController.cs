@@ -152,6 +152,7 @@ public sealed class ClientTrayController : IDisposable
             // to one every 10 seconds, so repeated failing ticks do not launch it every 3 seconds.
             _ = EnsureServiceAsync();
         }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         finally { refreshing = false; }
     }
     private Task EnsureServiceAsync()

@@ -13,7 +13,8 @@ public sealed record LocalControlSettings(string Address, string TokenPath, stri
     public static LocalControlSettings Load()
     {
         using var file = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "appsettings.json"));
-        var root = System.Text.Json.JsonDocument.Parse(file).RootElement;
+        using var document = System.Text.Json.JsonDocument.Parse(file);
+        var root = document.RootElement;
         var local = root.GetProperty("LocalControl");
         var tokenPath = ExpandPath(local.GetProperty("TokenPath").GetString());
         var settingsPath = local.TryGetProperty("SettingsPath", out var configuredSettingsPath)
@@ -23,7 +24,8 @@ public sealed record LocalControlSettings(string Address, string TokenPath, stri
         if (File.Exists(settingsPath))
         {
             using var settingsFile = File.OpenRead(settingsPath);
-            var settings = System.Text.Json.JsonDocument.Parse(settingsFile).RootElement;
+            using var settingsDocument = System.Text.Json.JsonDocument.Parse(settingsFile);
+            var settings = settingsDocument.RootElement;
             address = settings.GetProperty("Address").GetString()!;
         }
 

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -6,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using Nexus.Clients.Desktop;
 using Nexus.Clients.LocalControl;
@@ -35,6 +38,32 @@ public sealed class ClientWindowTests
         Assert.True(ButtonLabelled(window, "Restart Nexus").IsVisible);
         Assert.False(ButtonLabelled(window, "Open Admin Panel").IsEnabled);
         window.Close();
+        return true;
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task ClosingTheCoordinatorWindowWhileItWaitsOnTheServiceRaisesNothing() => Session.Dispatch(async () =>
+    {
+        // A listener that takes the status request and never answers keeps the first refresh waiting.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var settings = Unreachable() with { Address = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}" };
+        Directory.CreateDirectory(Path.GetDirectoryName(settings.TokenPath)!);
+        await File.WriteAllTextAsync(settings.TokenPath, "token");
+        Exception? escaped = null;
+        void Record(object? sender, DispatcherUnhandledExceptionEventArgs args) { escaped = args.Exception; args.Handled = true; }
+        Dispatcher.UIThread.UnhandledException += Record;
+        var window = new CoordinatorWindow(settings);
+        window.Show();
+        using (await listener.AcceptTcpClientAsync())
+        {
+            window.Close();
+            await Task.Delay(500);
+        }
+        Dispatcher.UIThread.UnhandledException -= Record;
+        listener.Stop();
+        Assert.Null(escaped);
+        return true;
     }, CancellationToken.None);
 
     [Fact]
@@ -49,6 +78,7 @@ public sealed class ClientWindowTests
         ButtonLabelled(window, "Pair Worker").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await UntilAsync(() => Texts(window).Contains("Enter the coordinator as an IP address, host name or https:// address."));
         window.Close();
+        return true;
     }, CancellationToken.None);
 
     [Fact]

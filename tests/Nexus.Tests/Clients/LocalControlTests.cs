@@ -46,6 +46,7 @@ public sealed class LocalControlTests : IDisposable
                 tray.Start();
                 var state = tray.TrayIcon.Menu!.Items.OfType<Avalonia.Controls.NativeMenuItem>().First();
                 await ClientWindowTests.UntilAsync(() => state.Header == "Not configured");
+                return true;
             }, CancellationToken.None);
 
             // A service answering as the other role counts as unreachable.
@@ -102,6 +103,7 @@ public sealed class LocalControlTests : IDisposable
         // Nothing is registered with the service manager here, so the restart fails in the menu.
         ((Avalonia.Controls.INativeMenuItemExporterEventsImplBridge)items.Single(item => item.Header == "Restart Nexus")).RaiseClicked();
         await ClientWindowTests.UntilAsync(() => items[0].Header == "Restart failed");
+        return true;
     }, CancellationToken.None);
 
     private static async Task<LocalServiceStatus> UntilUpAsync(LocalServiceClient client)
