@@ -102,6 +102,31 @@ public sealed class WorkerRuleTests : IDisposable
     }
 
     [Fact]
+    public async Task ACompletedFileThatVanishesForOneScanIsReportedRemovedOnlyUntilItIsBack()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(root, "media")).FullName;
+        var file = Path.Combine(folder, "still.png");
+        await File.WriteAllBytesAsync(file, [1, 2, 3]);
+        var folders = services.GetRequiredService<WorkerSharedFolderService>();
+        await folders.ScanAsync((await folders.AddAsync(folder, default)).Id, default);
+        var media = services.GetRequiredService<WorkerMediaService>();
+        await media.RunMediaOnceAsync(default);
+        using (var scope = services.CreateScope())
+        {
+            var database = scope.ServiceProvider.GetRequiredService<WorkerDbContext>();
+            (await database.ProcessingJobs.SingleAsync()).State = "Completed";
+            await database.SaveChangesAsync();
+        }
+        File.Move(file, Path.Combine(root, "still.png"));
+        await media.RunMediaOnceAsync(default);
+        Assert.Single(await media.ReadRemovalMessagesAsync(default));
+        // Moved back, the file has its old size and time, so the job is kept and no removal is sent.
+        File.Move(Path.Combine(root, "still.png"), file);
+        await media.RunMediaOnceAsync(default);
+        Assert.Empty(await media.ReadRemovalMessagesAsync(default));
+    }
+
+    [Fact]
     public async Task PairingNeedsAnHttpsAddressAProvenReplyAndThePinnedCertificate()
     {
         using var key = ECDsa.Create();

@@ -72,9 +72,9 @@ public sealed class WorkerAiService
 
 	public async Task<LocalAiStatus> CancelAsync(CancellationToken cancellationToken)
 	{
-		await models.CancelAsync(cancellationToken);
-		// Models are cancelled before the flag is cleared, so a resume sees AI off.
+		// The flag is cleared before the models are cancelled, so a resume in between sees AI off.
 		await SetEnabledAsync(false, cancellationToken);
+		await models.CancelAsync(cancellationToken);
 		return ToLocal(models.ReadStatus(false), false);
 	}
 

@@ -401,9 +401,12 @@ public sealed class WorkerMediaService(
         var job = jobs.SingleOrDefault(item =>
             MediaIdentity.Normalize(item.RelativePath) == normalized);
         // Unchanged size and modification time are taken as an unchanged file, which avoids
-        // rehashing it on every scan.
+        // rehashing it on every scan; one that reappeared unchanged still clears its removal flag.
         if (job != null && job.SourceFileSize == file.Length && job.SourceModifiedAt == file.ModifiedAt)
+        {
+            job.RemovalPending = false;
             return;
+        }
         // When no job matches the path, the checksum is used to recognise a move or rename. Only
         // jobs whose own path vanished in this scan qualify, so the existing media identity and
         // version carry over.
