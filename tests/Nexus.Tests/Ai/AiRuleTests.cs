@@ -1,9 +1,13 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
 using Nexus.Ai;
 using Nexus.Contracts.Workers;
 using Nexus.Coordinator.Service.Data;
 using Nexus.Coordinator.Service.Features.Ai;
+using Nexus.Coordinator.Service.Features.Workers;
+using Nexus.Coordinator.Service.Options;
 using Nexus.MediaProcessing;
+using Nexus.SystemInformation;
 
 namespace Nexus.Tests.Ai;
 
@@ -65,6 +69,30 @@ public sealed class AiRuleTests : IDisposable
         Assert.Equal(AiCommitDisposition.Committed, (await ingestion.CommitAsync(null, result, CancellationToken.None)).Disposition);
         Assert.Equal((MediaProcessState.Failed, "AI returned no visual tags."), await database.AiAnalyses.Select(item => new ValueTuple<MediaProcessState, string?>(item.State, item.Error)).SingleAsync());
         Assert.Equal(AiCommitDisposition.AlreadyCommitted, (await ingestion.CommitAsync(null, result, CancellationToken.None)).Disposition);
+    }
+
+    [Fact]
+    public async Task MediaWhoseInputIsNotReadyLeaveTheCreationSlotsToNewerMedia()
+    {
+        await using var database = await DatabaseAsync();
+        var now = DateTimeOffset.UtcNow;
+        // Twenty-five older videos whose proxies are not made yet, then one picture with its thumbnail.
+        database.Media.AddRange(Enumerable.Range(0, 25).Select(index => new MediaRecord
+            { Id = Guid.NewGuid(), FileName = $"{index}.mp4", Type = MediaType.Video, State = MediaCatalogState.Ready, CurrentVersion = 1, PublishedAt = now.AddMinutes(index - 60) }));
+        var picture = new MediaRecord { Id = Guid.NewGuid(), FileName = "new.png", Type = MediaType.Image, State = MediaCatalogState.Ready, CurrentVersion = 1, PublishedAt = now };
+        var thumbnail = Path.Combine(root, "new.jpg");
+        await File.WriteAllBytesAsync(thumbnail, [1]);
+        var worker = new WorkerRecord { Id = Guid.NewGuid(), Name = "gpu", PublicKey = [1], RegistrationState = WorkerRegistrationState.Approved };
+        database.AddRange(picture, new ThumbnailRecord { MediaId = picture.Id, ProcessingVersion = 1, StoragePath = thumbnail, Length = 1, Checksum = new string('a', 64) },
+            worker, new Nexus.Coordinator.Service.Data.WorkerSystemInformation { WorkerId = worker.Id, AiEnabled = true, AiReadiness = "Ready" });
+        await database.SaveChangesAsync();
+        var journal = new ProcessingFailureJournal(root, "Coordinator");
+        var registry = new WorkerConnectionRegistry();
+        var processing = new AiProcessingService(database, new CoordinatorAiService(database, Provisioner(), new CoordinatorOptions()), null!,
+            new AiIngestionService(database, journal, TimeProvider.System), new AiAssignmentNotifier(registry), registry,
+            new MachineInformationReader(root, typeof(AiProcessingService).Assembly), journal, NullLogger<AiProcessingService>.Instance, TimeProvider.System);
+        await processing.RunOnceAsync(CancellationToken.None);
+        Assert.True(await database.ProcessingOperations.AnyAsync(item => item.MediaId == picture.Id));
     }
 
     private static MediaAiResult Result(MediaAiTag tag) =>

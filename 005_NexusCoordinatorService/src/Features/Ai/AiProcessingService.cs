@@ -475,8 +475,9 @@ public sealed class AiProcessingService(
 
     /// <summary>
     /// Creates queued operations for ready media whose current version has none, at most 25 per
-    /// pass and oldest published first. It does nothing while no machine anywhere can run AI, so
-    /// creation waits until capacity exists.
+    /// pass and oldest published first; media whose input is not ready yet take none of the 25.
+    /// It does nothing while no machine anywhere can run AI, so creation waits until capacity
+    /// exists.
     /// </summary>
     private async Task CreateMissingAsync(CancellationToken cancellationToken)
     {
@@ -493,10 +494,10 @@ public sealed class AiProcessingService(
                 operation.Type == ProcessingOperationType.Ai))
             .ToListAsync(cancellationToken))
             .OrderBy(item => item.PublishedAt).ThenBy(item => item.Id)
-            .Take(CreateLimit)
             .ToList();
         var folderIds = new HashSet<Guid>();
-        foreach (var media in outdated)
+        var created = 0;
+        foreach (var media in outdated.TakeWhile(_ => created < CreateLimit))
         {
             var input = (await ResolveInputAsync(media, cancellationToken)).Input;
             if (input is not null)
@@ -514,6 +515,7 @@ public sealed class AiProcessingService(
                     InputChecksum = input.Checksum,
                     CreatedAt = clock.GetUtcNow()
                 });
+                created++;
                 if (media.SharedFolderId is { } folderId)
                 {
                     folderIds.Add(folderId);
