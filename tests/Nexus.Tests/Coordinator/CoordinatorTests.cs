@@ -114,6 +114,13 @@ public sealed class CoordinatorTests(CoordinatorHost host) : IClassFixture<Coord
             WebSocketMessageType.Text, true, default);
         Assert.Equal(("Challenge", "Authenticated"), (challenge.Type, (await ReceiveAsync(connection)).Type));
         Assert.Equal("Online", (await WorkerAsync(request.WorkerId)).GetProperty("connectionState").GetString());
+        // A status that arrives in two frames is joined and applied, and the worker stays connected.
+        var status = JsonSerializer.SerializeToUtf8Bytes(new WorkerConnectionMessage("Status", Status: new WorkerStatusUpdate(
+            request.SystemInformation with { CpuModel = "Split CPU" }, 0, new WorkerActiveProcessingCounts(0, 0, 0, 0))), CoordinatorHost.Json);
+        await connection.SendAsync(status.AsMemory(0, 40), WebSocketMessageType.Text, false, default);
+        await connection.SendAsync(status.AsMemory(40), WebSocketMessageType.Text, true, default);
+        await CoordinatorHost.WaitAsync(async () => (await WorkerAsync(request.WorkerId)).GetProperty("systemInformation").GetProperty("cpuModel").GetString() == "Split CPU" ? "applied" : null, 10);
+        Assert.Equal("Online", (await WorkerAsync(request.WorkerId)).GetProperty("connectionState").GetString());
         Assert.Equal(new WorkerRemovalImpact(0, 0), await Admin.GetFromJsonAsync<WorkerRemovalImpact>($"/api/workers/{request.WorkerId}/removal-impact"));
         Assert.Equal(HttpStatusCode.NoContent, (await Admin.DeleteAsync($"/api/workers/{request.WorkerId}")).StatusCode);
         Assert.DoesNotContain((await Admin.GetFromJsonAsync<JsonElement>("/api/workers")).GetProperty("workers").EnumerateArray(),

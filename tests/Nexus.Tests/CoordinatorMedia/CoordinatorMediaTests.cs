@@ -170,6 +170,9 @@ public sealed class CoordinatorMediaTests(MediaCoordinator coordinator) : IClass
         var thumbnails = Path.Combine(coordinator.Root, "storage", "Thumbnails", gone.Id.ToString("D"));
         Assert.NotEmpty(Directory.GetFiles(thumbnails));
 
+        // A change that cannot be processed queues the file again; deleting it then still removes the committed item.
+        await File.WriteAllBytesAsync(file, new byte[4096]);
+        await MediaCoordinator.WaitAsync(async () => await ProcessingAsync() is { Failed: 1 } ? "failed" : null);
         File.Delete(file);
         await MediaCoordinator.WaitAsync(async () => (await coordinator.ListAsync()).Items.Any(item => item.Id == gone.Id) ? null : "removed");
         Assert.Empty(Directory.GetFiles(thumbnails));

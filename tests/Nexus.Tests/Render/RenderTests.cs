@@ -112,6 +112,9 @@ public sealed class RenderTests(RenderCoordinator coordinator) : IClassFixture<R
         var reviewId = job.Review!.ReviewId;
         Assert.Equal(HttpStatusCode.BadRequest, (await DecideAsync(coordinator.Admin, reviewId, "Maybe")).StatusCode);
         await DecideAsync(coordinator.Admin, reviewId, "Approved");
+        // The approval notice names the render job that made the output.
+        await RenderCoordinator.WaitAsync(() => Task.FromResult(coordinator.Updates.Any(update => update.GetProperty("type").GetString() == "ReviewChanged" &&
+            update.GetProperty("entityId").GetGuid() == reviewId && update.GetProperty("payload").GetString()!.Contains($"\"renderJobId\":\"{job.RenderJobId}\"")) ? "told" : null), 10);
         var rejected = await (await DecideAsync(coordinator.Admin, reviewId, "rejected")).Content.ReadFromJsonAsync<ReviewDetailResponse>(Json);
 
         Assert.Equal(["Pending>Approved", "Approved>Rejected"], rejected!.Decisions.Select(item => item.PreviousState + ">" + item.NewState));

@@ -190,13 +190,6 @@ public sealed class RenderSubmissionService(
         var projectPath = Path.Combine(storageRoot, $"{jobId:D}.drp");
         var manifestPath = Path.Combine(storageRoot, $"{jobId:D}.manifest.json");
         var commentPath = Path.Combine(storageRoot, $"{jobId:D}.comment.txt");
-        // The project leaves the temp area before the database save. If the save fails, the catch
-        // below deletes it, and the upload cannot be submitted again.
-        File.Move(pendingProjectPath, projectPath);
-        await File.WriteAllTextAsync(manifestPath, System.Text.Json.JsonSerializer.Serialize(references), cancellationToken);
-        // The comment is kept in a side file rather than in the job row. ReadSubmissionComment
-        // reads it back by job id.
-        if (comment is not null) await File.WriteAllTextAsync(commentPath, comment, cancellationToken);
         var now = clock.GetUtcNow();
         var job = new RenderJobRecord
         {
@@ -234,19 +227,26 @@ public sealed class RenderSubmissionService(
         // The job, its sources and the outbox row are all written in one SaveChanges call.
         try
         {
+            // The project leaves the temp area before the database save. If a write or the save
+            // fails, the catch below moves it back, so the upload can be submitted again.
+            File.Move(pendingProjectPath, projectPath);
+            await File.WriteAllTextAsync(manifestPath, System.Text.Json.JsonSerializer.Serialize(references), cancellationToken);
+            // The comment is kept in a side file rather than in the job row. ReadSubmissionComment
+            // reads it back by job id.
+            if (comment is not null) await File.WriteAllTextAsync(commentPath, comment, cancellationToken);
             await database.SaveChangesAsync(cancellationToken);
-            // The metadata is deleted only after the save succeeds, so the same upload cannot
-            // become a second job.
-            DeleteIfPresent(UploadMetadataPath(request.ProjectUploadId));
-            return await ToResponseAsync(job, cancellationToken);
         }
         catch
         {
-            DeleteIfPresent(projectPath);
+            if (File.Exists(projectPath)) File.Move(projectPath, pendingProjectPath);
             DeleteIfPresent(manifestPath);
             DeleteIfPresent(commentPath);
             throw;
         }
+        // The metadata is deleted only after the save succeeds, so the same upload cannot become a
+        // second job.
+        DeleteIfPresent(UploadMetadataPath(request.ProjectUploadId));
+        return await ToResponseAsync(job, cancellationToken);
     }
 
     public async Task<IReadOnlyList<RenderJobResponse>> ReadAsync(AuthenticatedUser user, bool ownWorkspace, CancellationToken cancellationToken)

@@ -24,7 +24,14 @@ public sealed class FrontendOutboxPublisher : BackgroundService
     {
         while (!stoppingToken.IsCancellationRequested)
         {
-            await PublishAsync(stoppingToken);
+            try
+            {
+                await PublishAsync(stoppingToken);
+            }
+            catch (Exception) when (!stoppingToken.IsCancellationRequested)
+            {
+                // A failed pass leaves its rows unpublished; the next pass reads them again.
+            }
             // Cancellation during the delay throws OperationCanceledException, which ends
             // ExecuteAsync on shutdown.
             await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);

@@ -21,7 +21,9 @@ public sealed class CoordinatorMediaMonitor(
 
                 await mediaService.RunMediaOnceAsync(stoppingToken);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            // Only a cancellation from shutdown ends the loop; one from a timeout inside a pass is
+            // logged like any other failure.
+            catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 logger.LogError(
                     ex,

@@ -217,12 +217,13 @@ public sealed class CoordinatorMediaService
             await ApplyFileAsync(jobs, paths, committedMedia, folder, file, cancellationToken);
         }
 
-        // A job whose path no longer appears in the scan is dropped, and a completed one is also
-        // removed from the library. This runs after ApplyFileAsync, so a job that was reused for a
-        // moved file already has its new path and survives.
+        // A job whose path no longer appears in the scan is dropped, and one whose media was
+        // committed (even if a later change queued it again) is also removed from the library.
+        // This runs after ApplyFileAsync, so a job that was reused for a moved file already has
+        // its new path and survives.
         foreach (var missing in jobs.Where(item => !paths.Contains(MediaIdentity.Normalize(item.RelativePath!))))
         {
-            if (missing.State == "Completed")
+            if (missing.State == "Completed" || committedMedia.Contains(missing.MediaId))
             {
                 await _ingestion.RemoveLocalAsync(missing.MediaId, missing.SharedFolderId, cancellationToken);
             }

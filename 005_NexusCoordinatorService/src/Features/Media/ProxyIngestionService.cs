@@ -256,7 +256,10 @@ public sealed class ProxyIngestionService
             request.Resolution,
             await this.IsAudioAsync(request.MediaId, cancellationToken));
         // The proxy, operation, transfer, outbox rows and folder refresh all commit together. The
-        // folder refresh saves inside this transaction.
+        // folder refresh saves inside this transaction. A file already stored at the path belongs
+        // to a committed row, so a failure keeps it.
+        var stored = File.Exists(path);
+        string? replaced = null;
         await using var transaction = await this.database.Database.BeginTransactionAsync(cancellationToken);
         try
         {
@@ -269,10 +272,10 @@ public sealed class ProxyIngestionService
                 request.Resolution,
                 cancellationToken);
             // The path holds version and resolution. A commit at a new resolution leaves the old
-            // file behind unless it is removed here.
+            // file behind unless it is removed once the commit has succeeded.
             if (proxy.StoragePath != path)
             {
-                Delete(proxy.StoragePath);
+                replaced = proxy.StoragePath;
             }
 
             proxy.State = MediaProcessState.Ready;
@@ -300,7 +303,6 @@ public sealed class ProxyIngestionService
             await this.database.SaveChangesAsync(cancellationToken);
             await this.RefreshFolderAsync(request.MediaId, cancellationToken);
             await transaction.CommitAsync(cancellationToken);
-            return Confirmation(request);
         }
         catch
         {
@@ -308,10 +310,16 @@ public sealed class ProxyIngestionService
             // was cancelled.
             await transaction.RollbackAsync(CancellationToken.None);
             // Removes the file placed above, so no file stays on disk without a Ready row after a
-            // failure.
-            Delete(path);
+            // failure; a file that was there before stays with the row that points at it.
+            if (!stored)
+            {
+                Delete(path);
+            }
             throw;
         }
+
+        Delete(replaced);
+        return Confirmation(request);
     }
 
     private async Task<ProcessingOperationRecord> RequireOperationAsync(

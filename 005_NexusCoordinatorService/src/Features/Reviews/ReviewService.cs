@@ -135,8 +135,9 @@ public sealed class ReviewService(
         var review = await database.Reviews.SingleOrDefaultAsync(
             item => item.Id == reviewId,
             cancellationToken) ?? throw new ReviewNotFoundException();
-        // The state is matched ignoring case, so "approved" and "Approved" both parse.
-        if (!Enum.TryParse<ReviewState>(request.State, ignoreCase: true, out var state))
+        // The state is matched ignoring case, so "approved" and "Approved" both parse; a number
+        // that names no state is refused.
+        if (!Enum.TryParse<ReviewState>(request.State, ignoreCase: true, out var state) || !Enum.IsDefined(state))
         {
             throw new InvalidOperationException("Review state must be Approved, Rejected, or Pending.");
         }
@@ -246,9 +247,10 @@ public sealed class ReviewService(
                 item => item.MediaId == media.Id &&
                     item.ProcessingVersion == media.CurrentVersion,
                 cancellationToken);
+        // Media without a workspace lists an empty editor name.
         var workspace = await database.Workspaces
             .AsNoTracking()
-            .SingleAsync(item => item.Id == media.WorkspaceId, cancellationToken);
+            .SingleOrDefaultAsync(item => item.Id == media.WorkspaceId, cancellationToken);
         // The latest decision is the one with the highest sequence; with no decisions the decider
         // name is null.
         var lastDecision = (await database.ReviewDecisions
@@ -275,7 +277,7 @@ public sealed class ReviewService(
             media.Type.ToString(),
             metadata?.FileSizeBytes ?? 0,
             proxy?.Length,
-            workspace.OwnerDisplayNameSnapshot,
+            workspace?.OwnerDisplayNameSnapshot ?? string.Empty,
             review.CurrentState.ToString(),
             review.Version,
             lastDecision?.AdminDisplayNameSnapshot,

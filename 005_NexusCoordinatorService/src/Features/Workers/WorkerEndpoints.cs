@@ -263,16 +263,17 @@ public static class WorkerEndpoints
         var proxyResolution = await database.Settings.AsNoTracking().Select(settings => settings.ProxyResolution).SingleAsync(context.RequestAborted);
         // Registration happens only after the challenge is signed; the pending folder decisions,
         // proxies and AI work below are sent only after the "Authenticated" reply, so the worker
-        // knows its connection id before other traffic arrives.
+        // knows its connection id before other traffic arrives. They are sent inside the try, so a
+        // worker that drops meanwhile is still removed and marked offline.
         var connectionId = registry.Add(workerId, socket);
-        await SendAsync(socket, new WorkerConnectionMessage(
-            "Authenticated", null, null, null, proxyResolution, null, null, null, null, null, connectionId), context.RequestAborted);
-        await folders.SendDecisionsAsync(workerId, context.RequestAborted);
-        await mediaProxy.SendPendingAsync(workerId, context.RequestAborted);
-        await ai.SendPendingAsync(workerId, context.RequestAborted);
         Exception? failure = null;
         try
         {
+            await SendAsync(socket, new WorkerConnectionMessage(
+                "Authenticated", null, null, null, proxyResolution, null, null, null, null, null, connectionId), context.RequestAborted);
+            await folders.SendDecisionsAsync(workerId, context.RequestAborted);
+            await mediaProxy.SendPendingAsync(workerId, context.RequestAborted);
+            await ai.SendPendingAsync(workerId, context.RequestAborted);
             // One message is handled at a time, so a slow database write delays later messages
             // from the same worker.
             while (socket.State == WebSocketState.Open && !context.RequestAborted.IsCancellationRequested)
@@ -556,23 +557,30 @@ public static class WorkerEndpoints
 
     private static async Task<WorkerConnectionMessage?> ReceiveAsync(WebSocket socket, CancellationToken cancellationToken)
     {
-        // One 64 KiB receive. A message that does not fit in one frame is rejected as too large,
-        // not reassembled.
+        // A message may arrive over several receives and is joined into one 64 KiB buffer; one
+        // that does not fit is rejected as too large.
         var buffer = new byte[65_536];
-        var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken);
-        if (result.MessageType == WebSocketMessageType.Close)
+        var count = 0;
+        WebSocketReceiveResult result;
+        do
         {
-            return null;
-        }
+            if (count == buffer.Length)
+            {
+                throw new WebSocketException("Worker message is too large.");
+            }
 
-        if (!result.EndOfMessage)
-        {
-            throw new WebSocketException("Worker message is too large.");
-        }
+            result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), cancellationToken);
+            if (result.MessageType == WebSocketMessageType.Close)
+            {
+                return null;
+            }
+
+            count += result.Count;
+        } while (!result.EndOfMessage);
 
         // JSON "null" comes back as null, and the connection loop treats that the same way as a
         // close.
-        return JsonSerializer.Deserialize<WorkerConnectionMessage>(buffer.AsSpan(0, result.Count), Json);
+        return JsonSerializer.Deserialize<WorkerConnectionMessage>(buffer.AsSpan(0, count), Json);
     }
 
     private static void AddOutbox(CoordinatorDbContext database, WorkerRecord worker, DateTimeOffset now)
