@@ -255,8 +255,10 @@ public partial class Program {
                 item.ProxyState != ProxyState.Failed && item.AiState != AiState.Failed &&
                 item.ProxyState != ProxyState.Processing && item.AiState != AiState.Processing);
             // An item counts as waiting for AI only when the AI models are ready, so a ready item
-            // with pending AI is not shown as current work while AI is unavailable.
+            // with pending AI is not shown as current work while AI is unavailable. A failed item
+            // counts only as failed, so it is never the current work.
             var current = items
+                .Where(item => item.State != "Failed" && item.ProxyState != ProxyState.Failed && item.AiState != AiState.Failed)
                 .Where(item => item.State is "Queued" or "Processing" ||
                     item.ProxyState is ProxyState.Pending or ProxyState.Processing ||
                     item.AiState == AiState.Processing ||
@@ -353,7 +355,7 @@ public partial class Program {
             : typeof(Program).Assembly.GetName().Version?.ToString() ?? "0.0.0";
     }
 
-    internal static string Coordinator(string address, int port) => $"https://{address}:{port}";
+    internal static string Coordinator(string address, int port) => $"https://{(address.Contains(':') ? $"[{address}]" : address)}:{port}";
 
     /// <summary>
     /// A bare tool name such as "ffmpeg" is returned unchanged, so it can be found on PATH. A

@@ -21,7 +21,9 @@ public sealed class RenderCancellationRegistry
     public bool Cancel(Guid jobId)
     {
         if (!active.TryGetValue(jobId, out var source)) return false;
-        source.Cancel();
+        // A job that ends meanwhile disposes its source; it is then no longer active.
+        try { source.Cancel(); }
+        catch (ObjectDisposedException) { return false; }
         return true;
     }
 

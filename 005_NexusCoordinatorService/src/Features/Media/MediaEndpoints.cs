@@ -126,6 +126,7 @@ public static class MediaEndpoints
             var lease = await originals.AcquireAuthorizedAsync(id, access.User!, token);
             if (lease is null || !File.Exists(lease.Path))
             {
+                lease?.Dispose();
                 return Results.NotFound();
             }
 

@@ -218,13 +218,16 @@ public sealed class MediaSearchService
             return;
         }
 
-        var analysisIds = analysisOwners.Keys.ToList();
+        // Analyses of media already matched by text are left out, so they do not take candidate
+        // slots.
+        var analysisIds = analysisOwners.Where(item => !matches.Contains(item.Value)).Select(item => item.Key).ToList();
         // Only rows with an actual embedding can produce a semantic match. Analyses created
         // before the embedder was enabled, or where embedding itself failed, have nothing to
-        // score and must not consume the candidate window.
+        // score and must not consume the candidate window, which is taken in a fixed order.
         var tagEmbeddings = await this.Database.AiTags
             .AsNoTracking()
             .Where(item => item.Embedding != null && analysisIds.Contains(item.AnalysisId))
+            .OrderBy(item => item.Id)
             .Take(SemanticCandidateLimit)
             .Select(item => new { item.AnalysisId, item.Embedding })
             .ToListAsync(cancellationToken);

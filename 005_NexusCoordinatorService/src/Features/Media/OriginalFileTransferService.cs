@@ -502,8 +502,9 @@ public sealed class OriginalFileTransferService(
             // Cancelling the registered completion first means a late upload sees the transfer as
             // inactive in ReceiveAsync or CopyBoundedAsync and stops writing.
             transfers.Cancel(transferId, cancellationToken);
-            // ReceiveAsync may already have marked the record Completed; it is only downgraded to
-            // Failed when it has not.
+            // ReceiveAsync may already have marked the record Completed in its own scope; the stored
+            // state is read again, and it is only downgraded to Failed when it has not.
+            await database.Entry(record).ReloadAsync(CancellationToken.None);
             if (record.State is not FileTransferState.Completed)
             {
                 record.State = FileTransferState.Failed;

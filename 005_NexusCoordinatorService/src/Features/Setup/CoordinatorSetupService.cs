@@ -249,7 +249,8 @@ public sealed class CoordinatorSetupService
         }
     }
 
-    static string AdminWebUrl(string address, int port) => $"https://{address}:{port}";
+    // An IPv6 address goes in brackets, so the port stays apart from it.
+    static string AdminWebUrl(string address, int port) => $"https://{(address.Contains(':') ? $"[{address}]" : address)}:{port}";
 
     /// <summary>
     /// Any change to the bound address or to one of the three ports means the running listeners do

@@ -37,12 +37,12 @@ public sealed class WorkerConnectionRegistry
 
 	public void Remove(Guid workerId, WebSocket socket)
 	{
-		// Only the matching socket is removed, so a closing old connection cannot evict the one
-		// that replaced it.
+		// Only the matching socket is removed, and only while it is still the entry, so a closing
+		// old connection cannot evict the one that replaced it.
 		if (connections.TryGetValue(workerId, out var connection)
 			&& ReferenceEquals(connection.Socket, socket))
 		{
-			connections.TryRemove(workerId, out _);
+			connections.TryRemove(new KeyValuePair<Guid, Connection>(workerId, connection));
 		}
 	}
 

@@ -267,9 +267,9 @@ public sealed class WorkerService
             return;
         }
 
-        // ExecuteDeleteAsync runs against the database at once, outside the pending SaveChanges,
-        // so the old GPU rows are already gone if the later save fails.
-        await database.WorkerGpus.Where(item => item.WorkerId == worker.Id).ExecuteDeleteAsync(cancellationToken);
+        // The old GPU rows are removed in the same pending SaveChanges that adds the new ones, so a
+        // failed save keeps the stored list.
+        database.WorkerGpus.RemoveRange(await database.WorkerGpus.Where(item => item.WorkerId == worker.Id).ToListAsync(cancellationToken));
         database.WorkerGpus.AddRange(source.Gpus.Select(gpu => new WorkerGpu
         {
             Id = Guid.NewGuid(),
