@@ -51,9 +51,11 @@ public sealed class AiJobTests(AiServices services) : IClassFixture<AiServices>
                 .GetProperty("workers")[0].GetProperty("systemInformation").GetProperty("aiReadiness").GetString() == "Ready" ? "ready" : null, 120);
             var id = first.GetProperty("id").GetGuid();
             Assert.Equal(HttpStatusCode.Accepted, (await services.Admin.PostAsync($"/api/media/{id}/ai/retry", null)).StatusCode);
+            // The item is read in several queries, so a commit landing between them can show Ready
+            // a moment before its tags: wait for both.
             var again = await CoordinatorHost.WaitAsync<JsonElement?>(async () =>
                 await services.Admin.GetFromJsonAsync<JsonElement>($"/api/media/{id}", AiServices.Json) is var item &&
-                item.GetProperty("aiStatus").GetString() == "Ready" ? item : null, 120);
+                item.GetProperty("aiStatus").GetString() == "Ready" && item.GetProperty("aiTags").GetArrayLength() > 0 ? item : null, 120);
             Assert.Contains("green grass", Tags(again!.Value));
         }
         finally
@@ -77,7 +79,7 @@ public sealed class AiJobTests(AiServices services) : IClassFixture<AiServices>
 
     private async Task<JsonElement> TaggedAsync(string fileName) => (await CoordinatorHost.WaitAsync<JsonElement?>(async () =>
         (await services.MediaAsync()).FirstOrDefault(item => item.GetProperty("fileName").GetString() == fileName &&
-            item.GetProperty("aiStatus").GetString() == "Ready") is { ValueKind: JsonValueKind.Object } item ? item : null, 120))!.Value;
+            item.GetProperty("aiStatus").GetString() == "Ready" && item.GetProperty("aiTags").GetArrayLength() > 0) is { ValueKind: JsonValueKind.Object } item ? item : null, 120))!.Value;
 
     private static List<string?> Tags(JsonElement item) =>
         item.GetProperty("aiTags").EnumerateArray().Select(tag => tag.GetString()).ToList();
