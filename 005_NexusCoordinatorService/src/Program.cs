@@ -355,6 +355,7 @@ public partial class Program {
             : typeof(Program).Assembly.GetName().Version?.ToString() ?? "0.0.0";
     }
 
+    // An IPv6 address goes in brackets, so the port stays apart from it.
     internal static string Coordinator(string address, int port) => $"https://{(address.Contains(':') ? $"[{address}]" : address)}:{port}";
 
     /// <summary>

@@ -249,8 +249,7 @@ public sealed class CoordinatorSetupService
         }
     }
 
-    // An IPv6 address goes in brackets, so the port stays apart from it.
-    static string AdminWebUrl(string address, int port) => $"https://{(address.Contains(':') ? $"[{address}]" : address)}:{port}";
+    static string AdminWebUrl(string address, int port) => Program.Coordinator(address, port);
 
     /// <summary>
     /// Any change to the bound address or to one of the three ports means the running listeners do
