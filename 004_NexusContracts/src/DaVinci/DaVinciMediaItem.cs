@@ -2,7 +2,7 @@ using Nexus.Contracts.Media;
 
 namespace Nexus.Contracts.DaVinci;
 
-/// <summary>Representasi media untuk DaVinci plugin</summary>
+/// <summary>A media item as the DaVinci plugin lists it.</summary>
 public sealed record DaVinciMediaItem(
     Guid MediaId,
     int ProcessingVersion,

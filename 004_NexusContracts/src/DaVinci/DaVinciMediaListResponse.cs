@@ -2,7 +2,7 @@ using Nexus.Contracts.Media;
 
 namespace Nexus.Contracts.DaVinci;
 
-/// <summary>Liste media berdasarkan filter</summary>
+/// <summary>The media list that matches a filter.</summary>
 public sealed record DaVinciMediaListResponse(
     IReadOnlyList<DaVinciMediaItem> Items,
     int Total,

@@ -1,12 +1,12 @@
 namespace Nexus.Contracts.LocalControl;
 
-/// <summary>Request to enable or disable the local AI assistant (Ollama).</summary>
-/// <param name="Enabled">True to run Ollama and the local model; false to stop it and free memory.</param>
+/// <summary>Request to enable or disable the local AI models (ONNX Runtime).</summary>
+/// <param name="Enabled">True to prepare and run the local models; false to stop them and free memory.</param>
 public sealed record SetLocalAiRequest(bool Enabled);
 
 /// <summary>
-/// Request to import a pre-downloaded Ollama model directory in air-gapped
+/// Request to import a pre-downloaded AI model directory in air-gapped
 /// environments.
 /// </summary>
-/// <param name="SourceDirectory">Absolute path to a directory containing manifests/ and blobs/ subdirs.</param>
+/// <param name="SourceDirectory">Absolute path to a directory holding the AI model files.</param>
 public sealed record ImportLocalAiRequest(string SourceDirectory);
