@@ -6,15 +6,13 @@ namespace Nexus.MediaProcessing;
 /// <summary>Reads media metadata with the FFprobe executable configured by the sharing client.</summary>
 public sealed class FfprobeMetadataReader(MediaProcessingOptions options) : IMetadataReader
 {
-    private MediaProcessingOptions _options = options;
-
     public async Task<MediaMetadata> ReadAsync(string sourcePath, MediaFileType mediaType, CancellationToken cancellationToken)
     {
         // Files with a .braw extension never reach FFprobe; they go to the separate raw tool
         // whatever the media type.
         if (Path.GetExtension(sourcePath).Equals(".braw", StringComparison.OrdinalIgnoreCase))
             return await ReadBrawAsync(sourcePath, cancellationToken);
-        var (output, _) = await MediaProcessRunner.RunAsync(_options.FfprobePath,
+        var (output, _) = await MediaProcessRunner.RunAsync(options.FfprobePath,
             ["-v", "error", "-print_format", "json", "-show_format", "-show_streams", sourcePath],
             TimeSpan.FromMinutes(1), cancellationToken);
         // A non-JSON probe output makes Parse throw here, so a failed probe surfaces as an
@@ -25,11 +23,11 @@ public sealed class FfprobeMetadataReader(MediaProcessingOptions options) : IMet
 
     private async Task<MediaMetadata> ReadBrawAsync(string sourcePath, CancellationToken cancellationToken)
     {
-        if (string.IsNullOrWhiteSpace(_options.BrawToolPath) ||
-            string.IsNullOrWhiteSpace(_options.BrawLibrariesPath))
+        if (string.IsNullOrWhiteSpace(options.BrawToolPath) ||
+            string.IsNullOrWhiteSpace(options.BrawLibrariesPath))
             throw new InvalidOperationException("BRAW processing is not installed on this machine.");
-        var (output, _) = await MediaProcessRunner.RunAsync(_options.BrawToolPath,
-            ["probe", "--libs", _options.BrawLibrariesPath, sourcePath], TimeSpan.FromMinutes(2),
+        var (output, _) = await MediaProcessRunner.RunAsync(options.BrawToolPath,
+            ["probe", "--libs", options.BrawLibrariesPath, sourcePath], TimeSpan.FromMinutes(2),
             cancellationToken);
         using var document = JsonDocument.Parse(output);
         var root = document.RootElement;
