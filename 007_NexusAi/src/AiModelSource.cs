@@ -58,9 +58,9 @@ public sealed class AiModelSource(HttpClient client, string bundledRoot) : IAiMo
         request.Headers.Range = new(offset, null);
       }
       // This timeout covers only the wait for response headers; the body reads use their own.
-      using var measuredSilence = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-      measuredSilence.CancelAfter(SilenceTimeout);
-      using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, measuredSilence.Token);
+      using var headersTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+      headersTimeout.CancelAfter(SilenceTimeout);
+      using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, headersTimeout.Token);
       // A 416 on a resumed request is taken as the file being already complete, so only the
       // existing bytes are reported.
       if(response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable && offset > 0)

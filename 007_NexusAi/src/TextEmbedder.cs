@@ -45,15 +45,15 @@ public sealed class TextEmbedder : ITextEmbedder, IDisposable
         var input = ids.Select(i => (long)i).ToArray();
         var mask = Enumerable.Repeat(1L, ids.Count).ToArray();
         // Zero-filled, so every token gets segment 0; it feeds the token_type_ids input.
-        var positions = new long[ids.Count];
+        var tokenTypeIds = new long[ids.Count];
 
         using var idsTensor = OrtValue.CreateTensorValueFromMemory(input, [1, ids.Count]);
         using var maskTensor = OrtValue.CreateTensorValueFromMemory(mask, [1, ids.Count]);
-        using var posTensor = OrtValue.CreateTensorValueFromMemory(positions, [1, ids.Count]);
+        using var tokenTypeTensor = OrtValue.CreateTensorValueFromMemory(tokenTypeIds, [1, ids.Count]);
         using var options = new RunOptions();
         using var results = session!.Run(options,
             new[] { "input_ids", "attention_mask", "token_type_ids" },
-            new[] { idsTensor, maskTensor, posTensor },
+            new[] { idsTensor, maskTensor, tokenTypeTensor },
             new[] { "last_hidden_state" });
 
         // Mean-pool over real token positions, then unit-normalize for cosine similarity.
