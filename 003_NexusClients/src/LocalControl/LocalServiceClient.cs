@@ -176,7 +176,7 @@ public sealed class LocalServiceClient : IDisposable
         HttpClient? httpClient = null)
     {
         using var request = new HttpRequestMessage(method, path);
-        request.Headers.Add("X-Nexus-Local-Token", (await File.ReadAllTextAsync(_tokenPath, cancellationToken)).Trim());
+        request.Headers.Add(LocalControlHeaders.Token, (await File.ReadAllTextAsync(_tokenPath, cancellationToken)).Trim());
         if (body is not null)
         {
             request.Content = JsonContent.Create(body, options: Json);
