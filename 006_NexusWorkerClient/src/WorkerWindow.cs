@@ -47,7 +47,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
     private readonly Button discover = SecondaryButton("Find Coordinator");
     private readonly Button pair = PrimaryButton("Pair Worker");
     private readonly Button openAdmin = AdminButton("Open Admin Panel");
-    private readonly Button restart = DangerButton("Restart Nexus");
+    private readonly Button restart = WarningButton("Restart Nexus");
     private readonly Button logout = LogoutButton("Log out");
     private string? adminWebUrl;
     private string? currentCoordinatorAddress;
@@ -86,7 +86,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
         timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         timer.Tick += Refresh;
         Opened += Start;
-        Closed += Close;
+        Closed += OnClosed;
     }
 
     private Control CreateContent() =>
@@ -474,7 +474,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
         if (Uri.TryCreate(trimmed, UriKind.Absolute, out Uri? uri)
             && uri.Scheme == Uri.UriSchemeHttps
             && System.Net.IPAddress.TryParse(uri.Host.Trim('[', ']'), out System.Net.IPAddress? parsedUriIp)
-            && uri.Port == 55279)
+            && uri.Port == Nexus.Contracts.Discovery.CoordinatorWorkerAddress.DefaultWorkerPort)
         {
             return parsedUriIp.ToString();
         }
@@ -548,7 +548,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
     /// Stops the timer and cancels before disposing, so ticks and pending calls end before the
     /// client and token source they use go away.
     /// </summary>
-    private void Close(object? sender, EventArgs eventArgs)
+    private void OnClosed(object? sender, EventArgs eventArgs)
     {
         timer.Stop();
         lifetime.Cancel();
@@ -575,7 +575,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
         FontSize = 15, FontWeight = FontWeight.SemiBold, HorizontalContentAlignment = HorizontalAlignment.Center
     }, ClientButtonTone.Accent);
 
-    private static Button DangerButton(string text) => ClientButtonInteraction.Apply(new Button
+    private static Button WarningButton(string text) => ClientButtonInteraction.Apply(new Button
     {
         Content = text, MinWidth = 180, Padding = new Thickness(18, 11), CornerRadius = new CornerRadius(11),
         Background = Gradient("#352B0B", "#241E0C"), Foreground = Brush("#FACC15"), BorderBrush = Brush("#6B5616"), BorderThickness = new Thickness(1),
@@ -584,7 +584,7 @@ internal sealed class WorkerWindow : Window, IClientRestartSource
 
     private static Button LogoutButton(string text) => ClientButtonInteraction.Apply(new Button
     {
-        Content = text, Width = 120, Padding = ClientButtonMetrics.CardActionPadding, CornerRadius = new CornerRadius(10),
+        Content = text, Width = ClientButtonMetrics.CardActionWidth, Padding = ClientButtonMetrics.CardActionPadding, CornerRadius = new CornerRadius(10),
         Background = Gradient("#3F161D", "#2F1117"), Foreground = Brush("#FEE2E2"), BorderBrush = Brush("#9F3041"), BorderThickness = new Thickness(1),
         FontWeight = FontWeight.SemiBold, HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
         HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center
