@@ -98,7 +98,7 @@ internal sealed class CoordinatorWindow : Window, IClientRestartSource
         timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         timer.Tick += Refresh;
         Opened += Start;
-        Closed += Close;
+        Closed += OnClosed;
     }
 
     private Control CreateContent()
@@ -308,7 +308,7 @@ internal sealed class CoordinatorWindow : Window, IClientRestartSource
         finally { setupInProgress = false; completeSetup.IsEnabled = true; }
     }
 
-    private void Close(object? sender, EventArgs eventArgs)
+    private void OnClosed(object? sender, EventArgs eventArgs)
     {
         // The timer is stopped and the token cancelled before the client and token source are
         // disposed, so pending calls end through cancellation rather than hitting disposed
