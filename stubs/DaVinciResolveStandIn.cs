@@ -4,7 +4,7 @@
 // with ffmpeg from the assignment's sources (each source clip, at most 10 s, scaled to 1280x720 at
 // 25 fps, one after another, no audio) into the assignment's working directory, reporting progress
 // per clip. It is available when `ffmpeg` runs from PATH; otherwise it reports Resolve as not
-// installed. Compiled into 009_NexusCoordinatorClient.
+// installed. Compiled into src/Nexus.Coordinator.Client.
 using System.Diagnostics;
 using Nexus.Render;
 
