@@ -28,7 +28,7 @@ public class Program
         builder.Host.UseWindowsService(options => options.ServiceName = "Nexus.Worker.Service");
 
         // GetRequiredSection throws at startup if the Nexus:Worker section is absent.
-        var options = builder.Configuration.GetRequiredSection("Nexus:Worker").Get<WorkerOptions>()!;
+        var options = builder.Configuration.GetRequiredSection(WorkerOptions.SectionName).Get<WorkerOptions>()!;
         // Validation runs before anything is written, so a missing token path or data root stops
         // startup before any file is created.
         ValidateOptions(options);
@@ -98,7 +98,7 @@ public class Program
         // the endpoint.
         app.Use((context, next) =>
         {
-            var supplied = context.Request.Headers["X-Nexus-Local-Token"].FirstOrDefault();
+            var supplied = context.Request.Headers[LocalControlHeaders.Token].FirstOrDefault();
             if (!token.Matches(supplied))
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;

@@ -50,7 +50,7 @@ public sealed class WorkerConnectionService(
                     using var connectionLifetime = CancellationTokenSource.CreateLinkedTokenSource(
                         stoppingToken,
                         runtime.ReconnectToken);
-                    await ContinueAsync(settings, connectionLifetime.Token);
+                    await ConnectWhenApprovedAsync(settings, connectionLifetime.Token);
                 }
                 // A pass that ends normally, for example after the socket closes, resets the
                 // backoff.
@@ -71,7 +71,7 @@ public sealed class WorkerConnectionService(
         }
     }
 
-    async Task ContinueAsync(WorkerSettingsSnapshot settings, CancellationToken cancellationToken)
+    async Task ConnectWhenApprovedAsync(WorkerSettingsSnapshot settings, CancellationToken cancellationToken)
     {
         var registrationState = await coordinator.ReadRegistrationStateAsync(settings, cancellationToken);
         // The coordinator's answer is stored only when it differs, which avoids a database write

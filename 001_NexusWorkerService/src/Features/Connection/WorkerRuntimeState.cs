@@ -1,3 +1,5 @@
+using Nexus.Contracts.SharedFolders;
+
 namespace Nexus.Worker.Service.Features.Connection;
 
 public sealed class WorkerRuntimeState
@@ -7,7 +9,7 @@ public sealed class WorkerRuntimeState
     /// offline.
     /// </summary>
     private int online;
-    private string proxyResolution = "720p";
+    private string proxyResolution = ProxyResolutions.Default;
     private string? transferToken;
     private CancellationTokenSource reconnect = new();
 

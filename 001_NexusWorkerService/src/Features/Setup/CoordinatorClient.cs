@@ -68,7 +68,7 @@ public sealed class CoordinatorClient
 
     public ClientWebSocket CreateSocket(WorkerSettingsSnapshot settings)
     {
-        var socket = new ClientWebSocket
+        return new ClientWebSocket
         {
             Options =
             {
@@ -77,7 +77,6 @@ public sealed class CoordinatorClient
                 KeepAliveInterval = TimeSpan.FromSeconds(20),
             },
         };
-        return socket;
     }
 
     public static Uri ConnectionAddress(WorkerSettingsSnapshot settings)

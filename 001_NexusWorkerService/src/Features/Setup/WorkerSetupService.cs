@@ -182,7 +182,7 @@ public sealed class WorkerSetupService
         using var identity = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         // Id is always 1 because the settings are a single row that is read back with
         // SingleOrDefault.
-        var draft = new WorkerSettings { Id = 1, WorkerId = Guid.NewGuid(), Name = name, PrivateKey = identity.ExportPkcs8PrivateKey(), PublicKey = identity.ExportSubjectPublicKeyInfo(), CoordinatorAddress = coordinatorAddress, CoordinatorAdminWebAddress = string.Empty, CoordinatorCertificateFingerprint = string.Empty, ProxyResolution = "720p", RegistrationState = WorkerRegistrationState.Pending, CreatedAt = this.clock.GetUtcNow() };
+        var draft = new WorkerSettings { Id = 1, WorkerId = Guid.NewGuid(), Name = name, PrivateKey = identity.ExportPkcs8PrivateKey(), PublicKey = identity.ExportSubjectPublicKeyInfo(), CoordinatorAddress = coordinatorAddress, CoordinatorAdminWebAddress = string.Empty, CoordinatorCertificateFingerprint = string.Empty, ProxyResolution = ProxyResolutions.Default, RegistrationState = WorkerRegistrationState.Pending, CreatedAt = this.clock.GetUtcNow() };
         this.database.Settings.Add(draft);
         await this.database.SaveChangesAsync(cancellationToken);
         return draft;
