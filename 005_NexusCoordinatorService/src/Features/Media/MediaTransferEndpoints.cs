@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http.Metadata;
 using Microsoft.AspNetCore.Mvc;
 using Nexus.Contracts.Media;
 using Nexus.Contracts.Workers;
@@ -20,7 +19,7 @@ public static class MediaTransferEndpoints
         var worker = new ListenerOwner(ListenerType.Worker);
         app.MapPost("/api/worker-transfers/media", BeginAsync).WithMetadata(worker);
         app.MapPost("/api/worker-transfers/media/availability",ReadAvailabilityAsync).WithMetadata(worker);
-        app.MapPut("/api/worker-transfers/media/{uploadId:guid}/thumbnail",WriteAsync).WithMetadata(worker);
+        app.MapPut("/api/worker-transfers/media/{uploadId:guid}/thumbnail",WriteThumbnailAsync).WithMetadata(worker);
         // The proxy upload for a media session started at the media route belongs to
         // MediaIngestionService. Standalone proxies use the separate /proxies routes and
         // ProxyIngestionService.
@@ -32,12 +31,12 @@ public static class MediaTransferEndpoints
         app.MapPost("/api/worker-transfers/proxies/failure", FailProxyAsync).WithMetadata(worker);
         // Original files are streamed with no body size cap, since a limit would cut off large
         // originals partway through the upload.
-        app.MapPut("/api/worker-transfers/originals/{transferId:guid}",WriteOriginalAsync).WithMetadata(worker,new BodySizeLimit(null));
+        app.MapPut("/api/worker-transfers/originals/{transferId:guid}",WriteOriginalAsync).WithMetadata(worker,new DisableRequestSizeLimitAttribute());
         app.MapPost("/api/worker-transfers/originals/failure",FailOriginalAsync).WithMetadata(worker);
         app.MapGet("/api/worker-transfers/ai/artifacts/{artifactId:guid}",ReadAiInputAsync).WithMetadata(worker);
         // AI results are JSON bodies capped at 8 MiB (8 * 1024 * 1024 = 8,388,608 bytes); anything
         // larger is refused before the handler runs.
-        app.MapPost("/api/worker-transfers/ai/result",CommitAiAsync).WithMetadata(worker,new BodySizeLimit(8*1024*1024));
+        app.MapPost("/api/worker-transfers/ai/result",CommitAiAsync).WithMetadata(worker,new RequestSizeLimitAttribute(8*1024*1024));
     }
     private static async Task<IResult> ReadAiInputAsync(HttpContext context,Guid artifactId,WorkerConnectionRegistry connections,AiProcessingService ai,CancellationToken token)
     {
@@ -125,7 +124,7 @@ public static class MediaTransferEndpoints
         try{return Results.Ok(await ingestion.ReadAvailabilityAsync(workerId,items,token));}
         catch(InvalidOperationException e){return Results.BadRequest(e.Message);}
     }
-    private static async Task<IResult> WriteAsync(HttpContext context,[FromRoute] Guid uploadId,
+    private static async Task<IResult> WriteThumbnailAsync(HttpContext context,[FromRoute] Guid uploadId,
         WorkerConnectionRegistry connections,MediaIngestionService ingestion,CancellationToken token)
     {
         if(!Authorize(context,connections,out var workerId))return Results.Unauthorized();
@@ -149,10 +148,4 @@ public static class MediaTransferEndpoints
     private static bool Authorize(HttpContext context,WorkerConnectionRegistry connections,out Guid workerId)
         => Guid.TryParse(context.Request.Headers["X-Nexus-Worker-Id"],out workerId)
            && connections.Authorizes(workerId,context.Request.Headers["X-Nexus-Worker-Token"].FirstOrDefault());
-
-    /// <summary>
-    /// Implements IRequestSizeLimitMetadata so the per-endpoint value replaces the server's default
-    /// request body limit; null removes the limit altogether for that endpoint.
-    /// </summary>
-    sealed record BodySizeLimit(long? MaxRequestBodySize):IRequestSizeLimitMetadata;
 }
