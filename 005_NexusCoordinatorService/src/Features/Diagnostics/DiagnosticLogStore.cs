@@ -326,14 +326,14 @@ public sealed class DiagnosticLogStore
     private DiagnosticLogSnapshot SnapshotUnsafe()
     {
         FileInfo[] files = LogFiles().Select(path => new FileInfo(path)).ToArray();
-        bool directoryExists = true;
+        bool enabled = true;
         int fileCount = files.Length;
         long sizeBytes = files.Sum(file => file.Length);
         DateTimeOffset? latest = files.Length == 0
             ? null
             : files.Max(file => file.LastWriteTimeUtc);
         return new DiagnosticLogSnapshot(
-            directoryExists, fileCount, sizeBytes, latest,
+            enabled, fileCount, sizeBytes, latest,
             RetentionDays, MaximumFileBytes);
     }
 

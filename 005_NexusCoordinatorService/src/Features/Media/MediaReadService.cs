@@ -30,22 +30,22 @@ public sealed class MediaReadService
         // Edited media appear only once published; originals appear whatever their publish state.
         // ReadStatsAsync and ReadFilterOptionsAsync apply the same rule, so counts and filter
         // choices match this list.
-        var base_ = authorization.ReadableTo(user).Where(item => item.Kind == MediaKind.Original || item.PublishedAt != null);
+        var matching = authorization.ReadableTo(user).Where(item => item.Kind == MediaKind.Original || item.PublishedAt != null);
         if (query.Kind is MediaKind kind)
         {
-            base_ = base_.Where(item => item.Kind == kind);
+            matching = matching.Where(item => item.Kind == kind);
         }
 
         if (query.MediaType is MediaFileType contractType)
         {
             var dataType = ToDataType(contractType);
-            base_ = base_.Where(item => item.Type == dataType);
+            matching = matching.Where(item => item.Type == dataType);
         }
 
         if (query.OwnerUserIds.Count > 0)
         {
             var owners = query.OwnerUserIds.ToList();
-            base_ = base_.Where(item =>
+            matching = matching.Where(item =>
                 item.WorkspaceId != null &&
                 database.Workspaces.Any(workspace => workspace.Id == item.WorkspaceId && owners.Contains(workspace.OwnerIdSnapshot)));
         }
@@ -56,7 +56,7 @@ public sealed class MediaReadService
         if (query.MachineIds.Count > 0 || query.IncludeCoordinator)
         {
             var machines = query.MachineIds.ToList();
-            base_ = base_.Where(item =>
+            matching = matching.Where(item =>
                 (query.IncludeCoordinator &&
                  (item.Kind == MediaKind.Edited ||
                   database.MediaSourceLocations.Any(source =>
@@ -75,7 +75,7 @@ public sealed class MediaReadService
         if (query.FolderIds.Count > 0 || query.IncludeWorkspace)
         {
             var folders = query.FolderIds.ToList();
-            base_ = base_.Where(item =>
+            matching = matching.Where(item =>
                 (query.IncludeWorkspace &&
                  item.Kind == MediaKind.Edited) ||
                 database.MediaSourceLocations.Any(source =>
@@ -86,7 +86,7 @@ public sealed class MediaReadService
 
         // Everything up to here runs in the database; search and tag filtering below run in memory
         // on the loaded list.
-        var media = await base_.ToListAsync(cancellationToken);
+        var media = await matching.ToListAsync(cancellationToken);
 
         // A null result means no search filter applies; an empty set means nothing matches, so the
         // list ends up empty.
@@ -282,7 +282,7 @@ public sealed class MediaReadService
             .Where(item =>
                 item.MediaId == media.Id &&
                 item.ProcessingVersion == media.CurrentVersion &&
-                (int)item.Type == (int)ProcessingOperationType.Ai)
+                item.Type == ProcessingOperationType.Ai)
             .Select(item => new { item.State, item.Error })
             .SingleOrDefaultAsync(cancellationToken);
         // Tags in the "Search" category are only used for matching and are never shown.

@@ -483,7 +483,7 @@ public sealed class OriginalFileTransferService(
                 source.WorkerId!.Value,
                 message,
                 cancellationToken);
-            // Sketch: 2 minutes plus one minute per 60 MiB, clamped to 2–120 minutes, so a 600 MiB
+            // 2 minutes plus one minute per 60 MiB, clamped to 2–120 minutes, so a 600 MiB
             // file gets 12 minutes and anything past about 7 GiB gets the 120-minute cap.
             var timeout = TransferTimeout(expectedLength);
             var completedPath = await completion.WaitAsync(timeout, cancellationToken);
