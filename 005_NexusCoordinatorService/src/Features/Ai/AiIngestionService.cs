@@ -27,7 +27,7 @@ public sealed class AiIngestionService(CoordinatorDbContext database,
     /// <summary>
     /// This equals MaxTags × MaxEmbeddingDimensions (200 × 1024 = 204,800 floats).
     /// </summary>
-    private const int MaxEmbeddingValues = 200 * 1024;
+    private const int MaxEmbeddingValues = MaxTags * MaxEmbeddingDimensions;
     private const int MaxTranscript = 200_000;
     private const int MaxSummary = 10_000;
     private const int MaxError = 1_000;
@@ -169,26 +169,26 @@ public sealed class AiIngestionService(CoordinatorDbContext database,
     public async Task ApplyFolderStateAsync(SharedFolderRecord folder,
         CancellationToken cancellationToken)
     {
-        var ids = await database.Media.AsNoTracking().Where(item => item.SharedFolderId == folder.Id &&
+        var readyMedia = await database.Media.AsNoTracking().Where(item => item.SharedFolderId == folder.Id &&
             item.State == MediaCatalogState.Ready).Select(item => new { item.Id, item.CurrentVersion })
             .ToListAsync(cancellationToken);
         // A folder with no Ready media has no AI state at all (null), not an empty fold.
-        if (ids.Count == 0)
+        if (readyMedia.Count == 0)
         {
             folder.AiState = null;
             return;
         }
-        var idsList = ids.Select(item => item.Id).ToList();
+        var mediaIds = readyMedia.Select(item => item.Id).ToList();
         var mediaAnalyses = await database.AiAnalyses.AsNoTracking()
-            .Where(item => idsList.Contains(item.MediaId))
+            .Where(item => mediaIds.Contains(item.MediaId))
             .Select(item => new { item.MediaId, item.ProcessingVersion, item.State })
             .ToListAsync(cancellationToken);
         var operations = await database.ProcessingOperations.AsNoTracking()
-            .Where(item => idsList.Contains(item.MediaId) && item.Type == ProcessingOperationType.Ai)
+            .Where(item => mediaIds.Contains(item.MediaId) && item.Type == ProcessingOperationType.Ai)
             .Select(item => new { item.MediaId, item.ProcessingVersion, item.State })
             .ToListAsync(cancellationToken);
-        var states = new List<AiState>(ids.Count);
-        foreach (var item in ids)
+        var states = new List<AiState>(readyMedia.Count);
+        foreach (var item in readyMedia)
         {
             // Only the analysis and operation for each media's current version count. Rows for
             // older versions are ignored.

@@ -128,7 +128,7 @@ public sealed class AiProcessingService(
     /// </summary>
     public async Task ReconcileAsync(CancellationToken cancellationToken)
     {
-        var mediaIds = (await database.ProcessingOperations
+        var operations = (await database.ProcessingOperations
             .Where(item => item.Type == ProcessingOperationType.Ai)
             .ToListAsync(cancellationToken))
             .Select(item => new
@@ -145,7 +145,7 @@ public sealed class AiProcessingService(
             .ToListAsync(cancellationToken))
             .ToHashSet();
         var changed = false;
-        foreach (var item in mediaIds)
+        foreach (var item in operations)
         {
             var media = await database.Media.AsNoTracking().SingleOrDefaultAsync(entry => entry.Id == item.MediaId, cancellationToken);
             if (media is null || media.CurrentVersion != item.ProcessingVersion)
@@ -664,7 +664,7 @@ public sealed class AiProcessingService(
                     gpu?.Model,
                     gpu?.VideoMemoryBytes ?? 0,
                     Math.Max(assigned.GetValueOrDefault(item.Id), item.Reported ?? 0),
-                    2);
+                    WorkerConcurrency);
             })
             .Where(item => item.Load < item.Capacity && connections.IsOnline(item.WorkerId!.Value))
             .ToList();

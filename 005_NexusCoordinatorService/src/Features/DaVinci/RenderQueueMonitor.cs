@@ -450,12 +450,12 @@ namespace Nexus.Coordinator.Service.Features.DaVinci
 
         private string? SubmissionComment(Guid jobId)
         {
-            var metadataPath = Path.Combine(StorageRoot(), "RenderProjects", jobId.ToString("D") + ".comment.txt");
-            if (!File.Exists(metadataPath))
+            var commentPath = Path.Combine(StorageRoot(), "RenderProjects", jobId.ToString("D") + ".comment.txt");
+            if (!File.Exists(commentPath))
             {
                 return null;
             }
-            var comment = File.ReadAllText(metadataPath).Trim();
+            var comment = File.ReadAllText(commentPath).Trim();
             // A comment file that is empty or holds only whitespace adds no review comment.
             return comment.Length == 0 ? null : comment;
         }

@@ -137,7 +137,7 @@ public sealed class RenderSubmissionService(
         // Allows between 1 and 10,000 references. A null list is treated as empty and rejected.
         if (references.Count is 0 or > MaximumReferences) throw new InvalidOperationException("At least one bounded media reference is required.");
         if (references.Any(item => item.MediaId == Guid.Empty || item.ProcessingVersion <= 0 || string.IsNullOrWhiteSpace(item.ProjectMediaReference))) throw new InvalidOperationException("Every media reference must be complete.");
-        // Each MediaId may appear only once. The media count check on line 121 depends on this,
+        // Each MediaId may appear only once. The media count check below depends on this,
         // because it compares a list of distinct rows against mediaIds.
         if (references.Select(item => item.MediaId).Distinct().Count() != references.Count) throw new InvalidOperationException("Media references must be unique.");
         if (references.Any(item => item.ProjectMediaReference.Trim().Length > 2048)) throw new InvalidOperationException("A project media reference is too long.");
@@ -148,7 +148,7 @@ public sealed class RenderSubmissionService(
         if (upload.OwnerId != user.Id) throw new UnauthorizedAccessException("That upload belongs to another account.");
         if (upload.ExpiresAt <= clock.GetUtcNow()) throw new InvalidOperationException("The project upload has expired.");
         // Ordinal comparison works here because both sides are lowercase hex: NormalizeChecksum
-        // lowercases, and the stored value was lowercased on line 67.
+        // lowercases, and the stored value was lowercased in UploadAsync.
         if (!string.Equals(upload.Checksum, projectChecksum, StringComparison.Ordinal)) throw new InvalidOperationException("Project checksum does not match the verified upload.");
 
         var mediaIds = references.Select(item => item.MediaId).ToList();
@@ -316,7 +316,7 @@ public sealed class RenderSubmissionService(
             return await ToResponseAsync(job, cancellationToken);
         }
         // ChangeExtension on "{id}.drp" gives "{id}.manifest.json", which is the manifest name
-        // used on line 145.
+        // used by SubmitAsync.
         if (!File.Exists(job.ProjectStoragePath) || !File.Exists(Path.ChangeExtension(job.ProjectStoragePath, ".manifest.json")))
         {
             throw new InvalidOperationException("The stored render project is no longer available.");

@@ -144,9 +144,9 @@ public sealed class SharedFolderService(CoordinatorDbContext database, WorkerCon
     }
     public async Task<SharedFolderRemovalImpact> ReadRemovalImpactAsync(Guid id, CancellationToken cancellationToken)
     {
-        var media = await database.Media.CountAsync(item => item.SharedFolderId == id, cancellationToken);
-        var assignments = await database.UserFolderPermissions.CountAsync(item => item.SharedFolderId == id, cancellationToken);
-        return new(media, assignments);
+        var mediaCount = await database.Media.CountAsync(item => item.SharedFolderId == id, cancellationToken);
+        var permissionCount = await database.UserFolderPermissions.CountAsync(item => item.SharedFolderId == id, cancellationToken);
+        return new(mediaCount, permissionCount);
     }
     public async Task<SharedFoldersResponse> ReadAsync(CancellationToken cancellationToken)
     {

@@ -263,14 +263,14 @@ public static class WorkerEndpoints
         var proxyResolution = await database.Settings.AsNoTracking().Select(settings => settings.ProxyResolution).SingleAsync(context.RequestAborted);
         // Registration happens only after the challenge is signed; the pending folder decisions,
         // proxies and AI work below are sent only after the "Authenticated" reply, so the worker
-        // knows its connection id before other traffic arrives. They are sent inside the try, so a
+        // knows its transfer token before other traffic arrives. They are sent inside the try, so a
         // worker that drops meanwhile is still removed and marked offline.
-        var connectionId = registry.Add(workerId, socket);
+        var transferToken = registry.Add(workerId, socket);
         Exception? failure = null;
         try
         {
             await SendAsync(socket, new WorkerConnectionMessage(
-                "Authenticated", null, null, null, proxyResolution, null, null, null, null, null, connectionId), context.RequestAborted);
+                "Authenticated", null, null, null, proxyResolution, null, null, null, null, null, transferToken), context.RequestAborted);
             await folders.SendDecisionsAsync(workerId, context.RequestAborted);
             await mediaProxy.SendPendingAsync(workerId, context.RequestAborted);
             await ai.SendPendingAsync(workerId, context.RequestAborted);
@@ -494,7 +494,7 @@ public static class WorkerEndpoints
     private static bool Valid(WorkerStatusUpdate update)
     {
         return Valid(update.SystemInformation, update.SharedFolderCount, update.ActiveProcessingCounts) &&
-            (update.AiOperations is null || update.AiOperations.Count <= 256 &&
+            (update.AiOperations is null || update.AiOperations.Count <= AiOperationInventoryItem.MaxItems &&
                 update.AiOperations.All(item => item.OperationId != Guid.Empty && item.MediaId != Guid.Empty && item.ProcessingVersion > 0));
     }
 
@@ -513,9 +513,9 @@ public static class WorkerEndpoints
             information.WorkingStorage?.FreeBytes is null or >= 0 &&
             (information.Gpus is null || information.Gpus.Count <= 8 && information.Gpus.All(gpu =>
                 Text(gpu.Model, 256) && Text(gpu.DriverVersion, 128) && gpu.VideoMemoryBytes is null or >= 0)) &&
-            (information.AiPreparationGroups is null || information.AiPreparationGroups.Count <= 8 &&
+            (information.AiPreparationGroups is null || information.AiPreparationGroups.Count <= AiMachineStatus.MaxPreparationGroups &&
                 information.AiPreparationGroups.All(group =>
-                    !string.IsNullOrWhiteSpace(group.Name) && group.Name.Length <= 64 &&
+                    !string.IsNullOrWhiteSpace(group.Name) && group.Name.Length <= AiMachineStatus.MaxGroupNameLength &&
                     group.ReadyBytes is null or >= 0 && group.TotalBytes is null or >= 0)) &&
             folderCount >= 0 && folderCount <= 1_000_000 &&
             counts is { MetadataAndThumbnail: >= 0, Proxy: >= 0, Ai: >= 0, Upload: >= 0 };

@@ -189,9 +189,9 @@ public sealed class WorkerService
             .Where(folder => folder.WorkerId != null)
             .GroupBy(folder => folder.WorkerId!.Value)
             .ToDictionaryAsync(group => group.Key, group => group.Count(), cancellationToken);
-        var ai = await localAi.ReadMachineStatusAsync(cancellationToken);
+        var aiStatus = await localAi.ReadMachineStatusAsync(cancellationToken);
         return new MachinesResponse(
-            CoordinatorMachine(coordinatorFolders, ai),
+            CoordinatorMachine(coordinatorFolders, aiStatus),
             workers.Select(worker => ToReadModel(
                     worker,
                     facts.GetValueOrDefault(worker.Id),
@@ -210,14 +210,14 @@ public sealed class WorkerService
         var folderIds = database.SharedFolders
             .Where(item => item.WorkerId == workerId && item.ApprovalState != SharedFolderApprovalState.Removed)
             .Select(item => item.Id);
-        var folders = await folderIds.CountAsync(cancellationToken);
+        var folderCount = await folderIds.CountAsync(cancellationToken);
         // Counts distinct media either located on this worker or inside one of its non-removed
         // shared folders; media reached both ways count once.
-        var facts = await database.MediaSourceLocations.Where(item => item.WorkerId == workerId).Select(item => item.MediaId)
+        var mediaCount = await database.MediaSourceLocations.Where(item => item.WorkerId == workerId).Select(item => item.MediaId)
             .Union(database.Media.Where(item => item.SharedFolderId != null && folderIds.Contains(item.SharedFolderId!.Value)).Select(item => item.Id))
             .Distinct()
             .CountAsync(cancellationToken);
-        return new WorkerRemovalImpact(folders, facts);
+        return new WorkerRemovalImpact(folderCount, mediaCount);
     }
 
     /// <summary>
@@ -344,9 +344,9 @@ public sealed class WorkerService
 
         // At most 8 groups are stored and each name is cut to 64 characters; a 100-character name
         // keeps its first 64.
-        return JsonSerializer.Serialize(groups.Take(8).Select(group => group with
+        return JsonSerializer.Serialize(groups.Take(AiMachineStatus.MaxPreparationGroups).Select(group => group with
         {
-            Name = group.Name.Length <= 64 ? group.Name : group.Name[..64]
+            Name = group.Name.Length <= AiMachineStatus.MaxGroupNameLength ? group.Name : group.Name[..AiMachineStatus.MaxGroupNameLength]
         }).ToList());
     }
 
