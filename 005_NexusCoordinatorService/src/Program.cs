@@ -45,7 +45,7 @@ public partial class Program {
         builder.Host.UseWindowsService(options => {
             options.ServiceName = "Nexus.Coordinator.Service";
         });
-        var options = builder.Configuration.GetRequiredSection("Nexus:Coordinator").Get<CoordinatorOptions>();
+        var options = builder.Configuration.GetRequiredSection(CoordinatorOptions.SectionName).Get<CoordinatorOptions>();
         // Setup completion is read from the data root before runtime settings are applied, and
         // this flag, not the applied options, decides whether the network listeners, certificate
         // and background monitors exist in this process.
@@ -207,7 +207,7 @@ public partial class Program {
             // the X-Nexus-Local-Token header, including untagged routes. The token is regenerated
             // each start, so clients must reread the file after a restart.
             if (context.Connection.LocalPort == options.LocalControlPort &&
-                !localToken.Matches(context.Request.Headers["X-Nexus-Local-Token"].FirstOrDefault())) {
+                !localToken.Matches(context.Request.Headers[LocalControlHeaders.Token].FirstOrDefault())) {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
@@ -231,7 +231,7 @@ public partial class Program {
             return Results.Ok(new LocalServiceStatus(LocalServiceRole.Coordinator,
                 DisplayVersion(),
                 !status.IsComplete,
-                status.IsComplete && setupComplete ? Coordinator(status.NetworkAddress, status.AdminWebPort) : null));
+                status.IsComplete && setupComplete ? HttpsUrl(status.NetworkAddress, status.AdminWebPort) : null));
         }).WithMetadata(new ListenerOwner(ListenerType.LocalControl));
         app.MapGet("/api/local/processing", async (CoordinatorDbContext database, CoordinatorAiService ai, CancellationToken cancellationToken) => {
             // Items in removed or rejected folders are left out of every count. This stays an
@@ -271,7 +271,7 @@ public partial class Program {
             // The stage label follows the same priority as the selection: a running proxy comes
             // before running AI, then thumbnailing, then pending proxy, then pending AI, then
             // queued.
-            var active = current?.ProxyState == ProxyState.Processing ? "Proxy"
+            var stage = current?.ProxyState == ProxyState.Processing ? "Proxy"
                 : current?.AiState == AiState.Processing ? "AI"
                 : current?.State == "Processing" ? "Thumbnail"
                 : current?.State is "Ready" or "Completed" && current.ProxyState == ProxyState.Pending ? "Proxy"
@@ -283,7 +283,7 @@ public partial class Program {
             // more. For example, 10 items with 2 failed, 3 processing and 4 completed give 1
             // pending.
             return Results.Ok(new LocalProcessingStatus(Math.Max(0, items.Count - failed - processing - completed),
-                processing, failed, completed, active, current is null ? null : Path.GetFileName(current.RelativePath)));
+                processing, failed, completed, stage, current is null ? null : Path.GetFileName(current.RelativePath)));
         }).WithMetadata(new ListenerOwner(ListenerType.LocalControl));
         app.MapGet("/api/about", () => Results.Ok(new {
             Name = "Nexus",
@@ -356,7 +356,7 @@ public partial class Program {
     }
 
     // An IPv6 address goes in brackets, so the port stays apart from it.
-    internal static string Coordinator(string address, int port) => $"https://{(address.Contains(':') ? $"[{address}]" : address)}:{port}";
+    internal static string HttpsUrl(string address, int port) => $"https://{(address.Contains(':') ? $"[{address}]" : address)}:{port}";
 
     /// <summary>
     /// A bare tool name such as "ffmpeg" is returned unchanged, so it can be found on PATH. A

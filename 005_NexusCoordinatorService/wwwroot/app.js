@@ -80,7 +80,7 @@ async function api(method, path, body) {
 const get = path => api('GET', path);
 
 // Image, video and download links cannot send the session header, so they carry a media ticket.
-async function media(url) {
+async function withTicket(url) {
 	if (!url) return null;
 	if (!ticket || new Date(ticket.expiresAt) - Date.now() < 30000)
 		ticket = await (ticketRequest ??= api('POST', '/api/auth/media-ticket').finally(() => { ticketRequest = null; }));
@@ -184,7 +184,7 @@ async function Media() {
 		get('/api/media/tag-options'), get('/api/media/stats'), get(q('/api/media', f))]);
 	const any = [['', 'Any']];
 	const cards = await Promise.all(list.items.map(async m => h('div', { className: 'card', onclick: () => { view.openMedia = m.id; show(); } },
-		h('img', { src: await media(m.thumbnailUrl), alt: '', loading: 'lazy' }), h('b', {}, m.fileName), h('br'),
+		h('img', { src: await withTicket(m.thumbnailUrl), alt: '', loading: 'lazy' }), h('b', {}, m.fileName), h('br'),
 		m.mediaType, ' · ', bytes(m.fileSize), ' · ', m.machineName, h('br'), 'Proxy ', m.proxyStatus ?? '–', ' · AI ', m.aiStatus ?? '–')));
 	return [box('Media', h('p', {}, stats.totalAssets, ' assets, ', bytes(stats.totalBytes), ' in total; ', list.total, ' shown.'),
 		form([['q', 'Search', 'search', f.q],
@@ -201,10 +201,10 @@ async function Media() {
 async function MediaItem(id) {
 	const m = await get('/api/media/' + id);
 	const path = '/api/media/' + id;
-	const proxy = await media(m.proxyUrl), original = await media(m.originalUrl);
-	const player = !proxy ? h('img', { className: 'thumb', src: await media(m.thumbnailUrl), alt: '' })
+	const proxy = await withTicket(m.proxyUrl), original = await withTicket(m.originalUrl);
+	const player = !proxy ? h('img', { className: 'thumb', src: await withTicket(m.thumbnailUrl), alt: '' })
 		: m.mediaType === 'Audio' ? h('audio', { controls: true, src: proxy }) : m.mediaType === 'Image' ? h('img', { className: 'thumb', src: proxy, alt: '' })
-		: h('video', { controls: true, src: proxy, poster: await media(m.thumbnailUrl) });
+		: h('video', { controls: true, src: proxy, poster: await withTicket(m.thumbnailUrl) });
 	return box(m.fileName,
 		button('← Back to media', () => { view.openMedia = null; }),
 		player,
@@ -233,12 +233,12 @@ async function Reviews(admin) {
 
 async function Review(id, admin) {
 	const d = await get('/api/reviews/' + id), r = d.review;
-	const proxy = await media(r.proxyUrl), original = await media(r.originalUrl);
+	const proxy = await withTicket(r.proxyUrl), original = await withTicket(r.originalUrl);
 	const history = [...d.comments.map(c => [c.sequence, when(c.createdAt), c.authorDisplayName + ' (' + c.authorRole + ')', c.body]),
 		...d.decisions.map(x => [x.sequence, when(x.createdAt), x.adminDisplayName, x.previousState + ' → ' + x.newState])].sort((a, b) => a[0] - b[0]);
 	return box('Review: ' + r.fileName,
 		button('← Back to reviews', () => { view.openReview = null; }),
-		proxy ? h('video', { controls: true, src: proxy, poster: await media(r.thumbnailUrl) }) : h('img', { className: 'thumb', src: await media(r.thumbnailUrl), alt: '' }),
+		proxy ? h('video', { controls: true, src: proxy, poster: await withTicket(r.thumbnailUrl) }) : h('img', { className: 'thumb', src: await withTicket(r.thumbnailUrl), alt: '' }),
 		h('p', {}, original && h('a', { href: original, download: r.fileName }, 'Download original')),
 		dl([['State', r.state], ['Editor', r.editorDisplayName], ['Reviewer', r.reviewerDisplayName], ['Size', bytes(r.fileSize) + (r.proxySize ? ' (proxy ' + bytes(r.proxySize) + ')' : '')],
 			['Created', when(r.createdAt)], ['Updated', when(r.updatedAt)]]),

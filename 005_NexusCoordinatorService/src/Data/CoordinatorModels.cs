@@ -28,8 +28,8 @@ public enum OriginalAvailability
 }
 
 /// <summary>
-/// Numeric values are explicit, presumably because they are stored as integers in SQLite;
-/// renumbering would change the meaning of existing rows.
+/// Numeric values are explicit. Rows store the member names as text (CoordinatorDbContext), so
+/// renaming a member would change the meaning of existing rows.
 /// </summary>
 public enum ReviewState
 {

@@ -112,8 +112,8 @@ public static class AuthenticationEndpoints
         if (message is not null)
             return Results.BadRequest(message);
 
-        var session = AuthenticationContext.GetAuthenticatedUser(context);
-        var account = await database.Users.FindAsync([session.Id], cancellationToken);
+        var user = AuthenticationContext.GetAuthenticatedUser(context);
+        var account = await database.Users.FindAsync([user.Id], cancellationToken);
         if (account is null)
             return Results.Unauthorized();
         if (!PasswordHasher.Verify(request.CurrentPassword ?? string.Empty, account.PasswordHash))
@@ -124,8 +124,8 @@ public static class AuthenticationEndpoints
         // Every other session of this user is revoked and its live update connections are dropped.
         // The session making this request is kept, so the caller stays signed in.
         var preservedToken = AuthenticationContext.GetSessionToken(context);
-        sessions.RemoveOtherSessions(session.Id, preservedToken);
-        updates.DisconnectUser(session.Id, preservedToken);
+        sessions.RemoveOtherSessions(user.Id, preservedToken);
+        updates.DisconnectUser(user.Id, preservedToken);
         return Results.NoContent();
     }
 
@@ -148,22 +148,22 @@ public static class AuthenticationEndpoints
         {
             return Results.BadRequest(failure.Message);
         }
-        var session = AuthenticationContext.GetAuthenticatedUser(context);
-        var account = await database.Users.FindAsync([session.Id], cancellationToken);
+        var user = AuthenticationContext.GetAuthenticatedUser(context);
+        var account = await database.Users.FindAsync([user.Id], cancellationToken);
         if (account is null)
             return Results.Unauthorized();
         if (!PasswordHasher.Verify(request.CurrentPassword ?? string.Empty, account.PasswordHash))
             return Results.BadRequest("Current password is incorrect.");
         // The user's own row is excluded, so re-submitting the current username does not count as
         // a conflict.
-        if (await database.Users.AnyAsync(item => item.Id != session.Id && item.LoginName == username, cancellationToken))
+        if (await database.Users.AnyAsync(item => item.Id != user.Id && item.LoginName == username, cancellationToken))
             return Results.Conflict("That username is already in use.");
 
         account.LoginName = username;
         await database.SaveChangesAsync(cancellationToken);
         var preservedToken = AuthenticationContext.GetSessionToken(context);
-        sessions.RemoveOtherSessions(session.Id, preservedToken);
-        updates.DisconnectUser(session.Id, preservedToken);
+        sessions.RemoveOtherSessions(user.Id, preservedToken);
+        updates.DisconnectUser(user.Id, preservedToken);
         // The response carries the new login name, so the client can update its view without
         // calling /me.
         return Results.Ok(new CurrentAccountResponse(account.Id, account.LoginName, account.DisplayName, account.Role.ToString(), account.Email));

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.EntityFrameworkCore;
 using Nexus.Contracts.LocalControl;
+using Nexus.Contracts.SharedFolders;
 using Nexus.Coordinator.Service.Configuration;
 using Nexus.Coordinator.Service.Data;
 using Nexus.Coordinator.Service.Options;
@@ -154,7 +155,7 @@ public sealed class CoordinatorSetupService
             AdminWebPort = runtime.AdminWebPort,
             LocalControlPort = runtime.LocalControlPort,
             StorageRoot = runtime.StorageRoot,
-            ProxyResolution = "720p",
+            ProxyResolution = ProxyResolutions.Default,
             AiEnabled = runtime.AiEnabled,
             CertificateFingerprint = certificateFingerprint
         };
@@ -249,7 +250,7 @@ public sealed class CoordinatorSetupService
         }
     }
 
-    static string AdminWebUrl(string address, int port) => Program.Coordinator(address, port);
+    static string AdminWebUrl(string address, int port) => Program.HttpsUrl(address, port);
 
     /// <summary>
     /// Any change to the bound address or to one of the three ports means the running listeners do

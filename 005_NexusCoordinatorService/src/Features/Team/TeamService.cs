@@ -33,7 +33,7 @@ public sealed class TeamService(
 
     public async Task<TeamMemberResponse> CreateAsync(CreateTeamMemberRequest request, CancellationToken cancellationToken)
     {
-        var displayName = Text(request.DisplayName, MaximumDisplayName, "Display name");
+        var displayName = RequiredText(request.DisplayName, MaximumDisplayName, "Display name");
         var username = UsernameRules.Normalize(request.Username);
         var email = NormalizeEmail(request.Email);
         var role = ParseRole(request.Role);
@@ -67,7 +67,7 @@ public sealed class TeamService(
     public async Task<TeamMemberResponse> ChangeDisplayNameAsync(Guid id, ChangeDisplayNameRequest request, CancellationToken cancellationToken)
     {
         var account = await FindAsync(id, cancellationToken);
-        account.DisplayName = Text(request.DisplayName, MaximumDisplayName, "Display name");
+        account.DisplayName = RequiredText(request.DisplayName, MaximumDisplayName, "Display name");
         await database.SaveChangesAsync(cancellationToken);
         return await ToResponseAsync(account, cancellationToken);
     }
@@ -121,10 +121,10 @@ public sealed class TeamService(
         // Only folders without an existing row are added, so the GrantedAt of grants that are kept
         // does not change.
         foreach (var folderId in requested.Where(folderId => current.All(item => item.SharedFolderId != folderId))) database.UserFolderPermissions.Add(new UserFolderPermission { UserId = id, SharedFolderId = folderId, GrantedAt = clock.GetUtcNow() });
-        var version = clock.GetUtcNow();
+        var changedAt = clock.GetUtcNow();
         // Written in the same save as the grant changes, so the visibility notice exists exactly
         // when the grants changed. The version is the UTC tick count of the change time.
-        database.FrontendOutbox.Add(new FrontendOutboxRecord { Type = "MediaVisibilityChanged", EntityId = id, Version = version.Ticks, Payload = "{}", CreatedAt = version });
+        database.FrontendOutbox.Add(new FrontendOutboxRecord { Type = "MediaVisibilityChanged", EntityId = id, Version = changedAt.Ticks, Payload = "{}", CreatedAt = changedAt });
         await database.SaveChangesAsync(cancellationToken);
         return await ToResponseAsync(account, cancellationToken);
     }
@@ -174,7 +174,7 @@ public sealed class TeamService(
         return new(account.Id, account.LoginName, account.DisplayName, account.Email, account.Role.ToString(), "Active", account.Role == AccountRole.Admin ? "Full" : grants.Count.ToString(), account.CreatedAt, account.LastActivityAt, grants, await WorkspaceFileCountAsync(account.Id, cancellationToken));
     }
 
-    private static string Text(string? value, int maximum, string name)
+    private static string RequiredText(string? value, int maximum, string name)
     {
         // A null value is treated like an empty one and fails as required. The length limit
         // applies after trimming.
